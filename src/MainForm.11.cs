@@ -47,7 +47,8 @@ public sealed partial class MainForm : Form
             return _partNodesById[target[0]];
         }
 
-        return FindNodeByExactPartIdSet(_partsRootNode, target);
+        var search = new PartNodeSearchState { owner = this, target = target };
+        return FindNodeWithPartIds(_partsRootNode, ref search);
     }
 
     private static bool HaveSamePartIdSet(int[]? a, int[]? b)

@@ -336,7 +336,7 @@ namespace StepGeomChecker
                 d3d.SetSelectionOverlayColors(
                     new Vector4(0.18f, 0.95f, 0.2f, 0.30f),
                     new Vector4(0.18f, 0.95f, 0.2f, 0.0f));
-                d3d.SetSelectionOverlayBehavior(enableXray: false, true);
+                d3d.SetSelectionOverlayBehavior(showOccluded: false, true);
                 d3d.ClearFaceHighlight();
                 int[] measureOverlayIds = BuildMeasureOverlayFaceIds();
                 if (measureOverlayIds.Length > 0)
@@ -559,7 +559,7 @@ namespace StepGeomChecker
                 return;
 
             // 通常の部品ツリー選択経路で Assembly 根へ戻す。
-            SelectPartsTreeNode(nodeIndex: -1, syncViewSelection: false);
+            SelectPartsTreeNode(-1, suppressSolo: false);
         }
 
         private void ExitMeasureVisualMode()

@@ -18,13 +18,13 @@ namespace StepGeomChecker
 {
     public sealed partial class MainForm : Form
     {
-        private static void EmitChildFacesDfs(int[] fids, ref ChildDfsState state)
+        private static void EmitChildFacesDfs(int[] fids, ref UniqueFaceIdState state)
         {
             // A null or empty face list emits nothing. Faces are visited in array order, and the
             // shared state is passed by ref so seen and list keep building across calls.
             if (fids == null || fids.Length == 0) return;
             for (int i = 0; i < fids.Length; i++)
-                EmitChildDfs(fids[i], ref state);
+                AddUniqueFaceId(fids[i], ref state);
         }
 
         private enum ExportPartsFormat
@@ -607,7 +607,7 @@ namespace StepGeomChecker
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct FaceContainmentState
+        private struct PlanarOffsetState
         {
             public Vector3 centroidA;
             public Vector3 planeNormal;
@@ -633,7 +633,7 @@ namespace StepGeomChecker
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct RayCastState
+        private struct RayPickState
         {
             public float[] rayStartOffsets;
             public Vector3 startPoint;
@@ -643,7 +643,7 @@ namespace StepGeomChecker
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct AxisRangeState
+        private struct AxialRadialRange
         {
             /// <summary>
             /// minT, maxT, minR and maxR hold meaningful values only after inited becomes true;
@@ -675,13 +675,13 @@ namespace StepGeomChecker
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct AxialToleranceState
+        private struct AxialOverlapState
         {
             public float axialTol;
         }
 
         /// <summary>
-        /// Same rule as AxisRangeState: the Min and Max fields are valid only once Inited is true.
+        /// Same rule as AxialRadialRange: the Min and Max fields are valid only once Inited is true.
         /// </summary>
         private struct FaceAxisAccum
         {
@@ -700,14 +700,14 @@ namespace StepGeomChecker
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct TargetPartsState
+        private struct PartNodeSearchState
         {
             public MainForm owner;
             public int[] target;
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct ChildDfsState
+        private struct UniqueFaceIdState
         {
             public HashSet<int> seen;
             public List<int> list;

@@ -687,7 +687,7 @@ namespace StepGeomChecker
             {
                 if (_switchingRenderer) return;
                 if (_cmbRenderer.SelectedItem is RendererKind want)
-                    SwitchRenderer(want, applyOldVisualState: true);
+                    SwitchRenderer(want, save: true);
             };
 
             _chkTwoSided.CheckedChanged += (_, __) => ApplyTwoSidedToView();

@@ -175,11 +175,6 @@ namespace StepGeomChecker
         }
 
         /// <summary>
-        /// With UseCurrentMesh true, DeflectionMm and AngleDeg are ignored and left at 0.
-        /// </summary>
-        private record struct StlExportSettings(bool UseCurrentMesh, double DeflectionMm, double AngleDeg, string Label);
-
-        /// <summary>
         /// Shows the STL quality dialog. Returns null on cancel. It also returns null when a
         /// retessellation preset ends up selected while no CAD shape exists. Retessellation options
         /// are only enabled when a native shape handle is present.
@@ -412,12 +407,6 @@ namespace StepGeomChecker
             return rebuilt;
         }
 
-        private enum ExportSelectedMode
-        {
-            Assembly,
-            PerPart
-        }
-
         /// <summary>
         /// Returns null when the user cancels or closes the dialog. Per Part is the default button.
         /// </summary>
@@ -460,14 +449,6 @@ namespace StepGeomChecker
             if (res?.Tag is ExportSelectedMode mode)
                 return mode;
             return null;
-        }
-
-        private enum ExportPartsFormat
-        {
-            Step,
-            Iges,
-            Stl,
-            Csv
         }
 
         private ExportPartsFormat? AskExportPartsFormat(IWin32Window? owner = null)

@@ -139,7 +139,7 @@ public sealed partial class MainForm : Form
         if (_shape is null || _nativeBusy) return false;
         int seedPartId = ResolveSeedPartId(seedFaceId, seedTriIndex);
 
-        if (TryGetFaceCylinder(seedFaceId, out int[] nativeFaceIds, out float nativeRadius, out Vector3 nativeAxisPoint, out Vector3 nativeAxisDir))
+        if (TryGetCoaxialCylinderFacesFromNative(seedFaceId, out int[] nativeFaceIds, out float nativeRadius, out Vector3 nativeAxisPoint, out Vector3 nativeAxisDir))
         {
             faceIds = nativeFaceIds;
             radius = nativeRadius;
@@ -196,7 +196,7 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < probeCandidates.Length; i++)
         {
             int probeFace = probeCandidates[i];
-            if (!TryGetFaceCylinder(probeFace, out int[] candFaces, out float candRadius, out Vector3 candAxisPoint, out Vector3 candAxisDir))
+            if (!TryGetCoaxialCylinderFacesFromNative(probeFace, out int[] candFaces, out float candRadius, out Vector3 candAxisPoint, out Vector3 candAxisDir))
             {
                 continue;
             }

@@ -124,6 +124,7 @@ namespace StepGeomChecker
       // Axial gap allowance scales with the seed's axial length, but is never below
       // ClipMarginRatio itself.
       float axialTol = MathF.Max(seedAxial * ClipMarginRatio, ClipMarginRatio);
+      var overlapState = new AxialOverlapState { axialTol = axialTol };
 
       var selected = new HashSet<int>();
       if (nativeFaces != null)
@@ -160,7 +161,7 @@ namespace StepGeomChecker
           foreach (int sid in selected)
           {
             if (!stats.TryGetValue(sid, out var sacc) || !sacc.Inited) continue;
-            if (Adjacent(sacc, acc, axialTol))
+            if (HasSufficientAxialOverlap(sacc, acc, ref overlapState))
             {
               adjacent = true;
               break;
