@@ -605,7 +605,7 @@ public sealed partial class MainForm : Form
         _btnMass.Enabled = false;
     }
 
-    private PartWeightProfile EnsurePartWeightProfileForCurrentModel(bool refreshStatus = true)
+    private PartWeightProfile EnsurePartWeightProfileForCurrentModel(bool refreshStatus = true, bool allowCreateIfMissing = true)
     {
         var modelPath = _loadedPath ?? string.Empty;
         var modelIdentity = GetMeasurementModelIdentity(modelPath);
@@ -635,6 +635,9 @@ public sealed partial class MainForm : Form
                 RefreshPartWeightStatusSuffix(_partWeightProfile);
             return _partWeightProfile;
         }
+
+        if (!allowCreateIfMissing)
+            return null;
 
         _partWeightProfile = new PartWeightProfile(modelIdentity, modelPath, modelName);
         _partWeightProfileModelIdentity = modelIdentity;
