@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using StepGeomChecker;
+
+namespace StepGeomChecker.Tests;
+
+/// <summary>
+/// Starts the program's main window as Program.Main does (a shown MainForm) and reaches its
+/// private members by name, pumping the message loop while its async work runs.
+/// </summary>
+internal sealed class MainFormDriver : IDisposable
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    public MainForm Form { get; }
+
+    public MainFormDriver()
+    {
+        if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        Form = new MainForm();
+        Form.Show();
+        Pump(300);
+    }
+
+    public static string DataPath(string fileName) => Path.Combine(AppContext.BaseDirectory, "Data", fileName);
+
+    /// <summary>Runs the message loop for about the given time.</summary>
+    public static void Pump(int milliseconds)
+    {
+        var sw = Stopwatch.StartNew();
+        do { Application.DoEvents(); Thread.Sleep(5); } while (sw.ElapsedMilliseconds < milliseconds);
+    }
+
+    public T Get<T>(string field) => (T)Field(field).GetValue(Form)!;
+
+    public void Set(string field, object? value) => Field(field).SetValue(Form, value);
+
+    public object? Call(string method, params object?[] args)
+    {
+        MethodInfo[] candidates = typeof(MainForm).GetMethods(Any)
+            .Where(m => m.Name == method && m.GetParameters().Length >= args.Length &&
+                        m.GetParameters().Skip(args.Length).All(p => p.IsOptional))
+            .ToArray();
+        if (candidates.Length == 0)
+            throw new MissingMethodException(nameof(MainForm), method);
+        MethodInfo mi = candidates.OrderBy(m => m.GetParameters().Length).First();
+        object?[] full = args.Concat(mi.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray();
+        try { return mi.Invoke(mi.IsStatic ? null : Form, full); }
+        catch (TargetInvocationException e) when (e.InnerException != null) { throw e.InnerException; }
+    }
+
+    /// <summary>Calls an async method and pumps the message loop until its task ends.</summary>
+    public void Await(string method, params object?[] args) => Wait((Task)Call(method, args)!);
+
+    public static void Wait(Task task, int timeoutMs = 120000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!task.IsCompleted)
+        {
+            if (sw.ElapsedMilliseconds > timeoutMs)
+                throw new TimeoutException("the window's task did not end");
+            Application.DoEvents();
+            Thread.Sleep(5);
+        }
+        task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Opens a model as a user does: the path in the path box, then Analyze.</summary>
+    public void Open(string path)
+    {
+        Get<TextBox>("_txtPath").Text = path;
+        Await("AnalyzeAsync");
+        Pump(200);
+    }
+
+    private static FieldInfo Field(string name)
+        => typeof(MainForm).GetField(name, Any) ?? throw new MissingFieldException(nameof(MainForm), name);
+
+    public void Dispose()
+    {
+        // Closing asks before losing unsaved measurements; a test's window is simply disposed.
+        Form.Dispose();
+        Pump(50);
+    }
+}
