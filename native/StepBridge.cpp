@@ -946,6 +946,7 @@ SB_API int sb_export(void* shape, const int* partIds, int n, const char* path, i
     {
       IGESControl_Controller::Init();
       Interface_Static::SetCVal("write.iges.unit", "MM");
+      Interface_Static::SetIVal("write.iges.brep.mode", 1);  // solids as B-Rep solids, not loose faces
       IGESCAFControl_Writer w;
       ok = w.Transfer(doc) && w.Write(path);
     }
