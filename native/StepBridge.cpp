@@ -330,7 +330,7 @@ struct XdeWalk
   }
 };
 
-// Plain reader: each solid, then each shell outside solids, then each face outside shells.
+// Plain reader: the bodies of the one transferred shape are the parts.
 void partsFromShape(Shape& s, const TopoDS_Shape& shape)
 {
   for (const TopoDS_Shape& body : bodiesOf(shape)) s.parts.push_back({body, "", {}, 0, 0});
