@@ -156,7 +156,8 @@ public class StepBridgeNativeTests
     [Fact]
     public void TransferCacheReloadKeepsPartsNamesColoursAndFaceIds()
     {
-        string cache = Path.Combine(Path.GetTempPath(), "sgc-xfer-" + Guid.NewGuid() + ".bin");
+        string dir = Path.Combine(Path.GetTempPath(), "sgc-xfer-" + Guid.NewGuid());
+        string cache = Path.Combine(dir, "cache.bin");
         try
         {
             using var shape = Load(Bracket);
@@ -178,7 +179,7 @@ public class StepBridgeNativeTests
         }
         finally
         {
-            File.Delete(cache);
+            Directory.Delete(dir, true);
         }
     }
 
