@@ -219,6 +219,9 @@ namespace StepGeomChecker
 
             UpdateBusyOverlayVisibility();
             UpdateBusyCursor();
+            // Mended: the STEP colour menu is enabled only while the view is idle, but nothing
+            // refreshed it when the view got idle, so after a load it stayed disabled.
+            UpdateStepColorUiState();
             if (!busy)
                 TryCloseIfRequested();
         }
