@@ -213,7 +213,8 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Shows all parts again. fitToView is passed on to the rebuilt mesh: true from the Show All
-    /// button, false from Esc (the camera stays).
+    /// button, false from Esc (the camera stays). Applying the mesh clears the view's selection,
+    /// which (as for a click on empty space) also clears the part focus.
     /// </summary>
     private void DeactivateHideOthers(bool fitToView)
     {
@@ -301,11 +302,12 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// A right click selects the clicked node, so the context menu acts on it.
+    /// A right click selects the clicked node, so the context menu acts on it (not a node whose
+    /// parts are all hidden, as for a left click).
     /// </summary>
     private void HandlePartsTreeNodeMouseClick(TreeNodeMouseClickEventArgs e)
     {
-        if (_treeParts == null || e?.Node == null || e.Button != MouseButtons.Right)
+        if (_treeParts == null || e?.Node == null || e.Button != MouseButtons.Right || !NodeHasShownPart(e.Node))
             return;
 
         if (!ReferenceEquals(_treeParts.SelectedNode, e.Node))
@@ -313,17 +315,17 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// A double click opens the node in its own detail window.
+    /// A double click opens the node in its own detail window (not a node whose parts are all
+    /// hidden, which cannot be selected).
     /// </summary>
     private void HandlePartsTreeNodeMouseDoubleClick(TreeNodeMouseClickEventArgs e)
     {
-        if (_treeParts == null || e?.Node == null || e.Button != MouseButtons.Left)
+        if (_treeParts == null || e?.Node == null || e.Button != MouseButtons.Left || !NodeHasShownPart(e.Node))
             return;
 
         if (!ReferenceEquals(_treeParts.SelectedNode, e.Node))
             _treeParts.SelectedNode = e.Node;
-        if (ReferenceEquals(_treeParts.SelectedNode, e.Node))
-            OpenSelectedPartDetailWindowFromTree();
+        OpenSelectedPartDetailWindowFromTree();
     }
 
     /// <summary>
