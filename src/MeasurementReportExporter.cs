@@ -302,6 +302,44 @@ internal static class MeasurementReportExporter
         }
     }
 
+    /// <summary>
+    /// The overlay the report draws for a record, as the view draws it: each polyline split into
+    /// segments, the label kept on the first segment of its line, markers in pixels.
+    /// </summary>
+    internal static MeasurementOverlayData BuildViewOverlay(MeasureRecord record, ISharedMesh? meshParts, bool useJapanese)
+    {
+        var payload = new ReportRecordPayload();
+        PopulateOverlayPayload(payload, record, meshParts, useJapanese);
+        var overlay = new MeasurementOverlayData();
+        foreach (var segment in payload.OverlaySegments)
+        {
+            for (var i = 3; i + 2 < segment.Points.Length; i += 3)
+            {
+                overlay.Lines.Add(new Line3D
+                {
+                    Start = new Vector3(segment.Points[i - 3], segment.Points[i - 2], segment.Points[i - 1]),
+                    End = new Vector3(segment.Points[i], segment.Points[i + 1], segment.Points[i + 2]),
+                    Color = System.Drawing.ColorTranslator.FromHtml(segment.Color),
+                    Thickness = segment.Thickness,
+                    LabelText = i == 3 && segment.LabelText.Length > 0 ? segment.LabelText : null
+                });
+            }
+        }
+
+        foreach (var marker in payload.OverlayMarkers)
+        {
+            overlay.Points.Add(new PointMarker3D
+            {
+                Position = new Vector3(marker.Position[0], marker.Position[1], marker.Position[2]),
+                FillColor = System.Drawing.ColorTranslator.FromHtml(marker.FillColor),
+                StrokeColor = System.Drawing.ColorTranslator.FromHtml(marker.StrokeColor),
+                RadiusPixels = marker.Radius
+            });
+        }
+
+        return overlay;
+    }
+
     private static void PopulateDistanceOverlay(
         ReportRecordPayload payload,
         MeasureRecord record,
@@ -995,7 +1033,7 @@ internal static class MeasurementReportExporter
         return true;
     }
 
-    private static string GetKindText(MeasureRecord record, bool useJapanese)
+    internal static string GetKindText(MeasureRecord record, bool useJapanese)
     {
         if (record.Distance is not null)
         {

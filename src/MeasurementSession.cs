@@ -356,7 +356,7 @@ internal sealed class MeasurementSession
     /// picked from either end matches. The default 0.001 is compared as a squared distance of 1e-6.
     /// Empty polylines never match.
     /// </summary>
-    private static bool HaveSamePolyline(Vector3[]? a, Vector3[]? b, float tolerance = 0.001f)
+    internal static bool HaveSamePolyline(Vector3[]? a, Vector3[]? b, float tolerance = 0.001f)
     {
         a ??= Array.Empty<Vector3>();
         b ??= Array.Empty<Vector3>();
