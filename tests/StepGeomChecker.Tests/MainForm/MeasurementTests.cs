@@ -1,0 +1,302 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
+using StepGeomChecker;
+
+namespace StepGeomChecker.Tests;
+
+/// <summary>
+/// Measuring the bracket sample in the main window (jobs 21 to 31): picks go to the window's own
+/// pick handlers with the face and world point a click on the view would give.
+/// </summary>
+public sealed class MeasurementTests : IDisposable
+{
+    private static readonly string Sample = MainFormDriver.DataPath("bracket-assembly.step");
+    private readonly List<string> _outputs = new();
+
+    public MeasurementTests() => ForgetSampleSession();
+
+    public void Dispose()
+    {
+        ForgetSampleSession();
+        foreach (string path in _outputs)
+            File.Delete(path);
+    }
+
+    private static void ForgetSampleSession()
+    {
+        var fi = new FileInfo(Sample);
+        MeasurementSessionJsonStore.TryDelete(fi.FullName + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks, out _);
+    }
+
+    // ---- picking the sample ----
+
+    private static MainFormDriver OpenSample(bool loopMode = false)
+    {
+        var d = new MainFormDriver();
+        d.Open(Sample);
+        d.Call(loopMode ? "ToggleLoopMeasureMode" : "ToggleMeasureMode");
+        return d;
+    }
+
+    /// <summary>The face of the triangle that holds the point, and the pick info a click there gives.</summary>
+    private static MeshPickInfo PickAt(MainFormDriver d, Vector3 p, Func<Vector3, Vector3, Vector3, bool> onFace)
+    {
+        var mesh = d.Get<ISharedMesh>("_sharedMesh");
+        Vector3 V(int i) => new(mesh.Verts[i * 3], mesh.Verts[i * 3 + 1], mesh.Verts[i * 3 + 2]);
+        int best = -1;
+        float bestDist = float.MaxValue;
+        for (int t = 0; t < mesh.TriFaceIds.Length; t++)
+        {
+            Vector3 a = V(mesh.Indices[t * 3]), b = V(mesh.Indices[t * 3 + 1]), c = V(mesh.Indices[t * 3 + 2]);
+            float dist = Vector3.Distance((a + b + c) / 3f, p);
+            if (onFace(a, b, c) && dist < bestDist) { best = t; bestDist = dist; }
+        }
+        Assert.True(best >= 0, "no triangle there");
+        return new MeshPickInfo(mesh.TriFaceIds[best], 0, best, 0, p, 100f);
+    }
+
+    private static bool Flat(Vector3 a, Vector3 b, Vector3 c, Func<Vector3, float> axis, float value)
+        => Math.Abs(axis(a) - value) < 1e-3f && Math.Abs(axis(b) - value) < 1e-3f && Math.Abs(axis(c) - value) < 1e-3f;
+
+    private static bool Round(Vector3 a, Vector3 b, Vector3 c, float cx, float cy, float r)
+        => new[] { a, b, c }.All(v => Math.Abs(MathF.Sqrt((v.X - cx) * (v.X - cx) + (v.Y - cy) * (v.Y - cy)) - r) < 0.05f);
+
+    private static MeshPickInfo BlockNearFace(MainFormDriver d) => PickAt(d, new Vector3(60, 20, 20), (a, b, c) => Flat(a, b, c, v => v.X, 60));
+    private static MeshPickInfo ShaftSide(MainFormDriver d) => PickAt(d, new Vector3(36, 30, 25), (a, b, c) => Round(a, b, c, 30, 30, 6) && a.Z > 12);
+    private static MeshPickInfo HoleSide(MainFormDriver d) => PickAt(d, new Vector3(20, 30, 5), (a, b, c) => Round(a, b, c, 30, 30, 10));
+    private static MeshPickInfo PinSide(MainFormDriver d) => PickAt(d, new Vector3(71, 30, 38), (a, b, c) => Round(a, b, c, 75, 30, 4));
+    private static MeshPickInfo BlockTopNear(MainFormDriver d, float x) => PickAt(d, new Vector3(x, 30, 30), (a, b, c) => Flat(a, b, c, v => v.Z, 30) && a.X >= 59.9f);
+    private static MeshPickInfo PlateTop(MainFormDriver d) => PickAt(d, new Vector3(10, 10, 10), (a, b, c) => Flat(a, b, c, v => v.Z, 10) && a.X < 55 && b.X < 55 && c.X < 55);
+
+    /// <summary>A click as the view's Picked event hands it to the window, then the window's background work.</summary>
+    private static void Click(MainFormDriver d, MeshPickInfo? pick, bool shift = false)
+    {
+        ShiftKey(shift);
+        try { d.Call(d.Get<bool>("_loopMeasureMode") ? "HandleLoopMeasurePick" : "HandleMeasurePick", pick); }
+        finally { ShiftKey(false); }
+        MainFormDriver.Pump(400);
+    }
+
+    /// <summary>Holds Shift down as Mono's X11 keyboard state sees it.</summary>
+    private static void ShiftKey(bool down)
+    {
+        Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11")!;
+        const BindingFlags any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic;
+        object instance = x11.GetMethod("GetInstance", any | BindingFlags.Public)!.Invoke(null, null)!;
+        object keyboard = x11.GetField("Keyboard", any)!.GetValue(instance)!;
+        ((byte[])keyboard.GetType().GetField("key_state_table", any)!.GetValue(keyboard)!)[0x10] = (byte)(down ? 0x80 : 0);
+    }
+
+    private static List<MeasureRecord> Records(MainFormDriver d) => d.Get<MeasurementSession>("_measurementSession").Records;
+
+    private static string Status(MainFormDriver d) => d.Get<Label>("_lblStatus").Text;
+
+    private static void Has(string part, string text) => Assert.True(text.Contains(part), $"'{part}' not in: {text}");
+
+    private static IEnumerable<T> All<T>(Control root) where T : Control
+        => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
+
+    // ---- jobs ----
+
+    [Fact]
+    public void MeasureModeAsksForAFirstTargetAndStopsAgain()
+    {
+        using var d = OpenSample();
+        Assert.True(d.Get<bool>("_measureMode"));
+        Has("Shift", Status(d));
+        d.Call("ToggleMeasureMode");
+        Assert.False(d.Get<bool>("_measureMode"));
+    }
+
+    [Fact]
+    public void BlockFaceThenShaftSideRecordsTwentyFourMillimetresShownInViewAndStatus()
+    {
+        using var d = OpenSample();
+        Click(d, BlockNearFace(d));
+        Click(d, ShaftSide(d));
+
+        MeasureRecord record = Assert.Single(Records(d));
+        Assert.Equal(MeasurementDistanceKind.Straight, record.Distance!.DistanceKind);
+        Assert.Equal(24f, record.Distance.DistanceMm, 0.01f);
+        Has("24", Status(d));
+        var view = (Control)d.Get<IMeshView>("_meshView").ViewControl;
+        Assert.True(All<MeasurementOverlayLabel>(view).Any(l => l.Visible && l.Text.Contains("24")));
+        Assert.NotNull(typeof(MeshViewDirectX).GetField("_measurementOverlay", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view));
+
+        // The same two faces again replace the record rather than add one.
+        Click(d, BlockNearFace(d));
+        Click(d, ShaftSide(d));
+        Assert.Equal(record.Id, Assert.Single(Records(d)).Id);
+
+        // Escape takes the result off the view.
+        Assert.True((bool)d.Call("ProcessCmdKey", new Message(), Keys.Escape)!);
+        Assert.Null(d.Get<MeasurementOverlayData?>("_activeMeasurementOverlay"));
+        Assert.False(All<MeasurementOverlayLabel>(view).Any(l => l.Visible));
+    }
+
+    [Fact]
+    public void ClickOnThePlatesHoleRecordsDiameterTwenty()
+    {
+        using var d = OpenSample();
+        Click(d, HoleSide(d));
+        MeasureRecord record = Assert.Single(Records(d));
+        Assert.Equal(MeasurementKind.Diameter, record.Kind);
+        Assert.Equal(20f, record.Diameter!.DiameterMm, 0.05f);
+        Has("20", Status(d));
+
+        // The same hole again is the same diameter, not a centre distance to itself.
+        Click(d, HoleSide(d));
+        Assert.Single(Records(d));
+    }
+
+    [Fact]
+    public void HoleThenPinRecordsTheCentreDistance()
+    {
+        using var d = OpenSample();
+        Click(d, HoleSide(d));
+        Click(d, PinSide(d));
+        MeasureRecord record = Assert.Single(Records(d), r => r.Distance != null);
+        Assert.Equal(MeasurementDistanceKind.CenterToCenter, record.Distance!.DistanceKind);
+        Assert.Equal(45f, record.Distance.DistanceMm, 0.05f);
+        Assert.Equal(3, Records(d).Count); // both diameters too
+    }
+
+    [Fact]
+    public void ShiftClickOnAnEdgeRecordsItsLengthAndASecondEdgeTheirDistance()
+    {
+        using var d = OpenSample();
+        Click(d, BlockTopNear(d, 89.8f), shift: true);
+        MeasureRecord length = Assert.Single(Records(d));
+        Assert.Equal(MeasurementKind.EdgeLength, length.Kind);
+        Assert.Equal(30f, length.EdgeLength!.LengthMm, 0.01f);
+        Has("30", Status(d));
+
+        Click(d, BlockTopNear(d, 60.2f));
+        MeasureRecord distance = Assert.Single(Records(d), r => r.Distance != null);
+        Assert.Equal(MeasurementDistanceKind.EdgeToEdge, distance.Distance!.DistanceKind);
+        Assert.Equal(30f, distance.Distance.DistanceMm, 0.01f);
+    }
+
+    [Fact]
+    public void LoopMeasureOnThePlatesTopGivesItsPerimeterAndArea()
+    {
+        using var d = OpenSample(loopMode: true);
+        Click(d, PlateTop(d));
+        LoopDimensionDetail loop = Assert.Single(Records(d)).LoopDimension!;
+        Assert.Equal(320f, loop.PerimeterMm, 0.1f);
+        Assert.Equal(6000f - MathF.PI * 100f, loop.AreaMm2, 6000f * 0.01f);
+        Has("320", Status(d));
+    }
+
+    [Fact]
+    public void ResultsWindowListsKeepsAMemoDeletesAndShowsARecordAgain()
+    {
+        using var d = OpenSample();
+        Click(d, HoleSide(d));
+        Click(d, BlockNearFace(d));
+        Click(d, ShaftSide(d));
+        d.Call("OpenMeasurementResultsForm");
+        using var form = d.Get<MeasurementResultsForm>("_measurementResultsForm");
+        ListView list = All<ListView>(form).Single();
+        Assert.Equal(2, list.Items.Count);
+
+        list.Items[0].Selected = true; // the diameter
+        MainFormDriver.Pump(100);
+        Assert.True(All<MeasurementOverlayLabel>((Control)d.Get<IMeshView>("_meshView").ViewControl).Any(l => l.Visible && l.Text.Contains("20")));
+        All<TextBox>(form).Single().Text = "  check hole  ";
+        All<Button>(form).Single(b => b.Text == "Save Memo").PerformClick();
+        Assert.Equal("check hole", Records(d)[0].Memo);
+        Assert.Equal("check hole", list.Items[0].SubItems[4].Text);
+
+        list.Items[0].Selected = true;
+        All<Button>(form).Single(b => b.Text == "Delete").PerformClick();
+        Assert.Equal(MeasurementKind.Distance, Assert.Single(Records(d)).Kind);
+        Assert.Equal(1, list.Items.Count);
+    }
+
+    [Fact]
+    public void HtmlReportHoldsTheRowsAndMarksTheSessionSaved()
+    {
+        using var d = OpenSample();
+        Click(d, HoleSide(d));
+        Click(d, BlockNearFace(d));
+        Click(d, ShaftSide(d));
+        string path = Path.Combine(Path.GetTempPath(), "measure-" + Guid.NewGuid() + ".html");
+        _outputs.Add(path);
+
+        Assert.True((bool)d.Call("TryExportMeasurementHtml", path)!);
+        string html = File.ReadAllText(path);
+        Has("\"kind\":\"Diameter\"", html);
+        Has("\"valueText\":\"20 mm\"", html);
+        Has("\"kind\":\"Distance\"", html);
+        Has("bracket-assembly.step", html);
+        Assert.False(d.Get<MeasurementSession>("_measurementSession").HasUnsavedChanges);
+        Assert.True((bool)d.Call("ConfirmMeasurementSessionClose")!); // nothing left to ask about
+    }
+
+    [Fact]
+    public void ReopeningTheModelBringsTheRecordsBack()
+    {
+        using (var d = OpenSample())
+            Click(d, HoleSide(d));
+
+        using var again = new MainFormDriver();
+        again.Open(Sample);
+        again.Call("OpenMeasurementResultsForm");
+        Assert.Equal(20f, Assert.Single(Records(again)).Diameter!.DiameterMm, 0.05f);
+        Assert.Equal(1, All<ListView>(again.Get<MeasurementResultsForm>("_measurementResultsForm")).Single().Items.Count);
+    }
+
+    [Fact]
+    public void ClosingWithUnsavedRecordsAsksFirst()
+    {
+        using var d = OpenSample();
+        Click(d, HoleSide(d));
+        // The question is answered by closing it, which is not a yes.
+        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
+        bool asked = false;
+        timer.Tick += (_, __) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                if (f is MainForm || f is MeasurementResultsForm) continue;
+                asked = true;
+                f.Close();
+            }
+        };
+        timer.Start();
+        d.Form.Close();
+        timer.Stop();
+        Assert.True(asked);
+        Assert.False(d.Form.IsDisposed);
+        Has("Close canceled.", Status(d));
+    }
+
+    // ---- the results window alone ----
+
+    [Fact]
+    public void ResultsWindowReportsSelectionMemoAndDeleteOfTheChosenRecord()
+    {
+        var a = new MeasureRecord { Id = 1, Kind = MeasurementKind.EdgeLength, SummaryText = "L 30 mm", EdgeLength = new EdgeLengthDetail { LengthMm = 30 } };
+        var b = new MeasureRecord { Id = 2, Kind = MeasurementKind.Diameter, SummaryText = "Ø 20 mm", Memo = "old", Diameter = new DiameterDetail { DiameterMm = 20 } };
+        using var form = new MeasurementResultsForm(useJapanese: false);
+        var events = new List<string>();
+        form.RecordSelected += r => events.Add("select " + r.Id);
+        form.MemoEdited += (r, memo) => events.Add($"memo {r.Id} {memo}");
+        form.DeleteRequested += r => events.Add("delete " + r.Id);
+        form.Show();
+        form.SetRecords("bracket-assembly.step", new[] { a, b }, 2);
+        Application.DoEvents();
+
+        Assert.Empty(events); // a selection made by the program is not the user's
+        Assert.Equal("old", All<TextBox>(form).Single().Text);
+        ListView list = All<ListView>(form).Single();
+        Assert.Equal(new[] { "Edge Length", "Diameter" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+        list.Items[0].Selected = true;
+        All<TextBox>(form).Single().Text = "new";
+        All<Button>(form).Single(x => x.Text == "Save Memo").PerformClick();
+        All<Button>(form).Single(x => x.Text == "Delete").PerformClick();
+        Assert.Equal(new[] { "select 1", "memo 1 new", "delete 1" }, events);
+    }
+}
