@@ -39,35 +39,33 @@ public sealed class MeasurementTests : IDisposable
         return d;
     }
 
-    /// <summary>The face of the triangle that holds the point, and the pick info a click there gives.</summary>
-    private static MeshPickInfo PickAt(MainFormDriver d, Vector3 p, Func<Vector3, Vector3, Vector3, bool> onFace)
+    /// <summary>The pick info a click on the point gives: the face of the mesh triangle under it.</summary>
+    private static MeshPickInfo PickAt(MainFormDriver d, Vector3 p)
     {
         var mesh = d.Get<ISharedMesh>("_sharedMesh");
         Vector3 V(int i) => new(mesh.Verts[i * 3], mesh.Verts[i * 3 + 1], mesh.Verts[i * 3 + 2]);
         int best = -1;
-        float bestDist = float.MaxValue;
+        float bestH = 0.3f; // the gap between a curved face and its mesh
         for (int t = 0; t < mesh.TriFaceIds.Length; t++)
         {
-            Vector3 a = V(mesh.Indices[t * 3]), b = V(mesh.Indices[t * 3 + 1]), c = V(mesh.Indices[t * 3 + 2]);
-            float dist = Vector3.Distance((a + b + c) / 3f, p);
-            if (onFace(a, b, c) && dist < bestDist) { best = t; bestDist = dist; }
+            Vector3 a = V(mesh.Indices[t * 3]), e1 = V(mesh.Indices[t * 3 + 1]) - a, e2 = V(mesh.Indices[t * 3 + 2]) - a;
+            Vector3 n = Vector3.Normalize(Vector3.Cross(e1, e2));
+            float h = Vector3.Dot(p - a, n);
+            Vector3 q = p - h * n - a;
+            float d00 = Vector3.Dot(e1, e1), d01 = Vector3.Dot(e1, e2), d11 = Vector3.Dot(e2, e2), d20 = Vector3.Dot(q, e1), d21 = Vector3.Dot(q, e2);
+            float den = d00 * d11 - d01 * d01, v = (d11 * d20 - d01 * d21) / den, w = (d00 * d21 - d01 * d20) / den;
+            if (v >= -1e-3f && w >= -1e-3f && v + w <= 1.001f && Math.Abs(h) < bestH) { best = t; bestH = Math.Abs(h); }
         }
         Assert.True(best >= 0, "no triangle there");
         return new MeshPickInfo(mesh.TriFaceIds[best], 0, best, 0, p, 100f);
     }
 
-    private static bool Flat(Vector3 a, Vector3 b, Vector3 c, Func<Vector3, float> axis, float value)
-        => Math.Abs(axis(a) - value) < 1e-3f && Math.Abs(axis(b) - value) < 1e-3f && Math.Abs(axis(c) - value) < 1e-3f;
-
-    private static bool Round(Vector3 a, Vector3 b, Vector3 c, float cx, float cy, float r)
-        => new[] { a, b, c }.All(v => Math.Abs(MathF.Sqrt((v.X - cx) * (v.X - cx) + (v.Y - cy) * (v.Y - cy)) - r) < 0.05f);
-
-    private static MeshPickInfo BlockNearFace(MainFormDriver d) => PickAt(d, new Vector3(60, 20, 20), (a, b, c) => Flat(a, b, c, v => v.X, 60));
-    private static MeshPickInfo ShaftSide(MainFormDriver d) => PickAt(d, new Vector3(36, 30, 25), (a, b, c) => Round(a, b, c, 30, 30, 6) && a.Z > 12);
-    private static MeshPickInfo HoleSide(MainFormDriver d) => PickAt(d, new Vector3(20, 30, 5), (a, b, c) => Round(a, b, c, 30, 30, 10));
-    private static MeshPickInfo PinSide(MainFormDriver d) => PickAt(d, new Vector3(71, 30, 38), (a, b, c) => Round(a, b, c, 75, 30, 4));
-    private static MeshPickInfo BlockTopNear(MainFormDriver d, float x) => PickAt(d, new Vector3(x, 30, 30), (a, b, c) => Flat(a, b, c, v => v.Z, 30) && a.X >= 59.9f);
-    private static MeshPickInfo PlateTop(MainFormDriver d) => PickAt(d, new Vector3(10, 10, 10), (a, b, c) => Flat(a, b, c, v => v.Z, 10) && a.X < 55 && b.X < 55 && c.X < 55);
+    private static MeshPickInfo BlockNearFace(MainFormDriver d) => PickAt(d, new Vector3(60, 20, 20));
+    private static MeshPickInfo ShaftSide(MainFormDriver d) => PickAt(d, new Vector3(36, 30, 25));
+    private static MeshPickInfo HoleSide(MainFormDriver d) => PickAt(d, new Vector3(20, 30, 5));
+    private static MeshPickInfo PinSide(MainFormDriver d) => PickAt(d, new Vector3(71, 30, 38));
+    private static MeshPickInfo BlockTopNear(MainFormDriver d, float x) => PickAt(d, new Vector3(x, 30, 30));
+    private static MeshPickInfo PlateTop(MainFormDriver d) => PickAt(d, new Vector3(10, 10, 10));
 
     /// <summary>A click as the view's Picked event hands it to the window, then the window's background work.</summary>
     private static void Click(MainFormDriver d, MeshPickInfo? pick, bool shift = false)
@@ -91,6 +89,8 @@ public sealed class MeasurementTests : IDisposable
     private static List<MeasureRecord> Records(MainFormDriver d) => d.Get<MeasurementSession>("_measurementSession").Records;
 
     private static string Status(MainFormDriver d) => d.Get<Label>("_lblStatus").Text;
+
+    private static string Text(MainFormDriver d, string ja, string en) => (string)d.Call("UiText", ja, en)!;
 
     private static void Has(string part, string text) => Assert.True(text.Contains(part), $"'{part}' not in: {text}");
 
@@ -205,12 +205,12 @@ public sealed class MeasurementTests : IDisposable
         MainFormDriver.Pump(100);
         Assert.True(All<MeasurementOverlayLabel>((Control)d.Get<IMeshView>("_meshView").ViewControl).Any(l => l.Visible && l.Text.Contains("20")));
         All<TextBox>(form).Single().Text = "  check hole  ";
-        All<Button>(form).Single(b => b.Text == "Save Memo").PerformClick();
+        All<Button>(form).Single(b => b.Text == Text(d, "メモ保存", "Save Memo")).PerformClick();
         Assert.Equal("check hole", Records(d)[0].Memo);
         Assert.Equal("check hole", list.Items[0].SubItems[4].Text);
 
         list.Items[0].Selected = true;
-        All<Button>(form).Single(b => b.Text == "Delete").PerformClick();
+        All<Button>(form).Single(b => b.Text == Text(d, "削除", "Delete")).PerformClick();
         Assert.Equal(MeasurementKind.Distance, Assert.Single(Records(d)).Kind);
         Assert.Equal(1, list.Items.Count);
     }
@@ -270,7 +270,7 @@ public sealed class MeasurementTests : IDisposable
         timer.Stop();
         Assert.True(asked);
         Assert.False(d.Form.IsDisposed);
-        Has("Close canceled.", Status(d));
+        Has(Text(d, "終了をキャンセルしました。", "Close canceled."), Status(d));
     }
 
     // ---- the results window alone ----
