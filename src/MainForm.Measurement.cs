@@ -84,14 +84,14 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Asks before closing while the session holds records not yet exported as HTML. They stay in
-    /// the session file either way; the answer decides whether the window closes.
+    /// the session file (saved at each change) either way; the answer decides whether the window
+    /// closes.
     /// </summary>
     private bool ConfirmMeasurementSessionClose()
     {
         if (!HasUnsavedMeasurementSession())
             return true;
 
-        PersistMeasurementSessionSnapshot();
         DialogResult answer = MessageBox.Show(
             this,
             UiText(
@@ -432,14 +432,12 @@ public sealed partial class MainForm : Form
                         !dx.TryProjectWorldToClient(line.End, out PointF p1))
                         continue;
 
-                    if (used == _measurementOverlayLabels.Count || _measurementOverlayLabels[used].Parent != dx)
+                    // The captions live on the view; SwitchRenderer disposes them before the view.
+                    if (used == _measurementOverlayLabels.Count)
                     {
-                        if (used == _measurementOverlayLabels.Count)
-                            _measurementOverlayLabels.Add(null!);
-                        _measurementOverlayLabels[used]?.Dispose();
                         var created = new MeasurementOverlayLabel { Visible = false, Font = new Font(UiTheme.UiFont, FontStyle.Bold) };
                         dx.Controls.Add(created);
-                        _measurementOverlayLabels[used] = created;
+                        _measurementOverlayLabels.Add(created);
                     }
                     MeasurementOverlayLabel label = _measurementOverlayLabels[used++];
                     label.Text = line.LabelText;
@@ -464,8 +462,8 @@ public sealed partial class MainForm : Form
             }
             for (int i = used; i < _measurementOverlayLabels.Count; i++)
             {
-                if (_measurementOverlayLabels[i] is { IsDisposed: false } spare && spare.Visible)
-                    spare.Visible = false;
+                if (!_measurementOverlayLabels[i].IsDisposed && _measurementOverlayLabels[i].Visible)
+                    _measurementOverlayLabels[i].Visible = false;
             }
         }
         finally
@@ -478,7 +476,7 @@ public sealed partial class MainForm : Form
     {
         foreach (MeasurementOverlayLabel label in _measurementOverlayLabels)
         {
-            if (label is { IsDisposed: false })
+            if (!label.IsDisposed)
                 label.Visible = false;
         }
     }
@@ -488,7 +486,7 @@ public sealed partial class MainForm : Form
     {
         foreach (MeasurementOverlayLabel label in _measurementOverlayLabels)
         {
-            try { label?.Dispose(); } catch { }
+            try { label.Dispose(); } catch { }
         }
         _measurementOverlayLabels.Clear();
     }
