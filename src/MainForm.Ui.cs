@@ -89,6 +89,8 @@ namespace StepGeomChecker
             for (int i = 0; i < 7; i++)
                 fileRow.ColumnStyles.Add(i == 1 ? new ColumnStyle(SizeType.Percent, 100f) : new ColumnStyle(SizeType.AutoSize));
             fileRow.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            _lblPathCaption.Margin = new Padding(0, 0, 8, 0);
+            _lblDeflection.Margin = new Padding(0, 0, 8, 0);
             fileRow.Controls.Add(_lblPathCaption, 0, 0);
             fileRow.Controls.Add(_txtPath, 1, 0);
             fileRow.Controls.Add(_btnBrowse, 2, 0);
