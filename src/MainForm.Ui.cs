@@ -329,7 +329,6 @@ namespace StepGeomChecker
                 SplitterWidth = 6,
                 BackColor = UiTheme.AppBackground
             };
-            _split.Panel1.Padding = new Padding(0, 0, 0, 0);
             _split.Panel1.Controls.Add(viewColumn);
             _split.Panel1.Controls.Add(rail);
             _split.Panel2.Controls.Add(_rightTabs);
