@@ -161,7 +161,7 @@ namespace StepGeomChecker
                     var namesCtx = new LoadNamesContext { mesh = meshCtx, shapeForNames = _shape };
                     meshCtx.knownPartNames = await Task.Run(namesCtx.ReadPartNames, token);
                     token.ThrowIfCancellationRequested();
-                    Log("[Names] partNames=" + (meshCtx.knownPartNames == null ? "null" : meshCtx.knownPartNames.Length.ToString()));
+                    Log("[Names] catalog=" + (meshCtx.knownPartNames == null ? "null" : meshCtx.knownPartNames.Length.ToString()));
                     SetPartsListCatalog(meshCtx.knownPartNames);
                     if (firstDrawShown)
                         RefreshPartsTree();
