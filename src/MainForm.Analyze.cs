@@ -118,7 +118,7 @@ namespace StepGeomChecker
                     LogTimingTag("LoadSource", fromTransferCache ? "TransferCache" : "Native");
                     _loadedPath = path;
                     LogAnalyzeMilestone("Load", sw);
-                    RestoreMeasurementSessionForCurrentModel();
+                    EnsureMeasurementSessionForCurrentModel();
 
                     // ---- part mesh from the disk cache, else a fast first draw ----
                     load.meshCache = MeshPartsDiskCache.TryCreateDescriptor(path, load.defl, NormalPartsAngleDeg);
@@ -266,23 +266,6 @@ namespace StepGeomChecker
             return UiText(
                 $"読み込み完了: {partCount} 部品 ({sw.Elapsed.TotalSeconds:0.0} 秒)",
                 $"Loaded: {partCount} parts ({sw.Elapsed.TotalSeconds:0.0} s)");
-        }
-
-        /// <summary>
-        /// Makes the stored measurement session of the loaded model (same path, size and write
-        /// time) the current one; without one, the session stays empty until a measurement is
-        /// recorded.
-        /// </summary>
-        private void RestoreMeasurementSessionForCurrentModel()
-        {
-            string identity = GetMeasurementModelIdentity(_loadedPath);
-            _measurementSessionModelIdentity = identity;
-            if (!MeasurementSessionJsonStore.TryLoad(identity, out MeasurementSession? session, out string detail) || session == null)
-                return;
-            _measurementSession = session;
-            _measurementSessionsByIdentity[identity] = session;
-            Log($"[MeasureSessionStore] restored model='{session.ModelName}' {detail}");
-            SyncMeasurementResultsForm();
         }
     }
 }
