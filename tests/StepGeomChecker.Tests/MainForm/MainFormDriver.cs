@@ -20,6 +20,8 @@ internal sealed class MainFormDriver : IDisposable
     {
         if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // Mono's file dialogs open on the Desktop folder and stop on a message box where it is missing.
+        Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "Desktop"));
         Form = new MainForm();
         Form.Show();
         Pump(300);
