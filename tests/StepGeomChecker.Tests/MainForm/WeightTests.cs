@@ -104,6 +104,7 @@ public class WeightTests
     {
         using var d = new MainFormDriver();
         d.Set("_uiLanguage", UiLanguage.English);
+        Assert.False(d.Get<Button>("_btnMass").Enabled);
         Assert.Equal(0, WhileModal(() => d.Call("MeasureMass"), f => f.Close()));
         Assert.Equal("Weight settings: no model.", Status(d));
     }
