@@ -339,7 +339,7 @@ namespace StepGeomChecker
             // In Assembly Mode, always export ONLY the selected items.
             // - If the ROOT is selected (or nothing explicit was selected), export the whole assembly.
             // - Otherwise export ONLY the selected part IDs.
-            if (mode == ExportSelectedMode.WholeAssembly)
+            if (mode == ExportSelectedMode.Assembly)
             {
                 string stem = SanitizeFileName(exportRootName);
                 if (string.IsNullOrWhiteSpace(stem)) stem = "assembly";

@@ -256,7 +256,7 @@ namespace StepGeomChecker
             MeshParts mp,
             int partId,
             CancellationToken token,
-            Action<int, int>? progress)
+            Action<int, int>? progress = null)
         {
             var verts = mp.Verts;
             var idx = mp.Indices;

@@ -544,8 +544,9 @@ namespace StepGeomChecker
                         var sw = Stopwatch.StartNew();
                         var part = PrepareStlMeshPartsForExport(stlSettings, token, out stlPrepSummary);
                         Log($"[STL] merged multi-part select: {partIds.Length} ids -> 1 file ({sw.Elapsed.TotalSeconds:F2}s): {outPath}");
-                        // Part id -1 writes every prepared mesh part into one STL file.
-                        WriteBinaryStlFromMeshParts(outPath, part, -1, token);
+                        // The selected parts' triangles go into one STL file (mended: the call passed
+                        // part id -1, which wrote only the triangles that belong to no part).
+                        WriteBinaryStlFromMeshPartsMulti(outPath, part, partIds, token, null);
                         return;
                     }
 
