@@ -38,7 +38,7 @@ public sealed class ExportTests : IDisposable
     private static TreeNode Node(MainFormDriver d, string name)
     {
         static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
-        return All(d.Get<TreeView>("_treeParts").Nodes).First(n => n.Text.Contains(name));
+        return All(d.Get<TreeView>("_treeParts").Nodes).First(n => n.Text == name || n.Text.StartsWith(name + " "));
     }
 
     private static int PartId(MainFormDriver d, string name) => (int)Node(d, name).Tag;
