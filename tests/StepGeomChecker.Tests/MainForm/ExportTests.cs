@@ -43,7 +43,7 @@ public sealed class ExportTests : IDisposable
 
     private static int PartId(MainFormDriver d, string name) => (int)Node(d, name).Tag;
 
-    /// <summary>Runs the action while closing every other window that opens; gives their texts.</summary>
+    /// <summary>Runs the action while closing every modal window that opens; gives their texts.</summary>
     private static List<string> ClosingDialogs(MainFormDriver d, Action action)
     {
         var texts = new List<string>();
@@ -52,7 +52,8 @@ public sealed class ExportTests : IDisposable
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
             {
-                if (ReferenceEquals(f, d.Form)) continue;
+                // Only modal ones: a window another test left open is not this export's.
+                if (ReferenceEquals(f, d.Form) || !f.Modal) continue;
                 // Mono's message box keeps its text in a private field.
                 texts.Add(f.GetType().GetField("msgbox_text", Any)?.GetValue(f) as string ?? f.Text);
                 f.Close();
