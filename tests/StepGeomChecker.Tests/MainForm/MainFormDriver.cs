@@ -83,7 +83,11 @@ internal sealed class MainFormDriver : IDisposable
 
     public void Dispose()
     {
-        // Closing asks before losing unsaved measurements; a test's window is simply disposed.
+        // Closing asks before losing unsaved measurements; a test's window is simply disposed,
+        // with the windows it opened (the results window, a detail window), so none is left to
+        // the next test.
+        foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+            open.Dispose();
         Form.Dispose();
         Pump(50);
     }
