@@ -75,9 +75,9 @@ namespace StepGeomChecker
             segs.Reverse();
             return segs.ToArray();
         }
-        private string MakeExportRootFolderName(string baseName)
+        private string MakeExportRootFolderName(string baseName, string[]? selectedNodeSegs = null)
         {
-            var selectedNodeSegs = GetSelectedNodeSegmentsForExport();
+            selectedNodeSegs ??= GetSelectedNodeSegmentsForExport();
 
             string fileBase = SanitizeFileName(baseName);
             if (string.IsNullOrWhiteSpace(fileBase)) fileBase = "assembly";

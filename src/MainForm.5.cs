@@ -217,19 +217,28 @@ namespace StepGeomChecker
                 return;
             }
 
+            string selectionLabel = _treeParts?.SelectedNode?.Text ?? "Selection";
+            await ExportPartSelectionAsync(ids, selectionLabel, allSelected, GetSelectedNodeSegmentsForExport(), null);
+        }
+
+        /// <summary>
+        /// The questions and the export of a selection of several parts: from the 3D Export button
+        /// for the tree's selection, and from a sub-assembly's detail window (owner) for its parts.
+        /// </summary>
+        private async Task ExportPartSelectionAsync(int[] ids, string selectionLabel, bool allSelected, string[] selectedNodeSegs, IWin32Window? owner)
+        {
             // Sorting fixes the export order, so file names and status counts follow part id
             // order.
             Array.Sort(ids);
-            string selectionLabel = _treeParts?.SelectedNode?.Text ?? "Selection";
-            var mode = AskExportSelectedMode(selectionLabel, ids.Length, allSelected, null);
+            var mode = AskExportSelectedMode(selectionLabel, ids.Length, allSelected, owner);
             if (mode == null) return;
 
-            var fmt = AskExportPartsFormat(null);
+            var fmt = AskExportPartsFormat(owner);
             if (fmt == null) return;
 
             if (fmt is ExportPartsFormat.Step)
             {
-                var schema = AskStepApSchema(null);
+                var schema = AskStepApSchema(owner);
                 if (schema == null) return;
                 StepBridgeNative.PreferredStepApSchema = schema.Value;
             }
@@ -238,7 +247,7 @@ namespace StepGeomChecker
             {
                 if (_shape == null || _shape.Handle == IntPtr.Zero)
                 {
-                    MessageBox.Show(this, "Shape is required for STEP/IGES export. Run Analyze first.",
+                    MessageBox.Show(owner ?? this, "Shape is required for STEP/IGES export. Run Analyze first.",
                         "Export Selected", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
@@ -247,7 +256,7 @@ namespace StepGeomChecker
             var stlSettings = new StlExportSettings(true, 0.0, 0.0, "current");
             if (fmt is ExportPartsFormat.Stl)
             {
-                var asked = AskStlExportSettings(null);
+                var asked = AskStlExportSettings(owner);
                 if (asked == null) return;
                 stlSettings = asked.Value;
             }
@@ -262,8 +271,7 @@ namespace StepGeomChecker
             try { if (!string.IsNullOrWhiteSpace(_loadedPath)) rootName = Path.GetFileNameWithoutExtension(_loadedPath); }
             catch { }
 
-            var selectedNodeSegs = GetSelectedNodeSegmentsForExport();
-            string exportRootName = MakeExportRootFolderName(rootName);
+            string exportRootName = MakeExportRootFolderName(rootName, selectedNodeSegs);
 
             // CSV ignores the per-part/one-file mode and always writes a single list file.
             if (fmt is ExportPartsFormat.Csv)
@@ -275,7 +283,7 @@ namespace StepGeomChecker
                 sfdCsv.AddExtension = true;
                 sfdCsv.DefaultExt = "csv";
                 sfdCsv.OverwritePrompt = false;
-                if (sfdCsv.ShowDialog(this) != DialogResult.OK) return;
+                if (sfdCsv.ShowDialog(owner ?? this) != DialogResult.OK) return;
                 await ExportPartsListCsvAsync(ids, sfdCsv.FileName, rootName, selectedNodeSegs, selectionLabel);
                 return;
             }
@@ -285,7 +293,7 @@ namespace StepGeomChecker
                 using var fbd = new FolderBrowserDialog();
                 fbd.Description = "Choose output folder. Selected parts are exported with tree hierarchy.";
                 fbd.UseDescriptionForTitle = true;
-                if (fbd.ShowDialog(this) != DialogResult.OK) return;
+                if (fbd.ShowDialog(owner ?? this) != DialogResult.OK) return;
 
                 await ExportSelectedPartsToFolderAsync(ids, fmt.Value, ext, fbd.SelectedPath, rootName, selectedNodeSegs, exportRootName, stlSettings);
             }
@@ -305,7 +313,7 @@ namespace StepGeomChecker
                 sfd.DefaultExt = ext.TrimStart('.');
                 sfd.OverwritePrompt = false;
 
-                if (sfd.ShowDialog(this) != DialogResult.OK) return;
+                if (sfd.ShowDialog(owner ?? this) != DialogResult.OK) return;
 
                 await ExportSelectedAsAssemblyOneFileAsync(ids, fmt.Value, ext, sfd.FileName, exportRootName, selectionLabel, stlSettings);
             }
