@@ -13,17 +13,7 @@ namespace StepGeomChecker.Tests;
 /// </summary>
 public class MeshViewDirectXTests
 {
-    // A 40 x 30 x 20 box centred on (10, 20, 30); face ids 10..15 are -X, +X, -Y, +Y, -Z, +Z.
-    private static readonly float[] BoxVerts =
-    {
-        -10, 5, 20,   30, 5, 20,   -10, 35, 20,   30, 35, 20,
-        -10, 5, 40,   30, 5, 40,   -10, 35, 40,   30, 35, 40,
-    };
-    private static readonly int[] BoxIndices =
-    {
-        0, 4, 6, 0, 6, 2,   1, 3, 7, 1, 7, 5,   0, 1, 5, 0, 5, 4,
-        2, 6, 7, 2, 7, 3,   0, 2, 3, 0, 3, 1,   4, 5, 7, 4, 7, 6,
-    };
+    // TestBox with face ids 10..15 for its sides -X, +X, -Y, +Y, -Z, +Z.
     private static readonly int[] BoxTriFaceIds = { 10, 10, 11, 11, 12, 12, 13, 13, 14, 14, 15, 15 };
     private static readonly int[] BoxTriPartIds = { 0, 0, 0, 0, 0, 0, 1, 1, 1, 1, 1, 1 };
 
@@ -39,7 +29,7 @@ public class MeshViewDirectXTests
         form.Show();
         Application.DoEvents();
 
-        adapter.SetMesh(BoxVerts, BoxIndices, BoxTriFaceIds);
+        adapter.SetMesh(TestBox.Verts, TestBox.Indices, BoxTriFaceIds);
         view.SetTrianglePartIds(BoxTriPartIds);
         // The bounds are built in the background and published on the UI thread.
         var sw = Stopwatch.StartNew();
@@ -68,7 +58,7 @@ public class MeshViewDirectXTests
     [Fact]
     public void CapOfABoxCutThroughItsMiddleCoversTheSection()
     {
-        using var renderer = NewRendererWithMesh(BoxVerts, BoxIndices);
+        using var renderer = NewRendererWithMesh(TestBox.Verts, TestBox.Indices);
         renderer.SetClipPlaneFromPointNormal(Vector3.UnitX, new Vector3(10, 20, 30));
 
         Assert.True(renderer.TryBuildClipCap(out float[] packed, out int[] indices));

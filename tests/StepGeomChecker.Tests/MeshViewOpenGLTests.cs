@@ -11,17 +11,7 @@ namespace StepGeomChecker.Tests;
 /// </summary>
 public class MeshViewOpenGLTests
 {
-    // A 40 x 30 x 20 box centred on (10, 20, 30); face ids 0..5 are -X, +X, -Y, +Y, -Z, +Z.
-    private static readonly float[] BoxVerts =
-    {
-        -10, 5, 20,   30, 5, 20,   -10, 35, 20,   30, 35, 20,
-        -10, 5, 40,   30, 5, 40,   -10, 35, 40,   30, 35, 40,
-    };
-    private static readonly int[] BoxIndices =
-    {
-        0, 4, 6, 0, 6, 2,   1, 3, 7, 1, 7, 5,   0, 1, 5, 0, 5, 4,
-        2, 6, 7, 2, 7, 3,   0, 2, 3, 0, 3, 1,   4, 5, 7, 4, 7, 6,
-    };
+    // TestBox with face ids 0..5 for its sides -X, +X, -Y, +Y, -Z, +Z.
     private static readonly int[] BoxTriFaceIds = { 0, 0, 1, 1, 2, 2, 3, 3, 4, 4, 5, 5 };
     private static readonly float BoxRadius = MathF.Sqrt(20 * 20 + 15 * 15 + 10 * 10);
 
@@ -77,7 +67,7 @@ public class MeshViewOpenGLTests
         form.Controls.Add(adapter.ViewControl);
         form.Show();
         Application.DoEvents();
-        adapter.SetMesh(BoxVerts, BoxIndices, BoxTriFaceIds);
+        adapter.SetMesh(TestBox.Verts, TestBox.Indices, BoxTriFaceIds);
         Application.DoEvents();
 
         MeshPickInfo? last = null;

@@ -22,26 +22,11 @@ public sealed class ExportTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    private static MainFormDriver OpenBracket()
-    {
-        var d = new MainFormDriver();
-        d.Open(MainFormDriver.DataPath("bracket-assembly.step"));
-        return d;
-    }
-
     private static object Nested(string type, string member)
         => Enum.Parse(typeof(MainForm).GetNestedType(type, Any)!, member);
 
     private static object Stl(bool useCurrentMesh, double deflectionMm, double angleDeg, string label)
         => Activator.CreateInstance(typeof(MainForm).GetNestedType("StlExportSettings", Any)!, useCurrentMesh, deflectionMm, angleDeg, label)!;
-
-    private static TreeNode Node(MainFormDriver d, string name)
-    {
-        static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
-        return All(d.Get<TreeView>("_treeParts").Nodes).First(n => n.Text == name || n.Text.StartsWith(name + " "));
-    }
-
-    private static int PartId(MainFormDriver d, string name) => (int)Node(d, name).Tag;
 
     /// <summary>Runs the action while closing every modal window that opens; gives their texts.</summary>
     private static List<string> ClosingDialogs(MainFormDriver d, Action action)
@@ -94,8 +79,8 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public void OnePartAsStepLoadsBackAsOnePart()
     {
-        using var d = OpenBracket();
-        int shaft = PartId(d, "Shaft");
+        using var d = MainFormDriver.OpenBracket();
+        int shaft = d.PartId("Shaft");
 
         var plan = d.Call("BuildExportPlan", null, false, Nested("ExportSelectedMode", "PerPart"), Nested("ExportPartsFormat", "Step"),
             new[] { shaft }, _dir, "bracket-assembly", "bracket-assembly", Array.Empty<string>());
@@ -112,8 +97,8 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public void SubassemblyOneFilePerPartKeepsItsTreeAsFolders()
     {
-        using var d = OpenBracket();
-        d.Get<TreeView>("_treeParts").SelectedNode = Node(d, "BlockSub");
+        using var d = MainFormDriver.OpenBracket();
+        d.Get<TreeView>("_treeParts").SelectedNode = d.Node("BlockSub");
         MainFormDriver.Pump(100);
         int[] ids = (int[])d.Call("GetSelectedPartIdsFromTree")!;
         string[] segs = (string[])d.Call("GetSelectedNodeSegmentsForExport")!;
@@ -123,15 +108,15 @@ public sealed class ExportTests : IDisposable
             "bracket-assembly", segs, root, Stl(true, 0, 0, "current")));
 
         var files = Directory.GetFiles(_dir, "*", SearchOption.AllDirectories).Select(f => f.Substring(_dir.Length + 1)).OrderBy(f => f).ToArray();
-        Assert.Equal(new[] { Path.Combine("BlockSub", $"{PartId(d, "Block"):D4}_Block.step"), Path.Combine("BlockSub", $"{PartId(d, "Pin"):D4}_Pin.step") }, files);
+        Assert.Equal(new[] { Path.Combine("BlockSub", $"{d.PartId("Block"):D4}_Block.step"), Path.Combine("BlockSub", $"{d.PartId("Pin"):D4}_Pin.step") }, files);
         Assert.All(files, f => Assert.Equal(1, LoadedPartCount(Path.Combine(_dir, f))));
     }
 
     [Fact]
     public void OnePartStlHoldsThatPartsTrianglesAtTheChosenQuality()
     {
-        using var d = OpenBracket();
-        int shaft = PartId(d, "Shaft");
+        using var d = MainFormDriver.OpenBracket();
+        int shaft = d.PartId("Shaft");
         MethodInfo prepare = typeof(MainForm).GetMethod("PrepareStlMeshPartsForExport", Any)!;
 
         int Export(object settings, string name)
@@ -157,7 +142,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public void SelectionAsOneStepFileLoadsBackWithItsFourParts()
     {
-        using var d = OpenBracket();
+        using var d = MainFormDriver.OpenBracket();
         int[] ids = (int[])d.Call("BuildRootSelectionPartIds_All")!;
         string path = Path.Combine(_dir, "bracket.step");
 
@@ -170,8 +155,8 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public void SelectionAsOneStlFileHoldsTheSelectedPartsTriangles()
     {
-        using var d = OpenBracket();
-        int[] ids = { PartId(d, "Block"), PartId(d, "Pin") };
+        using var d = MainFormDriver.OpenBracket();
+        int[] ids = { d.PartId("Block"), d.PartId("Pin") };
         string path = Path.Combine(_dir, "blocksub.stl");
 
         ClosingDialogs(d, () => d.Await("ExportSelectedAsAssemblyOneFileAsync", ids, Nested("ExportPartsFormat", "Stl"), ".stl", path,
@@ -186,7 +171,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public void PartsListCsvNamesTheFourPartsWithTheirTreePaths()
     {
-        using var d = OpenBracket();
+        using var d = MainFormDriver.OpenBracket();
         int[] ids = (int[])d.Call("BuildRootSelectionPartIds_All")!;
         string path = Path.Combine(_dir, "parts.csv");
 
@@ -207,7 +192,7 @@ public sealed class ExportTests : IDisposable
         using (var d = new MainFormDriver())
             Assert.Equal(new[] { "No parts found. Run Analyze first." }, ClosingDialogs(d, () => d.Await("ExportSelectedAsync")));
 
-        using (var d = OpenBracket())
+        using (var d = MainFormDriver.OpenBracket())
         {
             d.Get<TreeView>("_treeParts").SelectedNode = null;
             Assert.Equal(new[] { "No target parts selected in tree." }, ClosingDialogs(d, () => d.Await("ExportSelectedAsync")));

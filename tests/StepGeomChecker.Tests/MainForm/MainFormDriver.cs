@@ -78,6 +78,23 @@ internal sealed class MainFormDriver : IDisposable
         Pump(200);
     }
 
+    /// <summary>A window with the bracket sample opened.</summary>
+    public static MainFormDriver OpenBracket()
+    {
+        var d = new MainFormDriver();
+        d.Open(DataPath("bracket-assembly.step"));
+        return d;
+    }
+
+    /// <summary>The parts tree's node of a folder ("BlockSub") or a part ("Shaft  [0001]").</summary>
+    public TreeNode Node(string name)
+    {
+        static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
+        return All(Get<TreeView>("_treeParts").Nodes).First(n => n.Text == name || n.Text.StartsWith(name + "  ["));
+    }
+
+    public int PartId(string name) => (int)Node(name).Tag;
+
     private static FieldInfo Field(string name)
         => typeof(MainForm).GetField(name, Any) ?? throw new MissingFieldException(nameof(MainForm), name);
 

@@ -22,21 +22,6 @@ public sealed class PartsTreeTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    private static MainFormDriver OpenBracket()
-    {
-        var d = new MainFormDriver();
-        d.Open(MainFormDriver.DataPath("bracket-assembly.step"));
-        return d;
-    }
-
-    private static TreeNode Node(MainFormDriver d, string text)
-    {
-        static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
-        return All(d.Get<TreeView>("_treeParts").Nodes).First(n => n.Text == text || n.Text.StartsWith(text + "  ["));
-    }
-
-    private static int PartId(MainFormDriver d, string name) => (int)Node(d, name).Tag;
-
     private static void Select(MainFormDriver d, TreeNode node)
     {
         d.Get<TreeView>("_treeParts").SelectedNode = node;
@@ -72,15 +57,15 @@ public sealed class PartsTreeTests : IDisposable
     [Fact]
     public void SelectingShaftFocusesItDimsTheOthersAndShowsItsWeight()
     {
-        using var d = OpenBracket();
-        int shaft = PartId(d, "Shaft");
+        using var d = MainFormDriver.OpenBracket();
+        int shaft = d.PartId("Shaft");
         string identity = (string)d.Call("GetMeasurementModelIdentity", d.Get<string>("_loadedPath"))!;
         try
         {
             var profile = (PartWeightProfile)d.Call("EnsurePartWeightProfileForCurrentModel")!;
             profile.UpsertEntry(new PartWeightEntry { PartId = shaft, PartName = "Shaft", Mode = PartWeightMode.Manual, ManualWeightKg = 1.25 });
 
-            Select(d, Node(d, "Shaft"));
+            Select(d, d.Node("Shaft"));
 
             Assert.Equal(new[] { shaft }, d.Get<int[]>("_focusedPartIds"));
             Assert.Equal(0.12f, d.Get<IMeshView>("_meshView").Opacity, 3);
@@ -97,8 +82,8 @@ public sealed class PartsTreeTests : IDisposable
     [Fact]
     public void ClickOnTheShaftSelectsItsNodeAndEmptySpaceOrEscClearsTheFocus()
     {
-        using var d = OpenBracket();
-        TreeNode shaft = Node(d, "Shaft");
+        using var d = MainFormDriver.OpenBracket();
+        TreeNode shaft = d.Node("Shaft");
         var tree = d.Get<TreeView>("_treeParts");
 
         ClickView(d, new Vector3(30, 30, 60)); // the top of the Shaft
@@ -120,12 +105,12 @@ public sealed class PartsTreeTests : IDisposable
     [Fact]
     public void HideOthersOnBlockSubShowsOnlyBlockAndPinUntilShowAllOrEsc()
     {
-        using var d = OpenBracket();
+        using var d = MainFormDriver.OpenBracket();
         int[] all = PartsShown(d);
-        int[] blockSub = new[] { PartId(d, "Block"), PartId(d, "Pin") }.OrderBy(p => p).ToArray();
+        int[] blockSub = new[] { d.PartId("Block"), d.PartId("Pin") }.OrderBy(p => p).ToArray();
         var showAll = d.Get<Button>("_btnHideOthersShowAll");
 
-        Select(d, Node(d, "BlockSub"));
+        Select(d, d.Node("BlockSub"));
         var hideOthers = d.Get<ToolStripMenuItem>("_miPartsHideOthers");
         hideOthers.PerformClick();
         MainFormDriver.Pump(100);
@@ -136,7 +121,7 @@ public sealed class PartsTreeTests : IDisposable
         // The shown set is not dimmed nor tinted as a focus, and a hidden part cannot be selected.
         Assert.Equal(1f, d.Get<IMeshView>("_meshView").Opacity, 3);
         Assert.Null(Field<int[]>(View(d), "_treeSelFaceIds"));
-        var byMouse = new TreeViewCancelEventArgs(Node(d, "Shaft"), false, TreeViewAction.ByMouse);
+        var byMouse = new TreeViewCancelEventArgs(d.Node("Shaft"), false, TreeViewAction.ByMouse);
         typeof(TreeView).GetMethod("OnBeforeSelect", Any)!.Invoke(d.Get<TreeView>("_treeParts"), new object[] { byMouse });
         Assert.True(byMouse.Cancel);
 
@@ -148,7 +133,7 @@ public sealed class PartsTreeTests : IDisposable
         Assert.False(showAll.Visible);
         Assert.Empty(d.Get<int[]>("_focusedPartIds"));
 
-        Select(d, Node(d, "BlockSub"));
+        Select(d, d.Node("BlockSub"));
         hideOthers.PerformClick();
         Assert.True(d.Get<bool>("_isHideOthersActive"));
         Assert.True((bool)d.Call("ProcessCmdKey", new Message(), Keys.Escape)!);
@@ -159,8 +144,8 @@ public sealed class PartsTreeTests : IDisposable
     [Fact]
     public void StepColoursShowAndTurnOffAndBackOnForTheSelectedPartAndClear()
     {
-        using var d = OpenBracket();
-        int shaft = PartId(d, "Shaft");
+        using var d = MainFormDriver.OpenBracket();
+        int shaft = d.PartId("Shaft");
         MeshViewDirectX view = View(d);
         StepBridgeNative.PartColorInfo[]? ViewPartColors() => Field<StepBridgeNative.PartColorInfo[]?>(view, "_partColors");
 
@@ -171,7 +156,7 @@ public sealed class PartsTreeTests : IDisposable
         Vector4 red = ViewPartColors()![shaft].Color; // the Shaft is red in the file
         Assert.True(red.X > 0.8f && red.Y < 0.5f && red.Z < 0.5f, red.ToString());
 
-        Select(d, Node(d, "Shaft"));
+        Select(d, d.Node("Shaft"));
         var disable = d.Get<ToolStripMenuItem>("_miDisableSelectedPartStepColor");
         var restore = d.Get<ToolStripMenuItem>("_miRestoreSelectedPartStepColor");
         var clear = d.Get<ToolStripMenuItem>("_miClearAllStepColorOverrides");
@@ -197,8 +182,8 @@ public sealed class PartsTreeTests : IDisposable
     [Fact]
     public void ShaftsDetailWindowShowsItAloneAndItsExportWritesIt()
     {
-        using var d = OpenBracket();
-        TreeNode shaft = Node(d, "Shaft");
+        using var d = MainFormDriver.OpenBracket();
+        TreeNode shaft = d.Node("Shaft");
         int shaftId = (int)shaft.Tag;
         var mp = d.Get<StepBridgeNative.MeshParts>("_meshParts");
         var tree = d.Get<TreeView>("_treeParts");
