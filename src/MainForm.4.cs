@@ -48,8 +48,15 @@ namespace StepGeomChecker
         private string[] GetSelectedNodeSegmentsForExport()
         {
             if (_treeParts is null) return Array.Empty<string>();
+            return GetNodeSegmentsForExport(_treeParts.SelectedNode);
+        }
 
-            var selectedNode = _treeParts.SelectedNode;
+        /// <summary>
+        /// The subassembly names from the root (excluded) down to the node: a part leaf starts at
+        /// its parent, so a part directly under the root gives none.
+        /// </summary>
+        private string[] GetNodeSegmentsForExport(TreeNode? selectedNode)
+        {
             if (selectedNode is null) return Array.Empty<string>();
             // 部品ルートを選択している場合は、ルート自体を親フォルダ名にはしない。
             if (selectedNode == _partsRootNode) return Array.Empty<string>();

@@ -38,31 +38,6 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// The subassembly names from the root (excluded) down to the node, as
-    /// GetSelectedNodeSegmentsForExport gives them for the selected node: a part leaf starts at
-    /// its parent, so a part directly under the root gives none.
-    /// </summary>
-    private string[] GetNodeSegmentsForExport(TreeNode node)
-    {
-        if (node == null || ReferenceEquals(node, _partsRootNode))
-            return Array.Empty<string>();
-
-        var segs = new List<string>();
-        TreeNode cur = node.Tag is int pid && pid >= 0 ? node.Parent : node;
-        while (cur != null && !ReferenceEquals(cur, _partsRootNode))
-        {
-            if (!(cur.Tag is int curPid && curPid >= 0))
-            {
-                string s = CleanForTree(cur.Text);
-                if (!string.IsNullOrWhiteSpace(s)) segs.Add(s);
-            }
-            cur = cur.Parent;
-        }
-        segs.Reverse();
-        return segs.ToArray();
-    }
-
-    /// <summary>
     /// The tree selection is the part focus: a part or subassembly node focuses its parts, the
     /// root clears the focus. The status shows the node and its weight.
     /// </summary>
