@@ -138,13 +138,13 @@ namespace System.Windows.Forms
                 StartPosition = startupLocation == TaskDialogStartupLocation.CenterOwner ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen,
                 Padding = new Padding(12)
             };
-            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
+            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Location = new Point(12, 12) };
             if (!string.IsNullOrEmpty(page.Heading))
                 layout.Controls.Add(new Label { Text = page.Heading, AutoSize = true, Font = new Font(form.Font, FontStyle.Bold) });
             if (!string.IsNullOrEmpty(page.Text))
                 layout.Controls.Add(new Label { Text = page.Text, AutoSize = true, MaximumSize = new Size(520, 0) });
 
-            var row = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true };
+            var row = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false };
             TaskDialogButton? result = null;
             foreach (TaskDialogButton tb in page.Buttons)
             {

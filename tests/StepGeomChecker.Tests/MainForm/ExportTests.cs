@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -184,6 +185,64 @@ public sealed class ExportTests : IDisposable
         Assert.EndsWith("BlockSub/Block", paths["Block"]);
         Assert.EndsWith("BlockSub/Pin", paths["Pin"]);
         Assert.False(paths["Shaft"].Contains("BlockSub"), paths["Shaft"]);
+    }
+
+    private static IEnumerable<T> All<T>(Control root) where T : Control
+        => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
+
+    /// <summary>The control that a click at the button's middle reaches, each parent clipping it to its client area.</summary>
+    private static Control? HitAtMiddle(Form form, Button button)
+    {
+        Point p = new(button.Width / 2, button.Height / 2);
+        for (Control c = button; !ReferenceEquals(c, form); c = c.Parent)
+            p.Offset(c.Location);
+        Control hit = form;
+        while (hit.ClientRectangle.Contains(p) && hit.GetChildAtPoint(p) is Control child)
+        {
+            p.Offset(-child.Left, -child.Top);
+            hit = child;
+        }
+        return hit.ClientRectangle.Contains(p) ? hit : null;
+    }
+
+    [Fact]
+    public void ThreeDExportQuestionsShowWholeButtonsAndAClickOnCsvWritesThePartsList()
+    {
+        using var d = MainFormDriver.OpenBracket();
+        d.Get<TreeView>("_treeParts").SelectedNode = d.Node("BlockSub");
+        MainFormDriver.Pump(100);
+        string path = Path.Combine(_dir, "blocksub.csv");
+        string perPart = (string)d.Call("UiText", "部品分割 (複数ファイル)", "Per Part (many files)")!;
+        string csv = (string)d.Call("UiText", "CSV (部品表)", "CSV (Parts List)")!;
+        var missed = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, __) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                if (ReferenceEquals(f, d.Form) || !f.Modal || !f.Visible) continue;
+                if (All<ComboBox>(f).FirstOrDefault(c => c.Text == "BlockSub_parts.csv") is ComboBox fileName)
+                {
+                    fileName.Text = path;
+                    All<Button>(f).Single(b => b.Text == "Save").PerformClick();
+                    continue;
+                }
+                Button? choice = All<Button>(f).FirstOrDefault(b => b.Text == perPart || b.Text == csv);
+                if (choice == null) { f.Close(); continue; } // the closing message
+                // Every button of the question is whole and reached by a click on its middle.
+                missed.AddRange(All<Button>(f).Where(b => !ReferenceEquals(HitAtMiddle(f, b), b)).Select(b => b.Text));
+                if (ReferenceEquals(HitAtMiddle(f, choice), choice))
+                    choice.PerformClick();
+                else
+                    f.Close();
+            }
+        };
+        timer.Start();
+        d.Await("ExportSelectedAsync");
+
+        Assert.Empty(missed);
+        string[] lines = File.ReadAllLines(path, Encoding.UTF8);
+        Assert.Equal(new[] { "Block", "Pin" }, lines.Skip(1).Select(l => l.Split(',')[2]).OrderBy(n => n));
     }
 
     [Fact]
