@@ -5,7 +5,7 @@ namespace StepGeomChecker;
 
 /// <summary>
 /// Reads an STL file (binary or ASCII) into a MeshParts of one part, with no CAD shape behind it.
-/// Triangles keep the file's winding and carry part id 0 and face id -1 (STL has no faces).
+/// Triangles keep the file's winding and carry part id 0, and no face ids (STL has no faces).
 /// </summary>
 internal static class StlMeshLoader
 {
@@ -30,13 +30,25 @@ internal static class StlMeshLoader
         if (verts.Length == 0)
             return (3, "STL has no triangles: " + path, null);
 
+        // Corners at the same position share one vertex, so the views find each triangle's
+        // neighbours and grow a selection patch across them.
+        int triCount = verts.Length / 9;
+        var indices = new int[triCount * 3];
+        var shared = new List<float>();
+        var byPosition = new Dictionary<(float, float, float), int>();
+        for (int i = 0; i < indices.Length; i++)
+        {
+            var key = (verts[i * 3], verts[i * 3 + 1], verts[i * 3 + 2]);
+            if (!byPosition.TryGetValue(key, out int at))
+            {
+                at = byPosition.Count;
+                byPosition.Add(key, at);
+                shared.AddRange(new[] { key.Item1, key.Item2, key.Item3 });
+            }
+            indices[i] = at;
+        }
+        verts = shared.ToArray();
         int vertCount = verts.Length / 3;
-        int triCount = vertCount / 3;
-        var indices = new int[vertCount];
-        for (int i = 0; i < vertCount; i++)
-            indices[i] = i;
-        var triFaceIds = new int[triCount];
-        Array.Fill(triFaceIds, -1);
 
         var min = new Vector3(float.MaxValue);
         var max = new Vector3(float.MinValue);
@@ -52,7 +64,7 @@ internal static class StlMeshLoader
         {
             Verts = verts,
             Indices = indices,
-            TriFaceIds = triFaceIds,
+            TriFaceIds = Array.Empty<int>(),
             TriPartIds = new int[triCount],
             Parts = new[] { new StepBridgeNative.PartRange(0, vertCount, 0, indices.Length, center) },
             AssemblyCenter = center,

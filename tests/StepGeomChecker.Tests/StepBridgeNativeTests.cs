@@ -260,8 +260,8 @@ public class StepBridgeNativeTests
         Assert.True(rc == 0, msg);
         Assert.Equal(1, mp.PartCount);
         int triCount = mp.Indices.Length / 3;
-        Assert.Equal((triCount, triCount), (mp.TriPartIds!.Length, mp.TriFaceIds!.Length));
-        Assert.All(mp.TriFaceIds, f => Assert.Equal(-1, f));
+        Assert.Equal(triCount, mp.TriPartIds!.Length);
+        Assert.Empty(mp.TriFaceIds!); // an STL has no faces
         Assert.Equal(new Vector3(50, 30, 30), mp.AssemblyCenter);
 
         // ASCII STL, and a file that is neither.

@@ -66,6 +66,34 @@ public class AnalyzeTests
     }
 
     [Fact]
+    public void StlClickInTheLegacyViewSelectsAFlatPatchThatThePatchAngleGrows()
+    {
+        using var d = new MainFormDriver();
+        d.Open(MainFormDriver.DataPath("bracket-assembly.stl"));
+        MeshView view = d.ShowLegacyView();
+        var picks = new List<MeshPickInfo?>();
+        d.Get<IMeshView>("_meshView").Picked += p => picks.Add(p);
+        var angle = d.Get<NumericUpDown>("_numAngle");
+        angle.Value = 35;
+
+        // The Block's flat top, looked at from above: its two triangles, not a whole face id's.
+        d.Get<Button>("_btnFront").PerformClick();
+        MainFormDriver.Click(view, MainFormDriver.PixelOf(view, new Vector3(65, 20, 30)));
+        MeshPickInfo top = picks.Last()!.Value;
+        Assert.Equal((-1, 2), (top.FaceId, top.PatchTriCount));
+
+        // The Shaft's side from the front: one facet at 5 degrees, the whole round side at 35.
+        d.Get<Button>("_btnTop").PerformClick();
+        MainFormDriver.Click(view, MainFormDriver.PixelOf(view, new Vector3(30, 36, 40)));
+        int side = picks.Last()!.Value.PatchTriCount;
+        angle.Value = 5;
+        Assert.Equal(2, picks.Last()!.Value.PatchTriCount);
+        angle.Value = 35;
+        Assert.Equal(side, picks.Last()!.Value.PatchTriCount);
+        Assert.True(side > 2, $"side patch {side}");
+    }
+
+    [Fact]
     public void UnnamedPartTakesTheFileName()
     {
         // plain-box.step's one body carries OpenCascade's default product name.

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -94,6 +95,30 @@ internal sealed class MainFormDriver : IDisposable
     }
 
     public int PartId(string name) => (int)Node(name).Tag;
+
+    /// <summary>The Legacy view, chosen in the renderer combo as a user does.</summary>
+    public MeshView ShowLegacyView()
+    {
+        Get<ComboBox>("_cmbRenderer").SelectedItem = RendererKind.Legacy;
+        Pump(100);
+        return (MeshView)Get<IMeshView>("_meshView").ViewControl;
+    }
+
+    /// <summary>The pixel of an orthographic view whose ray runs through the world point.</summary>
+    public static Point PixelOf(MeshView view, Vector3 world)
+    {
+        Vector3 Origin(int x, int y) { view.MakeWorldRay(new Point(x, y), out Vector3 o, out _); return o; }
+        Vector3 o0 = Origin(0, 0), ox = Origin(1, 0) - o0, oy = Origin(0, 1) - o0;
+        return new Point((int)Math.Round(Vector3.Dot(world - o0, ox) / ox.LengthSquared()), (int)Math.Round(Vector3.Dot(world - o0, oy) / oy.LengthSquared()));
+    }
+
+    /// <summary>A left click at the pixel, as the mouse hands it to the view.</summary>
+    public static void Click(Control view, Point p)
+    {
+        var e = new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0);
+        typeof(Control).GetMethod("OnMouseDown", Any)!.Invoke(view, new object[] { e });
+        typeof(Control).GetMethod("OnMouseUp", Any)!.Invoke(view, new object[] { e });
+    }
 
     private static FieldInfo Field(string name)
         => typeof(MainForm).GetField(name, Any) ?? throw new MissingFieldException(nameof(MainForm), name);
