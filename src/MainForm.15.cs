@@ -278,7 +278,7 @@ namespace StepGeomChecker
             }
             if (measured.ok)
             {
-                Log($"[Measure] face-distance: face {measured.firstFaceId} -> {measured.secondFaceId} = {measured.distance:0.###} mm normal={measured.normalDistance:0.###} hasNormal={measured.hasNormal} p1=({measured.normalP1.X:0.###},{measured.normalP1.Y:0.###},{measured.normalP1.Z:0.###}) p2=({measured.normalP2.X:0.###},{measured.normalP2.Y:0.###},{measured.normalP2.Z:0.###}) np1=({measured.fullP1.X:0.###},{measured.fullP1.Y:0.###},{measured.fullP1.Z:0.###}) np2=({measured.fullP2.X:0.###},{measured.fullP2.Y:0.###},{measured.fullP2.Z:0.###})");
+                Log($"[Measure] face-distance: face {measured.firstFaceId} -> {measured.secondFaceId} = {measured.distance:0.###} mm normal={measured.normalDistance:0.###} hasNormal={measured.hasNormal} p1=({measured.fullP1.X:0.###},{measured.fullP1.Y:0.###},{measured.fullP1.Z:0.###}) p2=({measured.fullP2.X:0.###},{measured.fullP2.Y:0.###},{measured.fullP2.Z:0.###}) np1=({measured.normalP1.X:0.###},{measured.normalP1.Y:0.###},{measured.normalP1.Z:0.###}) np2=({measured.normalP2.X:0.###},{measured.normalP2.Y:0.###},{measured.normalP2.Z:0.###})");
                 RecordDistanceMeasurement(measured.firstFaceId, measured.secondFaceId, MeasurementDistanceKind.Straight, measured.distance, measured.hasNormal, measured.normalDistance, measured.fullP1, measured.fullP2, measured.normalP1, measured.normalP2, null, null);
                 ShowDistanceMeasurementOverlay(measured.firstFaceId, measured.secondFaceId, MeasurementDistanceKind.Straight, measured.distance, measured.hasNormal, measured.fullP1, measured.fullP2, measured.normalDistance, measured.normalP1, measured.normalP2, null, null);
                 SetStatus(BuildDistanceStatusText(MeasurementDistanceKind.Straight, measured.distance, measured.hasNormal, measured.normalDistance, measured.firstFaceId, measured.secondFaceId));
@@ -331,9 +331,7 @@ namespace StepGeomChecker
                 {
                     Log($"[Measure] timing: face {firstFaceId}->{secondFaceId} straight={totalSw.ElapsedMilliseconds}ms normal={normalSw2.ElapsedMilliseconds}ms hasNormal={ok}");
                 }
-                // The tuple order puts normal points in the fullP slots and planar points in the
-                // normalP slots here, unlike the general return below; callers read them by name.
-                return (true, firstFaceId, secondFaceId, planarDistance, ok, normalDistance2, normalP1_2, normalP2_2, planarP1, planarP2);
+                return (true, firstFaceId, secondFaceId, planarDistance, ok, normalDistance2, planarP1, planarP2, normalP1_2, normalP2_2);
             }
             if (TryMeasureFaceDistance(firstFaceId, secondFaceId, out float dist, out Vector3 fullP1, out Vector3 fullP2))
             {
@@ -345,7 +343,7 @@ namespace StepGeomChecker
                 {
                     Log($"[Measure] timing: face {firstFaceId}->{secondFaceId} straight={totalSw.ElapsedMilliseconds}ms normal={normalSw.ElapsedMilliseconds}ms hasNormal={hasNormalLocal}");
                 }
-                return (true, firstFaceId, secondFaceId, dist, hasNormalLocal, normalDistance, normalP1, normalP2, fullP1, fullP2);
+                return (true, firstFaceId, secondFaceId, dist, hasNormalLocal, normalDistance, fullP1, fullP2, normalP1, normalP2);
             }
             totalSw.Stop();
             if (totalSw.ElapsedMilliseconds >= 250L)

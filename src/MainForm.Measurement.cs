@@ -305,9 +305,9 @@ public sealed partial class MainForm : Form
         {
             MeasurementDistanceKind.CenterToCenter => UiText($"中心間距離: {distance:0.###} mm", $"Center distance: {distance:0.###} mm"),
             MeasurementDistanceKind.EdgeToEdge => UiText($"エッジ間距離: {distance:0.###} mm", $"Edge distance: {distance:0.###} mm"),
-            // The labels follow the report's: the distance is drawn as the normal one when a
-            // second, straight distance exists.
-            _ when hasNormal => UiText($"距離: 法線 {distance:0.###} mm / 直線 {normalDistance:0.###} mm", $"Distance: normal {distance:0.###} mm / straight {normalDistance:0.###} mm"),
+            // The labels follow the report's: the distance is the straight one, followed by the
+            // normal one when it exists.
+            _ when hasNormal => UiText($"距離: 直線 {distance:0.###} mm / 法線 {normalDistance:0.###} mm", $"Distance: straight {distance:0.###} mm / normal {normalDistance:0.###} mm"),
             _ => UiText($"距離: {distance:0.###} mm", $"Distance: {distance:0.###} mm"),
         };
         return AppendMeasurementCancelHint($"{text}  (face {faceIdA} -> {faceIdB})");

@@ -387,27 +387,27 @@ internal static class MeasurementReportExporter
             return;
         }
 
-        // This draws two segments. The normal one uses PointA and PointB, and the straight one
-        // uses NormalPointA and NormalPointB with NormalDistanceMm.
+        // This draws two segments. The straight one uses PointA and PointB with DistanceMm, and
+        // the normal one uses NormalPointA and NormalPointB with NormalDistanceMm.
         if (detail.HasNormalDistance)
         {
             payload.OverlaySegments.Add(CreateSegment(
                 detail.PointA,
                 detail.PointB,
-                NormalColor,
+                StraightColor,
                 2.55f,
-                BuildNormalDistanceOverlayLabel(detail.DistanceMm, useJapanese)));
-            payload.OverlayMarkers.Add(CreateMarker(detail.PointA, NormalColor, 4.5f));
-            payload.OverlayMarkers.Add(CreateMarker(detail.PointB, NormalColor, 4.5f));
+                BuildStraightDistanceOverlayLabel(detail.DistanceMm, useJapanese)));
+            payload.OverlayMarkers.Add(CreateMarker(detail.PointA, StraightColor, 4.5f));
+            payload.OverlayMarkers.Add(CreateMarker(detail.PointB, StraightColor, 4.5f));
 
             payload.OverlaySegments.Add(CreateSegment(
                 detail.NormalPointA,
                 detail.NormalPointB,
-                StraightColor,
+                NormalColor,
                 2.55f,
-                BuildStraightDistanceOverlayLabel(detail.NormalDistanceMm, useJapanese)));
-            payload.OverlayMarkers.Add(CreateMarker(detail.NormalPointA, StraightColor, 4.5f));
-            payload.OverlayMarkers.Add(CreateMarker(detail.NormalPointB, StraightColor, 4.5f));
+                BuildNormalDistanceOverlayLabel(detail.NormalDistanceMm, useJapanese)));
+            payload.OverlayMarkers.Add(CreateMarker(detail.NormalPointA, NormalColor, 4.5f));
+            payload.OverlayMarkers.Add(CreateMarker(detail.NormalPointB, NormalColor, 4.5f));
 
             payload.PreferredViewDir = ToFloatArray(EstimateDistanceViewDirection(meshParts, allFaceIds, detail.PointA, detail.PointB));
             // The target is the mean of the four endpoints, so both segments stay in view when the
@@ -1041,7 +1041,7 @@ internal static class MeasurementReportExporter
             {
                 MeasurementDistanceKind.CenterToCenter => useJapanese ? "中心間" : "Center Distance",
                 MeasurementDistanceKind.EdgeToEdge => useJapanese ? "エッジ間" : "Edge Distance",
-                _ when record.Distance.HasNormalDistance => useJapanese ? "法線 / 直線" : "Normal / Straight",
+                _ when record.Distance.HasNormalDistance => useJapanese ? "直線 / 法線" : "Straight / Normal",
                 _ => useJapanese ? "直線距離" : "Straight Distance"
             };
         }

@@ -507,7 +507,7 @@ public class MeshView : Control
 				!TryProject(view, proj, cW, out var cS, out _))
 				continue;
 
-			var p = new PointF(mouse.X, mouse.Y);
+			var p = new PointF(mouse.X + 0.5f, mouse.Y + 0.5f);
 			if (!Barycentric2D(p, aS, bS, cS, out _, out _, out _))
 				continue;
 

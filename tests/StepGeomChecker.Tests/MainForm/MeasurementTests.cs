@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
+using System.Text.Json;
 using System.Windows.Forms;
 using StepGeomChecker;
 
@@ -97,6 +99,25 @@ public sealed class MeasurementTests : IDisposable
     private static IEnumerable<T> All<T>(Control root) where T : Control
         => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
 
+    /// <summary>The exported report's overlay segments, each with its label, colour and two ends.</summary>
+    private List<(string label, string color, Vector3 a, Vector3 b)> ReportSegments(MainFormDriver d)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "measure-" + Guid.NewGuid() + ".html");
+        _outputs.Add(path);
+        Assert.True((bool)d.Call("TryExportMeasurementHtml", path)!);
+        string html = File.ReadAllText(path);
+        const string open = "<script id=\"report-data\" type=\"application/json\">";
+        int at = html.IndexOf(open, StringComparison.Ordinal) + open.Length;
+        using var json = JsonDocument.Parse(html.Substring(at, html.IndexOf("</script>", at, StringComparison.Ordinal) - at).Replace("<\\/", "</"));
+        return json.RootElement.GetProperty("records").EnumerateArray()
+            .SelectMany(r => r.GetProperty("overlaySegments").EnumerateArray())
+            .Select(g =>
+            {
+                float[] p = g.GetProperty("points").EnumerateArray().Select(v => v.GetSingle()).ToArray();
+                return (g.GetProperty("labelText").GetString()!, g.GetProperty("color").GetString()!, new Vector3(p[0], p[1], p[2]), new Vector3(p[3], p[4], p[5]));
+            }).ToList();
+    }
+
     // ---- jobs ----
 
     [Fact]
@@ -133,6 +154,79 @@ public sealed class MeasurementTests : IDisposable
         Assert.True((bool)d.Call("ProcessCmdKey", new Message(), Keys.Escape)!);
         Assert.Null(d.Get<MeasurementOverlayData?>("_activeMeasurementOverlay"));
         Assert.False(All<MeasurementOverlayLabel>(view).Any(l => l.Visible));
+    }
+
+    [Fact]
+    public void BlockTopToPlateTopDrawsTheTwentyMillimetresBetweenTheTwoFaces()
+    {
+        using var d = OpenSample();
+        Click(d, BlockTopNear(d, 65f));
+        Click(d, PlateTop(d));
+
+        DistanceDetail distance = Assert.Single(Records(d)).Distance!;
+        Assert.Equal(20f, distance.DistanceMm, 0.01f);
+        Assert.Equal(30f, distance.PointA.Z, 0.01f); // the Block's top
+        Assert.Equal(10f, distance.PointB.Z, 0.01f); // the plate's top
+        Line3D line = Assert.Single(d.Get<MeasurementOverlayData>("_activeMeasurementOverlay").Lines);
+        Assert.Equal((distance.PointA, distance.PointB), (line.Start, line.End));
+        var segment = Assert.Single(ReportSegments(d));
+        Assert.Equal((distance.PointA, distance.PointB), (segment.a, segment.b));
+    }
+
+    [Fact]
+    public void BlockFaceToShaftSideNamesTheStraightAndTheNormalFigureEachOnItsOwnSegment()
+    {
+        using var d = OpenSample();
+        Click(d, BlockNearFace(d));
+        Click(d, ShaftSide(d));
+
+        DistanceDetail distance = Assert.Single(Records(d)).Distance!;
+        Assert.True(distance.HasNormalDistance);
+        Assert.Equal(24f, Vector3.Distance(distance.PointA, distance.PointB), 0.01f);
+        string normalMm = $"{distance.NormalDistanceMm:0.###}";
+        Has(Text(d, $"直線 24 mm / 法線 {normalMm} mm", $"straight 24 mm / normal {normalMm} mm"), Status(d));
+
+        string straight = Text(d, "直線 24", "Straight 24"), normal = Text(d, $"法線 {normalMm}", $"Normal {normalMm}");
+        var expected = new[] { (straight, distance.PointA, distance.PointB), (normal, distance.NormalPointA, distance.NormalPointB) };
+        Assert.Equal(expected, d.Get<MeasurementOverlayData>("_activeMeasurementOverlay").Lines.Select(l => (l.LabelText!, l.Start, l.End)));
+        var segments = ReportSegments(d);
+        Assert.Equal(expected, segments.Select(g => (g.label, g.a, g.b)));
+        Assert.Equal(new[] { "#2f7af6", "#ff8a2a" }, segments.Select(g => g.color)); // the legend's straight and normal colours
+
+        d.Call("OpenMeasurementResultsForm");
+        ListViewItem row = All<ListView>(d.Get<MeasurementResultsForm>("_measurementResultsForm")).Single().Items[0];
+        Assert.Equal(Text(d, "直線 / 法線", "Straight / Normal"), row.SubItems[1].Text);
+        Assert.Equal($"24 / {normalMm} mm", row.SubItems[2].Text);
+    }
+
+    [Fact]
+    public void LegacyViewClicksAcrossThePinsSideAllPickThePin()
+    {
+        using var d = OpenSample();
+        MeshView view = d.ShowLegacyView();
+        d.Call("ToggleMeasureMode"); // the new view starts outside measure mode, which picks on the mesh alone
+        d.Get<Button>("_btnTop").PerformClick();
+        MainFormDriver.Pump(100);
+        var picks = new List<MeshPickInfo?>();
+        d.Get<IMeshView>("_meshView").Picked += p => picks.Add(p);
+        int[] triPartIds = d.Get<StepBridgeNative.MeshParts>("_meshParts").TriPartIds!;
+        int pin = d.PartId("Pin");
+
+        // The Pin's side seen from the front: x 71..79, z 30..45, kept half a millimetre inside.
+        Point a = MainFormDriver.PixelOf(view, new Vector3(71.5f, 34f, 44.5f)), b = MainFormDriver.PixelOf(view, new Vector3(78.5f, 34f, 30.5f));
+        var missed = new List<Point>();
+        for (int y = Math.Min(a.Y, b.Y); y <= Math.Max(a.Y, b.Y); y++)
+        {
+            for (int x = Math.Min(a.X, b.X); x <= Math.Max(a.X, b.X); x++)
+            {
+                picks.Clear();
+                MainFormDriver.Click(view, new Point(x, y));
+                if (picks.LastOrDefault() is not MeshPickInfo p || triPartIds[p.Tri] != pin)
+                    missed.Add(new Point(x, y));
+            }
+        }
+        MainFormDriver.Pump(400);
+        Assert.Empty(missed);
     }
 
     [Fact]
