@@ -138,7 +138,7 @@ namespace System.Windows.Forms
                 StartPosition = startupLocation == TaskDialogStartupLocation.CenterOwner ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen,
                 Padding = new Padding(12)
             };
-            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Location = new Point(12, 12) };
+            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Location = new Point(12, 12) };
             if (!string.IsNullOrEmpty(page.Heading))
                 layout.Controls.Add(new Label { Text = page.Heading, AutoSize = true, Font = new Font(form.Font, FontStyle.Bold) });
             if (!string.IsNullOrEmpty(page.Text))
