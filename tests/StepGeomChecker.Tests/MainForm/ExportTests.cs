@@ -187,8 +187,6 @@ public sealed class ExportTests : IDisposable
         Assert.False(paths["Shaft"].Contains("BlockSub"), paths["Shaft"]);
     }
 
-    private static IEnumerable<T> All<T>(Control root) where T : Control
-        => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
 
     /// <summary>The control that a click at the button's middle reaches, each parent clipping it to its client area.</summary>
     private static Control? HitAtMiddle(Form form, Button button)
@@ -221,16 +219,16 @@ public sealed class ExportTests : IDisposable
             foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
             {
                 if (ReferenceEquals(f, d.Form) || !f.Modal || !f.Visible) continue;
-                if (All<ComboBox>(f).FirstOrDefault(c => c.Text == "BlockSub_parts.csv") is ComboBox fileName)
+                if (MainFormDriver.All<ComboBox>(f).FirstOrDefault(c => c.Text == "BlockSub_parts.csv") is ComboBox fileName)
                 {
                     fileName.Text = path;
-                    All<Button>(f).Single(b => b.Text == "Save").PerformClick();
+                    MainFormDriver.All<Button>(f).Single(b => b.Text == "Save").PerformClick();
                     continue;
                 }
-                Button? choice = All<Button>(f).FirstOrDefault(b => b.Text == perPart || b.Text == csv);
+                Button? choice = MainFormDriver.All<Button>(f).FirstOrDefault(b => b.Text == perPart || b.Text == csv);
                 if (choice == null) { f.Close(); continue; } // the closing message
                 // Every button of the question is whole and reached by a click on its middle.
-                missed.AddRange(All<Button>(f).Where(b => !ReferenceEquals(HitAtMiddle(f, b), b)).Select(b => b.Text));
+                missed.AddRange(MainFormDriver.All<Button>(f).Where(b => !ReferenceEquals(HitAtMiddle(f, b), b)).Select(b => b.Text));
                 if (ReferenceEquals(HitAtMiddle(f, choice), choice))
                     choice.PerformClick();
                 else

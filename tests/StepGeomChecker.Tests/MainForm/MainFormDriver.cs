@@ -96,6 +96,10 @@ internal sealed class MainFormDriver : IDisposable
 
     public int PartId(string name) => (int)Node(name).Tag;
 
+    /// <summary>Every control of the type below the root, at any depth.</summary>
+    public static IEnumerable<T> All<T>(Control root) where T : Control
+        => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
+
     /// <summary>The Legacy view, chosen in the renderer combo as a user does.</summary>
     public MeshView ShowLegacyView()
     {

@@ -96,8 +96,6 @@ public sealed class MeasurementTests : IDisposable
 
     private static void Has(string part, string text) => Assert.True(text.Contains(part), $"'{part}' not in: {text}");
 
-    private static IEnumerable<T> All<T>(Control root) where T : Control
-        => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
 
     /// <summary>The exported report's overlay segments, each with its label, colour and two ends.</summary>
     private List<(string label, string color, Vector3 a, Vector3 b)> ReportSegments(MainFormDriver d)
@@ -142,7 +140,7 @@ public sealed class MeasurementTests : IDisposable
         Assert.Equal(24f, record.Distance.DistanceMm, 0.01f);
         Has("24", Status(d));
         var view = (Control)d.Get<IMeshView>("_meshView").ViewControl;
-        Assert.True(All<MeasurementOverlayLabel>(view).Any(l => l.Visible && l.Text.Contains("24")));
+        Assert.True(MainFormDriver.All<MeasurementOverlayLabel>(view).Any(l => l.Visible && l.Text.Contains("24")));
         Assert.NotNull(typeof(MeshViewDirectX).GetField("_measurementOverlay", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view));
 
         // The same two faces again replace the record rather than add one.
@@ -153,7 +151,7 @@ public sealed class MeasurementTests : IDisposable
         // Escape takes the result off the view.
         Assert.True((bool)d.Call("ProcessCmdKey", new Message(), Keys.Escape)!);
         Assert.Null(d.Get<MeasurementOverlayData?>("_activeMeasurementOverlay"));
-        Assert.False(All<MeasurementOverlayLabel>(view).Any(l => l.Visible));
+        Assert.False(MainFormDriver.All<MeasurementOverlayLabel>(view).Any(l => l.Visible));
     }
 
     [Fact]
@@ -194,7 +192,7 @@ public sealed class MeasurementTests : IDisposable
         Assert.Equal(new[] { "#2f7af6", "#ff8a2a" }, segments.Select(g => g.color)); // the legend's straight and normal colours
 
         d.Call("OpenMeasurementResultsForm");
-        ListViewItem row = All<ListView>(d.Get<MeasurementResultsForm>("_measurementResultsForm")).Single().Items[0];
+        ListViewItem row = MainFormDriver.All<ListView>(d.Get<MeasurementResultsForm>("_measurementResultsForm")).Single().Items[0];
         Assert.Equal(Text(d, "直線 / 法線", "Straight / Normal"), row.SubItems[1].Text);
         Assert.Equal($"24 / {normalMm} mm", row.SubItems[2].Text);
     }
@@ -292,19 +290,19 @@ public sealed class MeasurementTests : IDisposable
         Click(d, ShaftSide(d));
         d.Call("OpenMeasurementResultsForm");
         using var form = d.Get<MeasurementResultsForm>("_measurementResultsForm");
-        ListView list = All<ListView>(form).Single();
+        ListView list = MainFormDriver.All<ListView>(form).Single();
         Assert.Equal(2, list.Items.Count);
 
         list.Items[0].Selected = true; // the diameter
         MainFormDriver.Pump(100);
-        Assert.True(All<MeasurementOverlayLabel>((Control)d.Get<IMeshView>("_meshView").ViewControl).Any(l => l.Visible && l.Text.Contains("20")));
-        All<TextBox>(form).Single().Text = "  check hole  ";
-        All<Button>(form).Single(b => b.Text == Text(d, "メモ保存", "Save Memo")).PerformClick();
+        Assert.True(MainFormDriver.All<MeasurementOverlayLabel>((Control)d.Get<IMeshView>("_meshView").ViewControl).Any(l => l.Visible && l.Text.Contains("20")));
+        MainFormDriver.All<TextBox>(form).Single().Text = "  check hole  ";
+        MainFormDriver.All<Button>(form).Single(b => b.Text == Text(d, "メモ保存", "Save Memo")).PerformClick();
         Assert.Equal("check hole", Records(d)[0].Memo);
         Assert.Equal("check hole", list.Items[0].SubItems[4].Text);
 
         list.Items[0].Selected = true;
-        All<Button>(form).Single(b => b.Text == Text(d, "削除", "Delete")).PerformClick();
+        MainFormDriver.All<Button>(form).Single(b => b.Text == Text(d, "削除", "Delete")).PerformClick();
         Assert.Equal(MeasurementKind.Distance, Assert.Single(Records(d)).Kind);
         Assert.Equal(1, list.Items.Count);
     }
@@ -339,7 +337,7 @@ public sealed class MeasurementTests : IDisposable
         again.Open(Sample);
         again.Call("OpenMeasurementResultsForm");
         Assert.Equal(20f, Assert.Single(Records(again)).Diameter!.DiameterMm, 0.05f);
-        Assert.Equal(1, All<ListView>(again.Get<MeasurementResultsForm>("_measurementResultsForm")).Single().Items.Count);
+        Assert.Equal(1, MainFormDriver.All<ListView>(again.Get<MeasurementResultsForm>("_measurementResultsForm")).Single().Items.Count);
     }
 
     [Fact]
@@ -384,13 +382,13 @@ public sealed class MeasurementTests : IDisposable
         Application.DoEvents();
 
         Assert.Empty(events); // a selection made by the program is not the user's
-        Assert.Equal("old", All<TextBox>(form).Single().Text);
-        ListView list = All<ListView>(form).Single();
+        Assert.Equal("old", MainFormDriver.All<TextBox>(form).Single().Text);
+        ListView list = MainFormDriver.All<ListView>(form).Single();
         Assert.Equal(new[] { "Edge Length", "Diameter" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
         list.Items[0].Selected = true;
-        All<TextBox>(form).Single().Text = "new";
-        All<Button>(form).Single(x => x.Text == "Save Memo").PerformClick();
-        All<Button>(form).Single(x => x.Text == "Delete").PerformClick();
+        MainFormDriver.All<TextBox>(form).Single().Text = "new";
+        MainFormDriver.All<Button>(form).Single(x => x.Text == "Save Memo").PerformClick();
+        MainFormDriver.All<Button>(form).Single(x => x.Text == "Delete").PerformClick();
         Assert.Equal(new[] { "select 1", "memo 1 new", "delete 1" }, events);
     }
 }

@@ -228,19 +228,17 @@ public sealed class PartsTreeTests : IDisposable
         foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
         {
             if (ReferenceEquals(f, d.Form) || ReferenceEquals(f, detail)) continue;
-            var buttons = All<Button>(f).ToList();
+            var buttons = MainFormDriver.All<Button>(f).ToList();
             if (buttons.FirstOrDefault(b => b.Text == "STEP") is { } step) { answers.Add("STEP"); step.PerformClick(); }
             else if (buttons.FirstOrDefault(b => b.Text.StartsWith("AP214")) is { } ap) { answers.Add("AP214"); ap.PerformClick(); }
-            else if (All<ComboBox>(f).Any() && buttons.FirstOrDefault(b => b.Text == "Save" || b.Text == "&Save") is { } save)
+            else if (MainFormDriver.All<ComboBox>(f).Any() && buttons.FirstOrDefault(b => b.Text == "Save" || b.Text == "&Save") is { } save)
             {
                 answers.Add("save");
-                All<ComboBox>(f).First(c => c.Text.EndsWith(".step")).Text = path;
+                MainFormDriver.All<ComboBox>(f).First(c => c.Text.EndsWith(".step")).Text = path;
                 save.PerformClick();
             }
             else { answers.Add("message"); f.Close(); }
         }
     }
 
-    private static IEnumerable<T> All<T>(Control root) where T : Control
-        => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
 }
