@@ -965,7 +965,12 @@ public sealed partial class MainForm : Form
                     continue;
 
                 if (hitFaceId == targetFaceId || targetFaceId < 0)
+                {
+                    // The native distance runs from the offset start; the result runs from the
+                    // sample point, as the returned endpoints do.
+                    rayDistance += startOffset;
                     return true;
+                }
             }
 
             return false;

@@ -38,6 +38,9 @@ internal sealed class MeasurementSession
     /// </summary>
     public MeasureRecord AddOrUpdate(MeasureRecord record, out bool replaced)
     {
+        // Normalized before matching and storing, as restored records are, since
+        // HaveSamePartIdSet compares in order.
+        record.ScopePartIds = NormalizePartIds(record.ScopePartIds);
         MeasureRecord? existing = FindEquivalentRecord(record);
         if (existing is not null)
         {

@@ -181,6 +181,7 @@ public sealed class MeasurementTests : IDisposable
         DistanceDetail distance = Assert.Single(Records(d)).Distance!;
         Assert.True(distance.HasNormalDistance);
         Assert.Equal(24f, Vector3.Distance(distance.PointA, distance.PointB), 0.01f);
+        Assert.Equal(distance.NormalDistanceMm, Vector3.Distance(distance.NormalPointA, distance.NormalPointB), 0.01f);
         string normalMm = $"{distance.NormalDistanceMm:0.###}";
         Has(Text(d, $"直線 24 mm / 法線 {normalMm} mm", $"straight 24 mm / normal {normalMm} mm"), Status(d));
 
@@ -363,6 +364,19 @@ public sealed class MeasurementTests : IDisposable
         Assert.True(asked);
         Assert.False(d.Form.IsDisposed);
         Has(Text(d, "終了をキャンセルしました。", "Close canceled."), Status(d));
+    }
+
+    // ---- the session alone ----
+
+    [Fact]
+    public void TheSameMeasurementWithItsScopeInAnotherOrderReplacesTheRecord()
+    {
+        var session = new MeasurementSession("test", "a.step", "a.step");
+        MeasureRecord Diameter(params int[] scope) => new() { Kind = MeasurementKind.Diameter, ScopePartIds = scope, Diameter = new DiameterDetail { SeedFaceId = 7, CylinderFaceIds = new[] { 7 } } };
+        session.AddOrUpdate(Diameter(5, 2), out _);
+        session.AddOrUpdate(Diameter(2, 5, 5), out bool replaced);
+        Assert.True(replaced);
+        Assert.Equal(new[] { 2, 5 }, Assert.Single(session.Records).ScopePartIds);
     }
 
     // ---- the results window alone ----
