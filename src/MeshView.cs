@@ -248,15 +248,17 @@ public class MeshView : Control
 		_pitch = -0.35f;
 		_upHint = Vector3.UnitY;
 
+		float aspect = Math.Max(0.001f, Width / (float)Math.Max(1, Height));
 		if (_ortho)
 		{
 			// Ortho height is 2.4 × radius, i.e. 20% margin around the bounding sphere's diameter.
-			_orthoHeight = MathF.Max(radius * 2.4f, 0.001f);
+			// When the control is narrower than tall, the width is fitted instead, so the height
+			// grows by 1/aspect.
+			_orthoHeight = MathF.Max(radius * 2.4f / MathF.Min(aspect, 1f), 0.001f);
 			_distance = OrthoHeightToDistance(_orthoHeight);
 		}
 		else
 		{
-			float aspect = Math.Max(0.001f, Width / (float)Math.Max(1, Height));
 			// When the control is narrower than tall, the horizontal field limits the fit, so the
 			// smaller of the two angles is used.
 			float fovVert = Math.Min(2f * MathF.Atan(MathF.Tan(_fovY * 0.5f) * aspect), _fovY);
@@ -688,7 +690,9 @@ public class MeshView : Control
 			{
 				_orthoHeight *= factor;
 				_orthoHeight = Math.Clamp(_orthoHeight, 0.001f, _far);
-				_distance = OrthoHeightToDistance(_orthoHeight);
+				// The eye only backs away: zooming in leaves it where it was, so it is not pulled into
+				// the model and nothing in front of the target falls behind it.
+				_distance = MathF.Max(_distance, OrthoHeightToDistance(_orthoHeight));
 			}
 			else
 			{
@@ -713,7 +717,9 @@ public class MeshView : Control
 		{
 			_orthoHeight *= factor;
 			_orthoHeight = Math.Clamp(_orthoHeight, 0.001f, _far);
-			_distance = OrthoHeightToDistance(_orthoHeight);
+			// The eye only backs away: zooming in leaves it where it was, so it is not pulled into
+			// the model and nothing in front of the target falls behind it.
+			_distance = MathF.Max(_distance, OrthoHeightToDistance(_orthoHeight));
 		}
 		else
 		{
@@ -823,6 +829,7 @@ public class MeshView : Control
 		bool hasHighlight = _pickedTriSet != null && _pickedTriSet.Count > 0;
 		using var hi = new SolidBrush(Color.FromArgb(120, Color.OrangeRed));
 		using var hiPen = new Pen(Color.OrangeRed, 2f);
+		using var wirePen = new Pen(Color.Gray, 1f);
 		float epsOverlay = MathF.Max(0f, BackfaceCullEps);
 		for (int it = 0; it < items.Count; it++)
 		{
@@ -858,6 +865,10 @@ public class MeshView : Control
 
 			using (var b2 = new SolidBrush(Color.FromArgb(255, v, v, v)))
 				g.FillPolygon(b2, new[] { p0, p1, p2 });
+			// The wire overlay is drawn with its triangle, so nearer triangles hide it as they hide
+			// the fill.
+			if (_showWireOverlayInShaded)
+				g.DrawPolygon(wirePen, new[] { p0, p1, p2 });
 
 			// The highlight is drawn right after its base triangle, so nearer triangles still hide
 			// it.
