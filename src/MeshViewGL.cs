@@ -150,8 +150,10 @@ namespace StepGeomChecker
         public void ViewIsometric()
         {
             var yaw = Quaternion.CreateFromAxisAngle(Vector3.UnitY, (float)Math.PI / 4f);
-            var pitch = Quaternion.CreateFromAxisAngle(Vector3.UnitX, -(float)Math.PI / 3f);
-            _rot = Quaternion.Normalize(pitch * yaw);
+            // Pitched down by atan(1/sqrt 2) about the camera's X, then turned about Y, so the view
+            // runs along a cube diagonal.
+            var pitch = Quaternion.CreateFromAxisAngle(Vector3.UnitX, -MathF.Atan(1f / MathF.Sqrt(2f)));
+            _rot = Quaternion.Normalize(yaw * pitch);
             Invalidate();
         }
 
@@ -319,6 +321,8 @@ namespace StepGeomChecker
             _verts = verts;
             _indices = indices;
             _triFaceIds = triFaceIds;
+            // The old pick's triangles don't refer to the new mesh.
+            _pickedFaceId = -1; _pickedTri = -1; _patchTris.Clear();
 
             // Bounds and normals must be built before adjacency and feature edges. Feature edges
             // read _triNormals.
@@ -673,15 +677,17 @@ namespace StepGeomChecker
             // ★标准 CAD 工程视角相机
             var fwd = Vector3.Transform(-Vector3.UnitZ, _rot);
             var up = Vector3.Transform(Vector3.UnitY, _rot);
-            var eye = _target - fwd * _distance;
+            // In orthographic projection the eye stays at least the fitted 2.2 × radius back, so
+            // zooming in does not pull it into the model.
+            var eye = _target - fwd * (_isOrtho ? MathF.Max(_distance, _boundsRadius * 2.2f) : _distance);
             var view = Matrix4x4.CreateLookAt(eye, _target, up);
 
             Matrix4x4 proj;
             if (_isOrtho)
             {
-                // The orthographic half-height is set from the bounds radius, 1.2 × radius, and
-                // not from _distance.
-                float top = MathF.Max(_boundsRadius * 1.2f, 0.001f);
+                // The orthographic half-height follows _distance, so zooming changes it: 1.2 ×
+                // radius at the fitted distance of 2.2 × radius.
+                float top = MathF.Max(_distance * (1.2f / 2.2f), 0.001f);
                 float right = top * aspect;
                 proj = Matrix4x4.CreateOrthographicOffCenter(-right, right, -top, top, 0.01f, 100000f);
             }

@@ -53,6 +53,31 @@ public class MeshViewOpenGLTests
             Assert.Equal(30f, hit.HitWorld.X, 0.05f);
             Assert.Equal(20f + ndcY * halfHeight, hit.HitWorld.Y, 0.05f);
             Assert.Equal(30f - ndcX * aspect * halfHeight, hit.HitWorld.Z, 0.05f);
+
+            // 15 wheel notches in scale the view by 0.9^15, and the eye stays outside the box,
+            // though the camera distance is now short of the +X face.
+            for (int i = 0; i < 15; i++)
+                RaiseMouse(view, "OnMouseWheel", p, 120);
+            hit = pick(p);
+            Assert.Equal(30f, hit.HitWorld.X, 0.05f);
+            Assert.Equal(20f + ndcY * halfHeight * MathF.Pow(0.9f, 15), hit.HitWorld.Y, 0.05f);
+        });
+    }
+
+    [Fact]
+    public void NewMeshDropsThePickOfTheOldOne()
+    {
+        WithBoxView((adapter, view, pick) =>
+        {
+            adapter.FitToView();
+            Assert.Equal(5, BoxTriFaceIds[pick(PixelRightOfAndAboveCentre(view).p).Tri]);
+
+            // The box's -X side alone: the picked triangles 10 and 11 are gone.
+            adapter.SetMesh(TestBox.Verts, TestBox.Indices.Take(6).ToArray(), BoxTriFaceIds.Take(2).ToArray());
+            var picks = new List<MeshPickInfo?>();
+            adapter.Picked += picks.Add;
+            adapter.RebuildSelectionPatch(raiseEvent: true); // as a new patch angle does
+            Assert.Empty(picks);
         });
     }
 
@@ -87,10 +112,10 @@ public class MeshViewOpenGLTests
         form.Close();
     }
 
-    private static void RaiseMouse(Control c, string onMethod, Point p)
+    private static void RaiseMouse(Control c, string onMethod, Point p, int wheelDelta = 0)
     {
         MethodInfo m = typeof(Control).GetMethod(onMethod, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(MouseEventArgs) }, null)!;
-        m.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) });
+        m.Invoke(c, new object[] { new MouseEventArgs(wheelDelta == 0 ? MouseButtons.Left : MouseButtons.None, 1, p.X, p.Y, wheelDelta) });
     }
 
     /// <summary>A pixel an eighth of the view right of and above its centre, with its NDC.</summary>
