@@ -1056,6 +1056,10 @@ namespace StepGeomChecker
             // The incremented sequence number invalidates any build still running. Each stage
             // rechecks it, so only the newest SetMesh publishes its results.
             int seq = System.Threading.Interlocked.Increment(ref _meshBuildSeq);
+            // An edge build still running works on the old indices: it is superseded the same
+            // way, so it publishes nothing and the new mesh starts its own.
+            System.Threading.Interlocked.Increment(ref _edgeBuildSeq);
+            _edgeBuildRunning = false;
 
             // Fewer than 3 floats or 3 indices count as no mesh. The pending flags make the next
             // paint upload empty buffers, which also clears colours, selection and overlays on the
@@ -1067,6 +1071,8 @@ namespace StepGeomChecker
                 _pendingUploadMesh = true;
                 _pendingUploadEdges = true;
                 _preserveHighlightOnNextMeshUpload = false;
+                // A build still running is stale and leaves the flag to this call.
+                _meshBuildRunning = false;
                 Invalidate();
                 return;
             }
@@ -1077,8 +1083,10 @@ namespace StepGeomChecker
             _triFaceIds = triFaceIds;
 
             // _hasMesh stays false until the background build publishes bounds. Until then input,
-            // fitting and picking ignore the new arrays.
+            // fitting and picking ignore the new arrays, and no paint uploads the new indices
+            // with the previous packed vertices.
             _hasMesh = false;
+            _pendingUploadMesh = false;
             _pickedTri = -1;
             _pickedFaceId = -1;
             _preserveHighlightOnNextMeshUpload = false;
@@ -1155,9 +1163,8 @@ namespace StepGeomChecker
             if (_indices == null) return;
             if (_triNormals == null) return;
 
-            // While an edge build is running, a new request is dropped rather than queued. A mesh
-            // replaced mid-build can therefore keep edges from the previous indices until edges
-            // are requested again.
+            // While an edge build is running, a new request is dropped rather than queued. A new
+            // mesh supersedes a running build (SetMesh), so it still gets its own edges.
             if (_edgeBuildRunning) return;
 
             int seq = System.Threading.Interlocked.Increment(ref _edgeBuildSeq);

@@ -56,6 +56,44 @@ public class MeshViewDirectXTests
     }
 
     [Fact]
+    public void NewMeshWhileTheOldOnesEdgesAreBuildingGetsItsOwnEdges()
+    {
+        using var form = new Form { ClientSize = new Size(400, 320) };
+        using var adapter = new MeshViewDirectXAdapter();
+        var view = (MeshViewDirectX)adapter.ViewControl;
+        form.Controls.Add(view);
+        form.Show();
+        Application.DoEvents();
+        bool busy = false;
+        view.BusyChanged += b => busy = b;
+
+        // A flat grid of 2 x 400 x 400 triangles, whose edge build takes a while.
+        const int n = 400;
+        var verts = new float[(n + 1) * (n + 1) * 3];
+        for (int i = 0; i < verts.Length / 3; i++)
+            (verts[i * 3], verts[i * 3 + 1]) = (i % (n + 1), i / (n + 1));
+        var indices = new List<int>(n * n * 6);
+        for (int y = 0; y < n; y++)
+            for (int x = 0; x < n; x++)
+            {
+                int v = y * (n + 1) + x;
+                indices.AddRange(new[] { v, v + 1, v + n + 2, v, v + n + 2, v + n + 1 });
+            }
+        adapter.SetMesh(verts, indices.ToArray());
+        var sw = Stopwatch.StartNew();
+        while (view.GetDebugSnapshot().WorldBoundsDiagonal <= 0f && sw.ElapsedMilliseconds < 20000)
+            Application.DoEvents();
+        // The grid is in the view and its edges are being built.
+        adapter.SetMesh(TestBox.Verts, TestBox.Indices, BoxTriFaceIds);
+        do { Thread.Sleep(5); Application.DoEvents(); } while (busy && sw.ElapsedMilliseconds < 20000);
+
+        var edges = (int[])typeof(MeshViewDirectX).GetField("_edgeIndices", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view)!;
+        Assert.Equal(24, edges.Length); // the box's 12 edges
+        Assert.All(edges, i => Assert.InRange(i, 0, 7));
+        form.Close();
+    }
+
+    [Fact]
     public void CapOfABoxCutThroughItsMiddleCoversTheSection()
     {
         using var renderer = NewRendererWithMesh(TestBox.Verts, TestBox.Indices);
