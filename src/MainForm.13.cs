@@ -200,8 +200,8 @@ namespace StepGeomChecker
 
         /// <summary>
         /// Raised by the DirectX view while it builds its data. The overlay text is changed only
-        /// when no UI busy phase owns it. A close that was deferred is retried once the view is
-        /// idle.
+        /// when no UI busy phase owns it, and "Ready." only when no local view-side phase is still
+        /// active. A close that was deferred is retried once the view is idle.
         /// </summary>
         private void OnViewBusyChanged(bool busy)
         {
@@ -213,7 +213,7 @@ namespace StepGeomChecker
             {
                 if (busy)
                     UpdateBusyOverlayText("Building view data...");
-                else
+                else if (!_viewBusyLocal)
                     UpdateBusyOverlayText("Ready.");
             }
 

@@ -400,6 +400,8 @@ namespace StepGeomChecker
                         // planned, not this child's position in the tree.
                         if (string.IsNullOrWhiteSpace(leaf)) leaf = $"subasm_{jobs.Count:D2}";
                         if (leaf.Length > 80) leaf = leaf.Substring(0, 80);
+                        // The same rule as for parts, so no job overwrites another's file.
+                        if (!used.Add(leaf)) continue;
 
                         jobs.Add((exportRootDir, leaf, true, cids,
                                   $"SUBASM {leaf} ({cids.Length})"));
@@ -510,11 +512,16 @@ namespace StepGeomChecker
                             if (!useASM && ids.Length == 1)
                                 WriteBinaryStlFromMeshParts(outputPath, _meshParts!, ids[0], token);
                             else
+                            {
+                                // The job number is copied, as done is below, since the loop
+                                // moves i on before the UI runs the callback.
+                                int jobNo = i + 1;
                                 WriteBinaryStlFromMeshPartsMulti(outputPath, _meshParts!, ids, token,
                                     (doneTri, totalTri) =>
                                     {
-                                        PostUi(() => SetStatus($"{statusPrefix} '{label}' STL  {i+1}/{total}  tri {doneTri}/{totalTri}  OK={ok}  NG={ng}"));
+                                        PostUi(() => SetStatus($"{statusPrefix} '{label}' STL  {jobNo}/{total}  tri {doneTri}/{totalTri}  OK={ok}  NG={ng}"));
                                     });
+                            }
                             ok++;
                         }
                         else

@@ -137,6 +137,9 @@ namespace StepGeomChecker
             Func<Vector3, PointF?>? projector = _projectWorldToClient;
             if (overlay == null || projector == null)
             {
+                // Captions are child controls; with nothing to place them they would stay where
+                // they were.
+                HideLabelControls();
                 return;
             }
 
