@@ -1743,7 +1743,8 @@ namespace StepGeomChecker
             Vector3 camForward = Vector3.Transform(camLocal, _rot);
             Vector3 camUp = Vector3.Transform(upLocal, _rot);
             // The eye sits _distance behind the target along the rotated -Z. In ortho mode the
-            // distance still places the eye, and _orthoSize sets the visible half-height.
+            // distance still places the eye, and _orthoSize sets the visible half-height, or the
+            // half-width when the control is narrower than tall, so a fit keeps the whole model.
             Vector3 eye = _target - (camForward * _distance);
 
             Matrix4x4 view = Matrix4x4.CreateLookAt(eye, _target, camUp);
@@ -1754,7 +1755,7 @@ namespace StepGeomChecker
             {
                 // The half-height is floored at 1e-6 so the orthographic matrix never gets a
                 // zero-width volume.
-                float halfH = MathF.Max(_orthoSize, 1e-6f);
+                float halfH = MathF.Max(_orthoSize, 1e-6f) / MathF.Min(aspect, 1f);
                 float halfW = halfH * aspect;
                 proj = Matrix4x4.CreateOrthographicOffCenter(-halfW, halfW, -halfH, halfH, nearPlane, farPlane);
             }

@@ -686,8 +686,9 @@ namespace StepGeomChecker
             if (_isOrtho)
             {
                 // The orthographic half-height follows _distance, so zooming changes it: 1.2 ×
-                // radius at the fitted distance of 2.2 × radius.
-                float top = MathF.Max(_distance * (1.2f / 2.2f), 0.001f);
+                // radius at the fitted distance of 2.2 × radius. When the control is narrower than
+                // tall, that is the half-width, so a fit keeps the whole model.
+                float top = MathF.Max(_distance * (1.2f / 2.2f) / MathF.Min(aspect, 1f), 0.001f);
                 float right = top * aspect;
                 proj = Matrix4x4.CreateOrthographicOffCenter(-right, right, -top, top, 0.01f, 100000f);
             }

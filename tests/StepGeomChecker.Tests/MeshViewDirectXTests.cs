@@ -20,53 +20,51 @@ public class MeshViewDirectXTests
     [Fact]
     public void ClickAfterFitToViewPicksTheFrontFaceAndTheClipPlaneGivesACap()
     {
-        using var form = new Form { ClientSize = new Size(400, 320) };
-        using var adapter = new MeshViewDirectXAdapter();
-        var view = (MeshViewDirectX)adapter.ViewControl;
-        var log = new List<string>();
-        view.SetDebugLogSink(log.Add);
-        form.Controls.Add(view);
-        form.Show();
-        Application.DoEvents();
+        WithView(new Size(400, 320), TestBox.Verts, TestBox.Indices, BoxTriFaceIds, (adapter, view) =>
+        {
+            var log = new List<string>();
+            view.SetDebugLogSink(log.Add);
+            view.SetTrianglePartIds(BoxTriPartIds);
+            adapter.FitToView();
+            view.Refresh();
+            Assert.True(log.Exists(l => l.StartsWith("pass=base opaque")), "no pass=base opaque");
 
-        adapter.SetMesh(TestBox.Verts, TestBox.Indices, BoxTriFaceIds);
-        view.SetTrianglePartIds(BoxTriPartIds);
-        // The bounds are built in the background and published on the UI thread.
-        var sw = Stopwatch.StartNew();
-        while (view.GetDebugSnapshot().WorldBoundsDiagonal <= 0f && sw.ElapsedMilliseconds < 10000)
-            Application.DoEvents();
-        adapter.FitToView();
-        view.Refresh();
-        Assert.True(log.Exists(l => l.StartsWith("pass=base opaque")), "no pass=base opaque");
+            MeshPickInfo? picked = null;
+            adapter.Picked += info => picked = info;
+            var p = new Point(view.ClientSize.Width / 2 + 25, view.ClientSize.Height / 2 - 20);
+            RaiseMouse(view, "OnMouseDown", p);
+            RaiseMouse(view, "OnMouseUp", p);
+            Assert.True(picked.HasValue, "the click picked nothing");
+            Assert.Equal(15, picked!.Value.FaceId); // the front view looks from +Z
+            Assert.Equal(40f, picked.Value.HitWorld.Z, 0.05f);
 
-        MeshPickInfo? picked = null;
-        adapter.Picked += info => picked = info;
-        var p = new Point(view.ClientSize.Width / 2 + 25, view.ClientSize.Height / 2 - 20);
-        RaiseMouse(view, "OnMouseDown", p);
-        RaiseMouse(view, "OnMouseUp", p);
-        Assert.True(picked.HasValue, "the click picked nothing");
-        Assert.Equal(15, picked!.Value.FaceId); // the front view looks from +Z
-        Assert.Equal(40f, picked.Value.HitWorld.Z, 0.05f);
+            log.Clear();
+            view.SetClipAxisPlane(MeshViewDirectX.ClipAxis.X, 10f);
+            view.Refresh();
+            Assert.True(log.Exists(l => l.StartsWith("pass=clip cap color pass")), "no pass=clip cap color pass");
+        });
+    }
 
-        log.Clear();
-        view.SetClipAxisPlane(MeshViewDirectX.ClipAxis.X, 10f);
-        view.Refresh();
-        Assert.True(log.Exists(l => l.StartsWith("pass=clip cap color pass")), "no pass=clip cap color pass");
-        form.Close();
+    [Fact]
+    public void OrthographicViewNarrowerThanTallShowsTheWholeWidth()
+    {
+        WithView(new Size(200, 400), TestBox.Verts, TestBox.Indices, BoxTriFaceIds, (adapter, view) =>
+        {
+            adapter.ToggleProjection();
+            Assert.True(adapter.IsOrthographic);
+
+            // From the front: the box's left and right sides.
+            foreach (float x in new[] { -10f, 30f })
+            {
+                Assert.True(view.TryProjectWorldToClient(new Vector3(x, 20, 40), out PointF p));
+                Assert.InRange(p.X, 0f, view.ClientSize.Width);
+            }
+        });
     }
 
     [Fact]
     public void NewMeshWhileTheOldOnesEdgesAreBuildingGetsItsOwnEdges()
     {
-        using var form = new Form { ClientSize = new Size(400, 320) };
-        using var adapter = new MeshViewDirectXAdapter();
-        var view = (MeshViewDirectX)adapter.ViewControl;
-        form.Controls.Add(view);
-        form.Show();
-        Application.DoEvents();
-        bool busy = false;
-        view.BusyChanged += b => busy = b;
-
         // A flat grid of 2 x 400 x 400 triangles, whose edge build takes a while.
         const int n = 400;
         var verts = new float[(n + 1) * (n + 1) * 3];
@@ -79,18 +77,19 @@ public class MeshViewDirectXTests
                 int v = y * (n + 1) + x;
                 indices.AddRange(new[] { v, v + 1, v + n + 2, v, v + n + 2, v + n + 1 });
             }
-        adapter.SetMesh(verts, indices.ToArray());
-        var sw = Stopwatch.StartNew();
-        while (view.GetDebugSnapshot().WorldBoundsDiagonal <= 0f && sw.ElapsedMilliseconds < 20000)
-            Application.DoEvents();
-        // The grid is in the view and its edges are being built.
-        adapter.SetMesh(TestBox.Verts, TestBox.Indices, BoxTriFaceIds);
-        do { Thread.Sleep(5); Application.DoEvents(); } while (busy && sw.ElapsedMilliseconds < 20000);
+        WithView(new Size(400, 320), verts, indices.ToArray(), null, (adapter, view) =>
+        {
+            // The grid is in the view and its edges are being built.
+            bool busy = true;
+            view.BusyChanged += b => busy = b;
+            adapter.SetMesh(TestBox.Verts, TestBox.Indices, BoxTriFaceIds);
+            var sw = Stopwatch.StartNew();
+            do { Thread.Sleep(5); Application.DoEvents(); } while (busy && sw.ElapsedMilliseconds < 20000);
 
-        var edges = (int[])typeof(MeshViewDirectX).GetField("_edgeIndices", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view)!;
-        Assert.Equal(24, edges.Length); // the box's 12 edges
-        Assert.All(edges, i => Assert.InRange(i, 0, 7));
-        form.Close();
+            var edges = (int[])typeof(MeshViewDirectX).GetField("_edgeIndices", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view)!;
+            Assert.Equal(24, edges.Length); // the box's 12 edges
+            Assert.All(edges, i => Assert.InRange(i, 0, 7));
+        });
     }
 
     [Fact]
@@ -144,6 +143,26 @@ public class MeshViewDirectXTests
         Assert.Equal(1, Cover(1.5f, 0.3f));  // in the wall
         Assert.Equal(2, Cover(0.3f, 0.2f));  // in the hole: outer and inner loop
         Assert.Equal(0, Cover(2.5f, 0.3f));  // outside
+    }
+
+    /// <summary>
+    /// Shows the adapter's view in a form of the size with the mesh, once the view has published
+    /// it: the bounds are built in the background and published on the UI thread.
+    /// </summary>
+    private static void WithView(Size size, float[] verts, int[] indices, int[]? triFaceIds, Action<MeshViewDirectXAdapter, MeshViewDirectX> body)
+    {
+        using var form = new Form { ClientSize = size };
+        using var adapter = new MeshViewDirectXAdapter();
+        var view = (MeshViewDirectX)adapter.ViewControl;
+        form.Controls.Add(view);
+        form.Show();
+        Application.DoEvents();
+        adapter.SetMesh(verts, indices, triFaceIds);
+        var sw = Stopwatch.StartNew();
+        while (view.GetDebugSnapshot().WorldBoundsDiagonal <= 0f && sw.ElapsedMilliseconds < 20000)
+            Application.DoEvents();
+        body(adapter, view);
+        form.Close();
     }
 
     /// <summary>A renderer on the stand-in device with the mesh uploaded as the view packs it.</summary>

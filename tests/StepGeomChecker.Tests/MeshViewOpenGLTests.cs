@@ -65,6 +65,21 @@ public class MeshViewOpenGLTests
     }
 
     [Fact]
+    public void OrthographicViewNarrowerThanTallShowsTheWholeWidth()
+    {
+        WithBoxView((adapter, view, pick) =>
+        {
+            adapter.ToggleProjection();
+            // From the front, the half-width is 1.2 x radius: a pixel 60% of the way from the centre
+            // to the left edge lies on the +Z face, near its left side at x = -10.
+            int w = view.ClientSize.Width, h = view.ClientSize.Height;
+            MeshPickInfo hit = pick(new Point((int)(0.2f * w), h / 2));
+            float ndcX = 2f * (int)(0.2f * w) / w - 1f;
+            Assert.Equal(10f + ndcX * 1.2f * BoxRadius, hit.HitWorld.X, 0.05f);
+        }, new Size(200, 400));
+    }
+
+    [Fact]
     public void NewMeshDropsThePickOfTheOldOne()
     {
         WithBoxView((adapter, view, pick) =>
@@ -85,9 +100,9 @@ public class MeshViewOpenGLTests
     /// Shows the adapter's view in a form with the box mesh, and gives the test a way to click a
     /// pixel (left press and release through the control's own mouse events) and get the pick.
     /// </summary>
-    private static void WithBoxView(Action<MeshViewOpenGLAdapter, Control, Func<Point, MeshPickInfo>> body)
+    private static void WithBoxView(Action<MeshViewOpenGLAdapter, Control, Func<Point, MeshPickInfo>> body, Size? size = null)
     {
-        using var form = new Form { ClientSize = new Size(400, 320) };
+        using var form = new Form { ClientSize = size ?? new Size(400, 320) };
         using var adapter = new MeshViewOpenGLAdapter();
         form.Controls.Add(adapter.ViewControl);
         form.Show();
