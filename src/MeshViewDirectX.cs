@@ -1071,7 +1071,8 @@ namespace StepGeomChecker
                 _pendingUploadMesh = true;
                 _pendingUploadEdges = true;
                 _preserveHighlightOnNextMeshUpload = false;
-                // A build still running is stale and leaves the flag to this call.
+                // A build still running is now stale and no longer clears the running flag, so
+                // this call does.
                 _meshBuildRunning = false;
                 Invalidate();
                 return;
