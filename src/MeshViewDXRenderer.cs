@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
@@ -9,7 +8,6 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using Vortice.Direct3D11.Debug;
 using PrimitiveTopology = Vortice.Direct3D.PrimitiveTopology;
 
 namespace StepGeomChecker
@@ -933,7 +931,7 @@ float4 BGPSMain(PSIn i) : SV_TARGET
             ctx.RSSetViewport(new Viewport(0, 0, width, height, 0.0f, 1.0f));
 
             const float BgR = 0.1176f, BgG = 0.1294f, BgB = 0.1529f;
-            ctx.ClearRenderTargetView(_rtv, new Vortice.Mathematics.Color4(BgR, BgG, BgB, 1.0f));
+            ctx.ClearRenderTargetView(_rtv, new Color4(BgR, BgG, BgB, 1.0f));
             ctx.ClearDepthStencilView(_dsv, DepthStencilClearFlags.Depth | DepthStencilClearFlags.Stencil, 1.0f, 0);
             DrawBackground(ctx);
 
