@@ -943,7 +943,7 @@ float4 BGPSMain(PSIn i) : SV_TARGET
 
             // Vertices are 6 floats, position then normal, making 24 bytes, which matches the
             // input layout offsets 0 and 12.
-            uint stride = (uint)(sizeof(float) * 6);
+            uint stride = sizeof(float) * 6;
             uint offset = 0;
 
             ctx.IASetInputLayout(_layout);
@@ -1007,12 +1007,11 @@ float4 BGPSMain(PSIn i) : SV_TARGET
                     ctx.OMSetBlendState(_blendAlpha, BlendZero);
                     LogPass("smoke backface color pass", "no-write/greater-equal", "alpha", "solid", "off",
                         twoSided ? "none" : "front", "none");
-                    CB cbBack = cb;
                     // Back surfaces get 45% of the requested opacity, so at alpha 0.6 they are
                     // blended at 0.27. This keeps the far side of the part dimmer than the near
                     // side.
                     float backAlpha = alpha * 0.45f;
-                    DrawBaseMeshPass(ctx, cbBack, _indexCount, WithAlpha(cb.Color, backAlpha), useLighting: true);
+                    DrawBaseMeshPass(ctx, cb, _indexCount, WithAlpha(cb.Color, backAlpha), useLighting: true);
                 }
                 if (IsPassEnabled(DebugRenderPassMask.SmokeFrontfaceColor))
                 {
@@ -1021,8 +1020,7 @@ float4 BGPSMain(PSIn i) : SV_TARGET
                     ctx.OMSetBlendState(_blendAlpha, BlendZero);
                     LogPass("smoke frontface color pass", "no-write/lequal", "alpha", "solid", "off",
                         twoSided ? "none" : "back", "none");
-                    CB cbFront = cb;
-                    DrawBaseMeshPass(ctx, cbFront, _indexCount, WithAlpha(cb.Color, alpha), useLighting: true);
+                    DrawBaseMeshPass(ctx, cb, _indexCount, WithAlpha(cb.Color, alpha), useLighting: true);
                 }
                 // The transparent branch leaves blend, depth and raster states changed. They are
                 // reset here so the cap and overlay passes that follow start from the opaque
@@ -1715,7 +1713,7 @@ float4 BGPSMain(PSIn i) : SV_TARGET
             // Worked numbers: with q = 0.01, a point at u = 1.234 maps to qx = 123. Values beyond
             // the int range are pinned to int.MaxValue or int.MinValue so the cast cannot
             // overflow.
-            double inv = 1.0 / Math.Max((double)q, 1e-30);
+            double inv = 1.0 / Math.Max(q, 1e-30);
 
             double fx = x * inv;
             double fy = y * inv;
@@ -1827,11 +1825,8 @@ float4 BGPSMain(PSIn i) : SV_TARGET
                 if (prevIndex < 0) prevIndex += ns.Count;
                 long prev = ns[prevIndex];
 
-                long nextFrom = to;
-                long nextTo = prev;
-
-                from = nextFrom;
-                to = nextTo;
+                from = to;
+                to = prev;
 
                 // back at the starting edge: the loop is closed
                 if (from == startFrom && to == startTo)
