@@ -1033,7 +1033,7 @@ float4 BGPSMain(PSIn i) : SV_TARGET
             // Cap 剖面（剖面开启且不是线框时绘制；Shaded 半透明时主体会通过 stencil 限制断面）
             if (!wire && ClipEnabled && _capVb != null && _capIb != null && _capIndexCount > 0)
             {
-                // 同平面 z-fight：给 cap 抬一层 depth bias；单侧 cap 不受 _twoSided 影响
+                // 同平面 z-fight：给 cap 抬一层 depth bias；单侧 cap 不受 twoSided 影响
                 ctx.RSSetState(_rsCapBias ?? _rsSolidCullNone);
 
                 ctx.IASetVertexBuffers(0, new[] { _capVb }, new[] { stride }, new[] { offset });
@@ -1362,8 +1362,8 @@ float4 BGPSMain(PSIn i) : SV_TARGET
             float epsOn = MathF.Max(1e-6f, diag * 1e-8f);
             double sx = 0.0, sy = 0.0, sz = 0.0;
             long pCount = 0;
-            float minX = float.MaxValue, maxX = float.MinValue;
-            float minY = float.MaxValue, maxY = float.MinValue;
+            float minU = float.MaxValue, maxU = float.MinValue;
+            float minV = float.MaxValue, maxV = float.MinValue;
             const int MaxLens = 8192;
             var lens = new List<float>(Math.Min(MaxLens, 2048));
 
@@ -1375,10 +1375,10 @@ float4 BGPSMain(PSIn i) : SV_TARGET
                 pCount++;
                 float pu = Vector3.Dot(u, p);
                 float pv = Vector3.Dot(v, p);
-                minX = MathF.Min(minX, pu);
-                maxX = MathF.Max(maxX, pu);
-                minY = MathF.Min(minY, pv);
-                maxY = MathF.Max(maxY, pv);
+                minU = MathF.Min(minU, pu);
+                maxU = MathF.Max(maxU, pu);
+                minV = MathF.Min(minV, pv);
+                maxV = MathF.Max(maxV, pv);
             }
 
             void Cross(Vector3 a, Vector3 b, float sa, float sb)
@@ -1431,8 +1431,8 @@ float4 BGPSMain(PSIn i) : SV_TARGET
             // The mean becomes the quantisation origin, keeping grid coordinates small.
             origin3 = new Vector3((float)(sx / pCount), (float)(sy / pCount), (float)(sz / pCount));
 
-            float spanU = minX <= maxX ? maxX - minX : 0.0f;
-            float spanV = minY <= maxY ? maxY - minY : 0.0f;
+            float spanU = minU <= maxU ? maxU - minU : 0.0f;
+            float spanV = minV <= maxV ? maxV - minV : 0.0f;
             uvSpan = MathF.Max(spanU, spanV);
             if (!float.IsFinite(uvSpan) || uvSpan <= 0.0f)
                 uvSpan = diag;
@@ -1587,9 +1587,9 @@ float4 BGPSMain(PSIn i) : SV_TARGET
                     {
                         long gkey = CellKey(gax + ox, gay + oy);
                         if (!grid.TryGetValue(gkey, out var bucket)) continue;
-                        for (int n2 = 0; n2 < bucket.Count; n2++)
+                        for (int j = 0; j < bucket.Count; j++)
                         {
-                            long kk = bucket[n2];
+                            long kk = bucket[j];
                             if (kk == ka) continue;
                             Vector2 pk = keyToP2[kk];
                             float d2 = Vector2.DistanceSquared(pa, pk);
@@ -1851,22 +1851,22 @@ float4 BGPSMain(PSIn i) : SV_TARGET
             }
 
             // 2) 按顺序旋转数组
-            var rotatedCw = new List<long>(n);
+            var forward = new List<long>(n);
             for (int i = 0; i < n; i++)
-                rotatedCw.Add(loop[(startIdx + i) % n]);
+                forward.Add(loop[(startIdx + i) % n]);
 
             // 3) 构建逆序 CCW 版本（保持起点不变），顺序一致
-            var rotatedCcw = new List<long>(n);
-            rotatedCcw.Add(rotatedCw[0]);
+            var backward = new List<long>(n);
+            backward.Add(forward[0]);
             for (int i = 1; i < n; i++)
-                rotatedCcw.Add(rotatedCw[n - i]);
+                backward.Add(forward[n - i]);
 
             for (int i = 0; i < n; i++)
             {
-                if (rotatedCw[i] < rotatedCcw[i]) return rotatedCw;
-                if (rotatedCw[i] > rotatedCcw[i]) return rotatedCcw;
+                if (forward[i] < backward[i]) return forward;
+                if (forward[i] > backward[i]) return backward;
             }
-            return rotatedCw;
+            return forward;
         }
 
         private static string LoopSignature(List<long> loop)
@@ -1978,14 +1978,14 @@ float4 BGPSMain(PSIn i) : SV_TARGET
                 bool clipped = false;
                 for (int k = 0; k < remaining.Count; k++)
                 {
-                    int ip = remaining[(k - 1 + remaining.Count) % remaining.Count];
-                    int ic = remaining[k];
-                    int in2 = remaining[(k + 1) % remaining.Count];
+                    int iPrev = remaining[(k - 1 + remaining.Count) % remaining.Count];
+                    int iCur = remaining[k];
+                    int iNext = remaining[(k + 1) % remaining.Count];
 
-                    if (!IsConvex(p[ip], p[ic], p[in2], ccw)) continue;
-                    if (AnyPointInTri(p, remaining, ip, ic, in2)) continue;
+                    if (!IsConvex(p[iPrev], p[iCur], p[iNext], ccw)) continue;
+                    if (AnyPointInTri(p, remaining, iPrev, iCur, iNext)) continue;
 
-                    tris.Add(ip); tris.Add(ic); tris.Add(in2);
+                    tris.Add(iPrev); tris.Add(iCur); tris.Add(iNext);
                     remaining.RemoveAt(k);
                     clipped = true;
                     break;
