@@ -1,5 +1,4 @@
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -36,7 +35,7 @@ namespace StepGeomChecker
         private float _clipOffsetWorld;
         private ClipAxis _clipAxisMode;
         public enum ClipAxis { X, Y, Z }
-        private Vector3 _lastHitWorld = System.Numerics.Vector3.Zero;
+        private Vector3 _lastHitWorld = Vector3.Zero;
         private float _lastHitDist;
         private int[] _treeSelFaceIds;
         private int[] _treeSelIndices;
@@ -722,7 +721,7 @@ namespace StepGeomChecker
 
         public MeshViewDirectX()
         {
-            BackColor = System.Drawing.Color.Black;
+            BackColor = Color.Black;
 
             // Opaque plus AllPaintingInWmPaint stop WinForms from erasing the background, since
             // D3D redraws the whole client area.
@@ -912,13 +911,13 @@ namespace StepGeomChecker
         {
             try
             {
-                var forceWarp = (System.Environment.GetEnvironmentVariable("STEPGEOMCHECKER_FORCE_WARP") ?? string.Empty).Trim();
+                var forceWarp = (Environment.GetEnvironmentVariable("STEPGEOMCHECKER_FORCE_WARP") ?? string.Empty).Trim();
                 if (forceWarp == "1")
                 {
                     return true;
                 }
 
-                var forceHardware = (System.Environment.GetEnvironmentVariable("STEPGEOMCHECKER_FORCE_HARDWARE") ?? string.Empty).Trim();
+                var forceHardware = (Environment.GetEnvironmentVariable("STEPGEOMCHECKER_FORCE_HARDWARE") ?? string.Empty).Trim();
                 if (forceHardware == "1")
                 {
                     return false;
@@ -1055,10 +1054,10 @@ namespace StepGeomChecker
         {
             // The incremented sequence number invalidates any build still running. Each stage
             // rechecks it, so only the newest SetMesh publishes its results.
-            int seq = System.Threading.Interlocked.Increment(ref _meshBuildSeq);
+            int seq = Interlocked.Increment(ref _meshBuildSeq);
             // An edge build still running works on the old indices: it is superseded the same
             // way, so it publishes nothing and the new mesh starts its own.
-            System.Threading.Interlocked.Increment(ref _edgeBuildSeq);
+            Interlocked.Increment(ref _edgeBuildSeq);
             _edgeBuildRunning = false;
 
             // Fewer than 3 floats or 3 indices count as no mesh. The pending flags make the next
@@ -1168,7 +1167,7 @@ namespace StepGeomChecker
             // mesh supersedes a running build (SetMesh), so it still gets its own edges.
             if (_edgeBuildRunning) return;
 
-            int seq = System.Threading.Interlocked.Increment(ref _edgeBuildSeq);
+            int seq = Interlocked.Increment(ref _edgeBuildSeq);
             _edgeBuildRunning = true;
             UI(() => SetBusy(true));
 
@@ -1902,21 +1901,21 @@ namespace StepGeomChecker
             Vector3 edge1 = b - a;
             Vector3 edge2 = c - a;
 
-            Vector3 pvec = System.Numerics.Vector3.Cross(rd, edge2);
-            float det = System.Numerics.Vector3.Dot(edge1, pvec);
+            Vector3 pvec = Vector3.Cross(rd, edge2);
+            float det = Vector3.Dot(edge1, pvec);
             if (MathF.Abs(det) < EPS) return false;
 
             float invDet = 1.0f / det;
 
             Vector3 tvec = ro - a;
-            u = System.Numerics.Vector3.Dot(tvec, pvec) * invDet;
+            u = Vector3.Dot(tvec, pvec) * invDet;
             if (u < 0f || u > 1f) return false;
 
             Vector3 qvec = Vector3.Cross(tvec, edge1);
-            v = System.Numerics.Vector3.Dot(rd, qvec) * invDet;
+            v = Vector3.Dot(rd, qvec) * invDet;
             if (v < 0f || (u + v) > 1f) return false;
 
-            t = System.Numerics.Vector3.Dot(edge2, qvec) * invDet;
+            t = Vector3.Dot(edge2, qvec) * invDet;
             return t > 0f;
         }
     }
