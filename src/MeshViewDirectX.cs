@@ -313,8 +313,7 @@ namespace StepGeomChecker
 
         public DebugSnapshot GetDebugSnapshot()
         {
-            ViewProjectionState state = BuildViewProjectionState();
-            return BuildDebugSnapshot(state);
+            return BuildDebugSnapshot(BuildViewProjectionState());
         }
 
         public void SetDebugRenderMask(MeshViewDXRenderer.DebugRenderPassMask mask)
@@ -662,7 +661,7 @@ namespace StepGeomChecker
                 _renderer.ClearHighlight();
             }
 
-            // ✅ 선택 패치/하이라이트 "정보"를 상위로 알려 clear
+            // 선택 패치/하이라이트 "정보"를 상위로 알려 clear
             Picked?.Invoke(null);
 
             Invalidate();
@@ -1595,29 +1594,29 @@ namespace StepGeomChecker
             }
 
             bool ok;
-            MeshViewDXRenderer.PickResult r0;
+            MeshViewDXRenderer.PickResult hit;
             if (_autoPickHighlightEnabled)
                 ok = _renderer.TryPickAndHighlight(pt.X, pt.Y, Math.Max(1, ClientSize.Width), Math.Max(1, ClientSize.Height),
-                                                   viewState.View, viewState.Proj, _twoSided, out r0);
+                                                   viewState.View, viewState.Proj, _twoSided, out hit);
             else
             {
                 ok = _renderer.TryPick(pt.X, pt.Y, Math.Max(1, ClientSize.Width), Math.Max(1, ClientSize.Height),
-                                       viewState.View, viewState.Proj, _twoSided, out r0);
+                                       viewState.View, viewState.Proj, _twoSided, out hit);
                 // With auto-highlight off, a hit also clears any highlight left over.
                 if (ok) _renderer.ClearHighlight();
             }
 
             if (ok)
             {
-                _pickedTri = r0.TriIndex;
-                _pickedFaceId = r0.FaceId;
-                _lastHitWorld = r0.Position;
-                _lastHitDist = r0.T;
+                _pickedTri = hit.TriIndex;
+                _pickedFaceId = hit.FaceId;
+                _lastHitWorld = hit.Position;
+                _lastHitDist = hit.T;
 
                 Picked?.Invoke(new MeshPickInfo(
-                    r0.FaceId, 0,
-                    r0.TriIndex, 0,
-                    r0.Position, r0.T
+                    hit.FaceId, 0,
+                    hit.TriIndex, 0,
+                    hit.Position, hit.T
                 ));
 
                 Invalidate();
@@ -1657,13 +1656,13 @@ namespace StepGeomChecker
             }
 
             bool ok = _renderer.TryPick(pt.X, pt.Y, Math.Max(1, ClientSize.Width), Math.Max(1, ClientSize.Height),
-                                        viewState.View, viewState.Proj, _twoSided, out var r0);
+                                        viewState.View, viewState.Proj, _twoSided, out var hit);
             if (!ok) return false;
 
             pick = new MeshPickInfo(
-                r0.FaceId, 0,
-                r0.TriIndex, 0,
-                r0.Position, r0.T
+                hit.FaceId, 0,
+                hit.TriIndex, 0,
+                hit.Position, hit.T
             );
             return true;
         }
