@@ -1870,7 +1870,7 @@ namespace StepGeomChecker
             depthSpan = MathF.Max(measuredSpan, MathF.Max(worldSpan * NearFarMinMarginRatioOfDiagonal, NearFarMinSpan));
             // The margin is the larger of 10% of the span, 1% of the diagonal and 0.05, so
             // silhouettes touching the box are not clipped by the near or far plane.
-            appliedMargin = MathF.Max(depthSpan * NearFarMarginRatio, MathF.Max(worldSpan * 0.01f, NearFarMinMarginAbs));
+            appliedMargin = MathF.Max(depthSpan * NearFarMarginRatio, MathF.Max(worldSpan * NearFarMinMarginRatioOfDiagonal, NearFarMinMarginAbs));
 
             // Near is kept at or above 0.01 because a zero or negative near plane is invalid for a
             // perspective projection; when the eye is inside the box the near plane simply stays
