@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
 
@@ -332,12 +331,12 @@ void main(){
             // uses the same test, so the smoke pass and the blended colour pass always switch
             // together.
             bool transparent = opacity < 0.999f;
-            bool wb = showWireOverlayInShaded && _edgeIndexCount > 0;
+            bool wireOverlay = showWireOverlayInShaded && _edgeIndexCount > 0;
 
             if (_uUseLighting >= 0) GL.Uniform1(_uUseLighting, 1);
 
 
-            if (wb)
+            if (wireOverlay)
             {
                 // Push filled faces slightly back before the wire pass so depth tie does not pull glass in front.
                 GL.Enable(EnableCap.PolygonOffsetFill);
