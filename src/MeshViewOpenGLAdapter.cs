@@ -1,5 +1,4 @@
 using System;
-using System.Numerics;
 using System.Windows.Forms;
 
 namespace StepGeomChecker
@@ -14,7 +13,7 @@ namespace StepGeomChecker
 
         public MeshViewOpenGLAdapter()
         {
-            _v = new MeshViewGL { Dock = System.Windows.Forms.DockStyle.Fill };
+            _v = new MeshViewGL { Dock = DockStyle.Fill };
         }
 
         public Control ViewControl => _v;
