@@ -197,13 +197,13 @@ namespace StepGeomChecker
                 }
 
                 var (view, proj) = ComputeViewProj();
-                // The light factor is inversely proportional to the model size. For example, a
+                // The smoke density is inversely proportional to the model size. For example, a
                 // radius of 4 gives 0.5.
-                float lightScale = _hasMesh ? (2.0f / MathF.Max(_boundsRadius, 0.001f)) : 0f;
+                float smokeDensity = _hasMesh ? (2.0f / MathF.Max(_boundsRadius, 0.001f)) : 0f;
 
                 // ★传入 twoSided 给渲染器做背面裁剪
                 _renderer.Render(view, proj, w, h, _isOrtho, 0.01f, 100000f,
-                                 _mode, _twoSided, _showEdges, _opacity, lightScale);
+                                 _mode, _twoSided, _showEdges, _opacity, smokeDensity);
 
                 SwapBuffers();
             }
@@ -368,19 +368,19 @@ namespace StepGeomChecker
             int[] sel = Array.Empty<int>();
             if (_pickedFaceId >= 0 && _triFaceIds != null)
             {
-                var list = new List<int>();
+                var faceIndices = new List<int>();
                 int triCount = _indices.Length / 3;
                 // Face selection gathers the three vertex indices of every triangle whose face id
                 // matches the picked one.
-                for (int t = 0; t < triCount; t++) if (_triFaceIds[t] == _pickedFaceId) { list.Add(_indices[t * 3 + 0]); list.Add(_indices[t * 3 + 1]); list.Add(_indices[t * 3 + 2]); }
-                sel = list.ToArray();
+                for (int t = 0; t < triCount; t++) if (_triFaceIds[t] == _pickedFaceId) { faceIndices.Add(_indices[t * 3 + 0]); faceIndices.Add(_indices[t * 3 + 1]); faceIndices.Add(_indices[t * 3 + 2]); }
+                sel = faceIndices.ToArray();
             }
             else if (_patchTris.Count > 0)
             {
-                int[] tmp = new int[_patchTris.Count * 3];
+                int[] patchIndices = new int[_patchTris.Count * 3];
                 int k = 0;
-                foreach (var t in _patchTris) { tmp[k++] = _indices[t * 3 + 0]; tmp[k++] = _indices[t * 3 + 1]; tmp[k++] = _indices[t * 3 + 2]; }
-                sel = tmp;
+                foreach (var t in _patchTris) { patchIndices[k++] = _indices[t * 3 + 0]; patchIndices[k++] = _indices[t * 3 + 1]; patchIndices[k++] = _indices[t * 3 + 2]; }
+                sel = patchIndices;
             }
             _renderer.UploadSelection(sel);
         }
