@@ -27,7 +27,7 @@ namespace StepGeomChecker
         private bool _showEdges = true;
         private float _opacity = 1.0f;
 
-        // ★新增：双面/背面裁剪 + 标准工程模式选项
+        // 双面/背面裁剪 + 标准工程模式选项
         private bool _twoSided = true;                // 默认双面渲染
         /// <summary>
         /// This is a dot-product margin, not an angle. It only applies to picking when TwoSided is
@@ -90,10 +90,10 @@ namespace StepGeomChecker
         // 兼容旧代码
         public bool ShowWireOverlayInShaded { get => _showEdges; set { _showEdges = value; Invalidate(); } }
 
-        // ★双面开关
+        // 双面开关
         public bool TwoSided { get => _twoSided; set { _twoSided = value; Invalidate(); } }
 
-        // ★背面裁剪 eps
+        // 背面裁剪 eps
         public float BackfaceCullEps { get => _backfaceCullEps; set => _backfaceCullEps = Math.Max(0f, value); }
 
         public bool IsOrthographic => _isOrtho;
@@ -201,7 +201,7 @@ namespace StepGeomChecker
                 // radius of 4 gives 0.5.
                 float smokeDensity = _hasMesh ? (2.0f / MathF.Max(_boundsRadius, 0.001f)) : 0f;
 
-                // ★传入 twoSided 给渲染器做背面裁剪
+                // 传入 twoSided 给渲染器做背面裁剪
                 _renderer.Render(view, proj, w, h, _isOrtho, 0.01f, 100000f,
                                  _mode, _twoSided, _showEdges, _opacity, smokeDensity);
 
@@ -674,7 +674,7 @@ namespace StepGeomChecker
             float cw = Math.Max(1, ClientSize.Width), ch = Math.Max(1, ClientSize.Height);
             float aspect = cw / ch;
 
-            // ★标准 CAD 工程视角相机
+            // 标准 CAD 工程视角相机
             var fwd = Vector3.Transform(-Vector3.UnitZ, _rot);
             var up = Vector3.Transform(Vector3.UnitY, _rot);
             // In orthographic projection the eye stays at least the fitted 2.2 × radius back, so
