@@ -197,21 +197,21 @@ public class MeshView : Control
 		_faceToTris = null;
 		if (_triFaceIds.Length == 0) return;
 
-		var tmp = new Dictionary<int, List<int>>();
+		var trisByFace = new Dictionary<int, List<int>>();
 		for (int tri = 0; tri < _triFaceIds.Length; tri++)
 		{
 			int fid = _triFaceIds[tri];
-			if (!tmp.TryGetValue(fid, out var list))
+			if (!trisByFace.TryGetValue(fid, out var list))
 			{
 				list = new List<int>(128);
-				tmp[fid] = list;
+				trisByFace[fid] = list;
 			}
 
 			list.Add(tri);
 		}
 
-		_faceToTris = new Dictionary<int, int[]>(tmp.Count);
-		foreach (var kv in tmp)
+		_faceToTris = new Dictionary<int, int[]>(trisByFace.Count);
+		foreach (var kv in trisByFace)
 			_faceToTris[kv.Key] = kv.Value.ToArray();
 	}
 
@@ -818,8 +818,8 @@ public class MeshView : Control
 
 			// The average view-space Z is used for painter's ordering; ascending sort draws most
 			// negative (farthest) first, so nearer triangles cover them.
-			float zc0 = (za + zb + zc) / 3f; // viewZ: чем более отрицательно — тем дальше, но для сортировки нам ок
-			items.Add((zc0, tri));
+			float zMean = (za + zb + zc) / 3f; // viewZ: чем более отрицательно — тем дальше, но для сортировки нам ок
+			items.Add((zMean, tri));
 		}
 
 		// “дальше рисуем” => от самого дальнего к ближайшему
@@ -1006,7 +1006,7 @@ public class MeshView : Control
 
 		// Points within 0.01 of the eye or behind it are rejected, so triangles crossing the near
 		// plane are skipped whole instead of clipped.
-		if (vV.Z > -0.01f)
+		if (vV.Z > -_near)
 		{
 			screen = default;
 			return false;
@@ -1054,10 +1054,9 @@ public class MeshView : Control
 		// With a picked face, both counts are the face's triangle count; otherwise the patch size
 		// is reported and the face count is 0.
 		int patchCount = (_pickedFaceId >= 0 && _pickedFaceTris.Length > 0) ? _pickedFaceTris.Length : _pickedPatchTris.Length;
-		int faceId = _pickedFaceId;
 		int faceTris = (_pickedFaceId >= 0 && _pickedFaceTris.Length > 0) ? _pickedFaceTris.Length : 0;
 
-		Picked?.Invoke(new PickInfo(tri, ia, ib, ic, _pickedHit, patchCount, faceId, faceTris, _pickedDist));
+		Picked?.Invoke(new PickInfo(tri, ia, ib, ic, _pickedHit, patchCount, _pickedFaceId, faceTris, _pickedDist));
 	}
 
 	private void ClearSelectionInternal(bool raiseEvent)
