@@ -319,7 +319,7 @@ internal static class MeasurementReportExporter
                 {
                     Start = new Vector3(segment.Points[i - 3], segment.Points[i - 2], segment.Points[i - 1]),
                     End = new Vector3(segment.Points[i], segment.Points[i + 1], segment.Points[i + 2]),
-                    Color = System.Drawing.ColorTranslator.FromHtml(segment.Color),
+                    Color = ColorTranslator.FromHtml(segment.Color),
                     Thickness = segment.Thickness,
                     LabelText = i == 3 && segment.LabelText.Length > 0 ? segment.LabelText : null
                 });
@@ -331,8 +331,8 @@ internal static class MeasurementReportExporter
             overlay.Points.Add(new PointMarker3D
             {
                 Position = new Vector3(marker.Position[0], marker.Position[1], marker.Position[2]),
-                FillColor = System.Drawing.ColorTranslator.FromHtml(marker.FillColor),
-                StrokeColor = System.Drawing.ColorTranslator.FromHtml(marker.StrokeColor),
+                FillColor = ColorTranslator.FromHtml(marker.FillColor),
+                StrokeColor = ColorTranslator.FromHtml(marker.StrokeColor),
                 RadiusPixels = marker.Radius
             });
         }
@@ -734,7 +734,7 @@ internal static class MeasurementReportExporter
         var faceSet = new HashSet<int>(faceIds);
         var seenVertices = new HashSet<int>();
         var candidates = new List<(Vector3 Point, Vector3 RadialDir, float RadialMm)>();
-        var normalSum = Vector3.Zero;
+        var radialSum = Vector3.Zero;
 
         for (var tri = 0; tri < triangleCount; tri++)
         {
@@ -770,7 +770,7 @@ internal static class MeasurementReportExporter
 
                 var radialLength = MathF.Sqrt(radialLengthSq);
                 var radial = radialVector / radialLength;
-                normalSum += radial;
+                radialSum += radial;
                 candidates.Add((point, radial, radialLength));
             }
         }
@@ -782,9 +782,9 @@ internal static class MeasurementReportExporter
 
         // For a full cylinder the radial directions cancel to about zero, and the nearest-radius
         // search below is used instead.
-        if (normalSum.LengthSquared() > 1e-8f)
+        if (radialSum.LengthSquared() > 1e-8f)
         {
-            radialDir = Vector3.Normalize(normalSum);
+            radialDir = Vector3.Normalize(radialSum);
             var bestIndex = 0;
             var bestScore = float.NegativeInfinity;
             for (var i = 0; i < candidates.Count; i++)
