@@ -201,9 +201,9 @@ internal sealed class MeasurementSession
                 int[] existingSecondary = existing.SecondaryFaceIds ?? Array.Empty<int>();
                 // Swapped sets count as the same measurement, because a distance from A to B
                 // equals one from B to A.
-                bool samePrimary = HaveSameFaceSet(existingPrimary, primary) && HaveSameFaceSet(existingSecondary, secondary);
+                bool sameSets = HaveSameFaceSet(existingPrimary, primary) && HaveSameFaceSet(existingSecondary, secondary);
                 bool swappedSets = HaveSameFaceSet(existingPrimary, secondary) && HaveSameFaceSet(existingSecondary, primary);
-                if (samePrimary || swappedSets)
+                if (sameSets || swappedSets)
                     return existing;
             }
             else if (kind == MeasurementDistanceKind.EdgeToEdge)
