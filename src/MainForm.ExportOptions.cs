@@ -1,12 +1,5 @@
-using OpenTK.Mathematics;
-using System.Buffers;
 using System.Diagnostics;
-using System.Numerics;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.IO;
-using System.Linq;
 using static StepBridgeNative;
 
 namespace StepGeomChecker

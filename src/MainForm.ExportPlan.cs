@@ -1,22 +1,11 @@
 using System;
-using System.IO; // File/Path.ChangeExtension, File.Delete, Path.GetExtension
-using System.Numerics; // Vector3
-using System.Diagnostics; // Stopwatch (for progress throttling)
-using System.Runtime.InteropServices;
+using System.IO; // Path, Directory
+using System.Diagnostics; // Process
 using System.Windows.Forms;
-using System.ComponentModel; // BackgroundWorker
 using System.Collections.Generic;
-using System.Globalization; // CultureInfo (numeric parsing)
 using System.Drawing;
-using System.Text.RegularExpressions; // Regex
 using System.Threading;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
-using System.Reflection; // GetEntryAssembly
-using System.Text.Json; // JsonSerializer (AppConfig.json)
-using ViewGLCtrl = OpenTK.GLControl.GLControl;
-using OpenTkCullFaceMode = OpenTK.Graphics.OpenGL4.CullFaceMode;
-using OpenTkVector3 = OpenTK.Mathematics.Vector3;
 
 namespace StepGeomChecker
 {

@@ -1,19 +1,11 @@
-using OpenTK.Graphics;
-using OpenTK.GLControl;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Linq;
 using System.Numerics;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
-using Color = System.Drawing.Color;
 using Font = System.Drawing.Font;
-using Point = System.Drawing.Point;
 using Control = System.Windows.Forms.Control;
 
 namespace StepGeomChecker;
