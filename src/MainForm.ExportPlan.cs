@@ -44,7 +44,7 @@ namespace StepGeomChecker
                 MinimizeBox = false,
                 MaximizeBox = false,
                 ShowInTaskbar = false,
-                ClientSize = new System.Drawing.Size(380, 190)
+                ClientSize = new Size(380, 190)
             };
     
             // Root layout

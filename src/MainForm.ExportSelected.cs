@@ -358,7 +358,7 @@ namespace StepGeomChecker
             Log($"[ExportSelectedParts] root={exportRoot} fmt={ext} parts={partIds.Length}");
 
             int ok = 0, ng = 0;
-            var logs = new System.Collections.Generic.List<string>(Math.Min(200, Math.Max(16, partIds.Length)));
+            var logs = new List<string>(Math.Min(200, Math.Max(16, partIds.Length)));
 
             try
             {
@@ -553,12 +553,11 @@ namespace StepGeomChecker
 
                     lock (_nativeLock)
                     {
-                        string outClean = outPath;
                         // All selected ids go to one native call that writes a single file, with
                         // the format taken from the output path's extension.
-                        int rc = StepBridgeNative.ExportPartsRcDirect(_shape!.Handle, partIds, outClean);
+                        int rc = StepBridgeNative.ExportPartsRcDirect(_shape!.Handle, partIds, outPath);
                         if (rc != 0)
-                            throw new Exception($"ExportPartsRc failed rc={rc} fmt={Path.GetExtension(outClean)} parts={partIds.Length} out={outClean}");
+                            throw new Exception($"ExportPartsRc failed rc={rc} fmt={Path.GetExtension(outPath)} parts={partIds.Length} out={outPath}");
                     }
                 }, token);
 
