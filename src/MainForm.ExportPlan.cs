@@ -227,26 +227,26 @@ namespace StepGeomChecker
             {
                 if (faceToPart is null || faceToPart.Count == 0) return null;
 
-                var tmp = new Dictionary<int, List<int>>();
+                var faceIdListsByPart = new Dictionary<int, List<int>>();
                 foreach (var kv in faceToPart)
                 {
                     int fi = kv.Key;
                     int pi = kv.Value;
                     if (fi < 0 || pi < 0) continue;
 
-                    if (!tmp.TryGetValue(pi, out var lst))
+                    if (!faceIdListsByPart.TryGetValue(pi, out var lst))
                     {
                         lst = new List<int>();
-                        tmp[pi] = lst;
+                        faceIdListsByPart[pi] = lst;
                     }
                     lst.Add(fi);
                 }
 
                 // As above, an empty result is returned as null.
-                if (tmp.Count <= 0) return null;
+                if (faceIdListsByPart.Count <= 0) return null;
 
-                Dictionary<int, int[]> outMap = new Dictionary<int, int[]>(tmp.Count);
-                foreach (var kv in tmp)
+                Dictionary<int, int[]> outMap = new Dictionary<int, int[]>(faceIdListsByPart.Count);
+                foreach (var kv in faceIdListsByPart)
                 {
                     var lst = kv.Value;
                     lst.Sort();
@@ -470,8 +470,8 @@ namespace StepGeomChecker
 
                     // The caller's planLine is used as the label here; a blank one falls back to
                     // "job{i}".
-                    var (outputPath, useASM, ids, label0) = jobs[i];
-                    string label = string.IsNullOrWhiteSpace(label0) ? $"job{i}" : label0;
+                    var (outputPath, useASM, ids, planLine) = jobs[i];
+                    string label = string.IsNullOrWhiteSpace(planLine) ? $"job{i}" : planLine;
 
                     // A job with no ids or no output path is counted as NG and logged, not thrown,
                     // so later jobs still run.

@@ -87,16 +87,16 @@ namespace StepGeomChecker
             try
             {
                 var dir = Path.GetDirectoryName(outPath) ?? Environment.CurrentDirectory;
-                var e2 = Path.GetExtension(outPath);
+                var outExt = Path.GetExtension(outPath);
                 // A name typed without an extension gets the format's extension, so the uniqueness
                 // check and the writer see the same final name.
-                if (string.IsNullOrWhiteSpace(e2)) e2 = ext;
+                if (string.IsNullOrWhiteSpace(outExt)) outExt = ext;
                 var name = Path.GetFileNameWithoutExtension(outPath);
 
                 // The set starts empty, so uniqueness is checked only against files already on
                 // disk, not against other names chosen in this call.
                 var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                outPath = EnsureUniquePath(dir, name, e2, used);
+                outPath = EnsureUniquePath(dir, name, outExt, used);
             }
             catch { }
 
@@ -123,10 +123,10 @@ namespace StepGeomChecker
                 {
                     if (fmt == ExportPartsFormat.Stl)
                     {
-                        var part = PrepareStlMeshPartsForExport(resolvedStlSettings, CancellationToken.None, out stlPrepSummary);
+                        var stlMesh = PrepareStlMeshPartsForExport(resolvedStlSettings, CancellationToken.None, out stlPrepSummary);
                         // STL is written from the prepared mesh and filtered to this part id. No
                         // native lock is taken because the native shape is not touched.
-                        WriteBinaryStlFromMeshParts(outPath, part, partId, CancellationToken.None, null);
+                        WriteBinaryStlFromMeshParts(outPath, stlMesh, partId, CancellationToken.None, null);
                     }
                     else
                     {
@@ -518,13 +518,13 @@ namespace StepGeomChecker
 
             try
             {
-                string dir2 = Path.GetDirectoryName(outPath) ?? Environment.CurrentDirectory;
-                string e2 = Path.GetExtension(outPath);
-                if (string.IsNullOrWhiteSpace(e2)) e2 = ext;
-                string name2 = Path.GetFileNameWithoutExtension(outPath);
-                var used2 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                string dir = Path.GetDirectoryName(outPath) ?? Environment.CurrentDirectory;
+                string outExt = Path.GetExtension(outPath);
+                if (string.IsNullOrWhiteSpace(outExt)) outExt = ext;
+                string name = Path.GetFileNameWithoutExtension(outPath);
+                var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // A fresh empty set, so only existing files on disk cause a rename.
-                outPath = EnsureUniquePath(dir2, name2, e2, used2);
+                outPath = EnsureUniquePath(dir, name, outExt, used);
             }
             catch { }
 
@@ -543,11 +543,11 @@ namespace StepGeomChecker
                     if (fmt == ExportPartsFormat.Stl)
                     {
                         var sw = Stopwatch.StartNew();
-                        var part = PrepareStlMeshPartsForExport(stlSettings, token, out stlPrepSummary);
+                        var stlMesh = PrepareStlMeshPartsForExport(stlSettings, token, out stlPrepSummary);
                         Log($"[STL] merged multi-part select: {partIds.Length} ids -> 1 file ({sw.Elapsed.TotalSeconds:F2}s): {outPath}");
                         // The selected parts' triangles go into one STL file (mended: the call passed
                         // part id -1, which wrote only the triangles that belong to no part).
-                        WriteBinaryStlFromMeshPartsMulti(outPath, part, partIds, token, null);
+                        WriteBinaryStlFromMeshPartsMulti(outPath, stlMesh, partIds, token, null);
                         return;
                     }
 

@@ -819,10 +819,10 @@ private void Browse()
 
       ApplyViewVisualOptions();
 
-      int a = (int)_numAngle.Value;
-      _meshView.PatchGrowAngleDeg = a;
+      int angleDeg = (int)_numAngle.Value;
+      _meshView.PatchGrowAngleDeg = angleDeg;
 
-      UpdateAngleLabel(a);
+      UpdateAngleLabel(angleDeg);
       ApplyClipToView();
       _meshView.FocusView();
 
