@@ -203,13 +203,13 @@ namespace StepGeomChecker
             var rbStd = new RadioButton
             {
                 AutoSize = true,
-                Text = $"標準 / Standard (偏差 deviation {StlStandardDeflectionMm:0.###} mm, 角度 angle {10.0:0.#} deg)",
+                Text = $"標準 / Standard (偏差 deviation {StlStandardDeflectionMm:0.###} mm, 角度 angle {StlStandardAngleDeg:0.#} deg)",
                 Location = new Point(16, 78)
             };
             var rbFine = new RadioButton
             {
                 AutoSize = true,
-                Text = $"高精細 / Fine (偏差 deviation {StlFineDeflectionMm:0.###} mm, 角度 angle {5.0:0.#} deg)",
+                Text = $"高精細 / Fine (偏差 deviation {StlFineDeflectionMm:0.###} mm, 角度 angle {StlFineAngleDeg:0.#} deg)",
                 Location = new Point(16, 108)
             };
 
@@ -339,9 +339,9 @@ namespace StepGeomChecker
             if (rbDraft.Checked)
                 return new StlExportSettings(false, StlDraftDeflectionMm, StlDraftAngleDeg, "draft");
             if (rbStd.Checked)
-                return new StlExportSettings(false, StlStandardDeflectionMm, 10.0, "standard");
+                return new StlExportSettings(false, StlStandardDeflectionMm, StlStandardAngleDeg, "standard");
             if (rbFine.Checked)
-                return new StlExportSettings(false, StlFineDeflectionMm, 5.0, "fine");
+                return new StlExportSettings(false, StlFineDeflectionMm, StlFineAngleDeg, "fine");
 
             // Custom is the fall-through case. Values are clamped again and reach the label as,
             // for example, "custom(0.03mm,10deg)".
