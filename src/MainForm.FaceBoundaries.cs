@@ -1,15 +1,9 @@
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO.Compression;
-using System.Linq;
 using System.Numerics;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using StepGeomChecker.Properties;
-using SharpGen.Runtime;
 
 namespace StepGeomChecker;
 

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Linq;
 using System.Numerics;
-using System.Text.Json;
 
 namespace StepGeomChecker;
 

@@ -1,19 +1,4 @@
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Linq;
 using System.Numerics;
-using System.Text.Json;
-using OpenTK.GLControl;
-using OpenTK.Graphics.OpenGL4;
-using OpenTK.Mathematics;
-using OpenTK.Windowing.Common;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
-using Vector3 = System.Numerics.Vector3;
-using Vector4 = System.Numerics.Vector4;
-using Point = System.Drawing.Point;
-using Size = System.Drawing.Size;
 
 namespace StepGeomChecker
 {

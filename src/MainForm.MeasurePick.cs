@@ -1,13 +1,9 @@
 using System;
-using System.Buffers.Binary;
-using System.Buffers;
 using System.Drawing;
 using System.Diagnostics;
 using System.Numerics;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
-using SysTask = System.Threading.Tasks.Task;
 
 namespace StepGeomChecker
 {
@@ -122,7 +118,7 @@ namespace StepGeomChecker
                 // The cylinder fit runs off the UI thread; everything after the await is back on
                 // the UI thread, so the form may have closed or measure mode may have been left
                 // meanwhile.
-                var resolved = await SysTask.Run(() => ResolveMeasureCylinderPick(p));
+                var resolved = await Task.Run(() => ResolveMeasureCylinderPick(p));
                 if (IsDisposed)
                 {
                     return;
@@ -254,7 +250,7 @@ namespace StepGeomChecker
             // UI thread may change.
             Vector3 firstPickPoint = _measureFirstPickPoint;
             Vector3 secondPickPoint = p.HitWorld;
-            var measured = await SysTask.Run(() => ResolveMeasureDistancePick(firstFaceId, p.FaceId, firstPickPoint, secondPickPoint));
+            var measured = await Task.Run(() => ResolveMeasureDistancePick(firstFaceId, p.FaceId, firstPickPoint, secondPickPoint));
             if (IsDisposed)
             {
                 return;
