@@ -45,20 +45,20 @@ public sealed partial class MainForm : Form
     /// Removes near-duplicate and collinear interior vertices from a closed planar outline. Inputs
     /// with fewer than 4 points come back unchanged, and null becomes an empty array.
     /// </summary>
-    private static System.Numerics.Vector3[] SimplifyPlanarLoop(System.Numerics.Vector3[] loopPoints, System.Numerics.Vector3 planeNormal)
+    private static Vector3[] SimplifyPlanarLoop(Vector3[] loopPoints, Vector3 planeNormal)
     {
         if (loopPoints == null || loopPoints.Length < 4)
-            return loopPoints ?? Array.Empty<System.Numerics.Vector3>();
+            return loopPoints ?? Array.Empty<Vector3>();
 
         // The basis vectors are not used below. A successful build only confirms that planeNormal
         // is usable; otherwise the loop is returned as given.
         if (!TryBuildPlaneBasis(planeNormal, out var axisU, out var axisV))
             return loopPoints;
 
-        var pts = new List<System.Numerics.Vector3>(loopPoints);
+        var pts = new List<Vector3>(loopPoints);
         // Closes the loop explicitly so the last real vertex has both a previous and a next
         // neighbour during the scan.
-        if (System.Numerics.Vector3.DistanceSquared(pts[0], pts[^1]) > 1e-8f)
+        if (Vector3.DistanceSquared(pts[0], pts[^1]) > 1e-8f)
             pts.Add(pts[0]);
 
         bool changed;
@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
                 outgoing /= outLen;
                 // Abs makes a vertex where the path doubles back count as collinear, the same as a
                 // straight pass-through. 0.9995 allows a bend of roughly 1.8 degrees.
-                float dot = Math.Abs(System.Numerics.Vector3.Dot(incoming, outgoing));
+                float dot = Math.Abs(Vector3.Dot(incoming, outgoing));
                 bool collinear = dot >= 0.9995f;
 
                 // The bend angle alone is not enough on long segments. The vertex must also lie
@@ -109,7 +109,7 @@ public sealed partial class MainForm : Form
         while (changed && pts.Count >= 4);
 
         // Closes the loop again in case removals left the endpoints apart.
-        if (pts.Count >= 2 && System.Numerics.Vector3.DistanceSquared(pts[0], pts[^1]) > 1e-8f)
+        if (pts.Count >= 2 && Vector3.DistanceSquared(pts[0], pts[^1]) > 1e-8f)
             pts.Add(pts[0]);
 
         return pts.ToArray();
@@ -120,15 +120,15 @@ public sealed partial class MainForm : Form
     /// segments) × (B segments). Each polyline needs at least 2 points.
     /// </summary>
     private bool TryMeasureEdgeDistance(
-        System.Numerics.Vector3[] edgePolylineA,
-        System.Numerics.Vector3[] edgePolylineB,
+        Vector3[] edgePolylineA,
+        Vector3[] edgePolylineB,
         out float distanceMm,
-        out System.Numerics.Vector3 pointA,
-        out System.Numerics.Vector3 pointB)
+        out Vector3 pointA,
+        out Vector3 pointB)
     {
         distanceMm = 0f;
-        pointA = System.Numerics.Vector3.Zero;
-        pointB = System.Numerics.Vector3.Zero;
+        pointA = Vector3.Zero;
+        pointB = Vector3.Zero;
 
         if (edgePolylineA == null || edgePolylineA.Length < 2 ||
             edgePolylineB == null || edgePolylineB.Length < 2)
@@ -136,8 +136,8 @@ public sealed partial class MainForm : Form
 
         bool found = false;
         float bestDistance = float.MaxValue;
-        var bestA = System.Numerics.Vector3.Zero;
-        var bestB = System.Numerics.Vector3.Zero;
+        var bestA = Vector3.Zero;
+        var bestB = Vector3.Zero;
 
         for (int ia = 1; ia < edgePolylineA.Length; ia++)
         {
@@ -175,32 +175,32 @@ public sealed partial class MainForm : Form
     /// Degenerate segments are treated as points.
     /// </summary>
     private bool TryMeasureStraightEdgeDistance(
-        System.Numerics.Vector3 edgeStartA,
-        System.Numerics.Vector3 edgeEndA,
-        System.Numerics.Vector3 edgeStartB,
-        System.Numerics.Vector3 edgeEndB,
+        Vector3 edgeStartA,
+        Vector3 edgeEndA,
+        Vector3 edgeStartB,
+        Vector3 edgeEndB,
         out float distanceMm,
-        out System.Numerics.Vector3 pointA,
-        out System.Numerics.Vector3 pointB)
+        out Vector3 pointA,
+        out Vector3 pointB)
     {
         distanceMm = 0f;
-        pointA = System.Numerics.Vector3.Zero;
-        pointB = System.Numerics.Vector3.Zero;
+        pointA = Vector3.Zero;
+        pointB = Vector3.Zero;
 
         var d1 = edgeEndA - edgeStartA;
         var d2 = edgeEndB - edgeStartB;
         var r = edgeStartA - edgeStartB;
 
-        float a = System.Numerics.Vector3.Dot(d1, d1);
-        float e = System.Numerics.Vector3.Dot(d2, d2);
-        float f = System.Numerics.Vector3.Dot(d2, r);
+        float a = Vector3.Dot(d1, d1);
+        float e = Vector3.Dot(d2, d2);
+        float f = Vector3.Dot(d2, r);
 
         // Both segments are points, so the answer is simply their separation.
         if (a <= 1e-8f && e <= 1e-8f)
         {
             pointA = edgeStartA;
             pointB = edgeStartB;
-            distanceMm = System.Numerics.Vector3.Distance(pointA, pointB);
+            distanceMm = Vector3.Distance(pointA, pointB);
             return true;
         }
 
@@ -214,7 +214,7 @@ public sealed partial class MainForm : Form
         }
         else
         {
-            float c = System.Numerics.Vector3.Dot(d1, r);
+            float c = Vector3.Dot(d1, r);
             if (e <= 1e-8f)
             {
                 t = 0f;
@@ -222,7 +222,7 @@ public sealed partial class MainForm : Form
             }
             else
             {
-                float b = System.Numerics.Vector3.Dot(d1, d2);
+                float b = Vector3.Dot(d1, d2);
                 float denom = a * e - b * b;
                 // A zero denominator means the segments are parallel. Any s gives the same line
                 // distance, so s is fixed at 0 and t alone is solved below.
@@ -250,7 +250,7 @@ public sealed partial class MainForm : Form
         // s and t are both in [0,1] here, so the two points always lie on their segments.
         pointA = edgeStartA + d1 * s;
         pointB = edgeStartB + d2 * t;
-        distanceMm = System.Numerics.Vector3.Distance(pointA, pointB);
+        distanceMm = Vector3.Distance(pointA, pointB);
         return true;
     }
 
@@ -258,7 +258,7 @@ public sealed partial class MainForm : Form
     /// Measures in screen pixels (squared) against the projected polyline. A segment is skipped if
     /// either end fails to project. Returns float.MaxValue when no segment projects.
     /// </summary>
-    private float DistancePointToPolylineSquared(MeshViewDirectX dx, System.Drawing.PointF point, System.Numerics.Vector3[] polyline)
+    private float DistancePointToPolylineSquared(MeshViewDirectX dx, PointF point, Vector3[] polyline)
     {
         if (dx == null || polyline == null || polyline.Length < 2)
             return float.MaxValue;
@@ -279,22 +279,22 @@ public sealed partial class MainForm : Form
         return best;
     }
 
-    private static float DistancePointToSegmentSquared(System.Numerics.Vector3 point, System.Numerics.Vector3 segA, System.Numerics.Vector3 segB)
+    private static float DistancePointToSegmentSquared(Vector3 point, Vector3 segA, Vector3 segB)
     {
         var seg = segB - segA;
         float segLenSq = seg.LengthSquared();
         // A degenerate segment falls back to the distance from its start point, which avoids
         // dividing by zero.
         if (segLenSq <= 1e-12f)
-            return System.Numerics.Vector3.DistanceSquared(point, segA);
+            return Vector3.DistanceSquared(point, segA);
 
-        float t = System.Numerics.Vector3.Dot(point - segA, seg) / segLenSq;
+        float t = Vector3.Dot(point - segA, seg) / segLenSq;
         t = Math.Clamp(t, 0f, 1f);
         var proj = segA + seg * t;
-        return System.Numerics.Vector3.DistanceSquared(point, proj);
+        return Vector3.DistanceSquared(point, proj);
     }
 
-    private static float DistancePointToSegmentSquared(System.Drawing.PointF point, System.Drawing.PointF segA, System.Drawing.PointF segB)
+    private static float DistancePointToSegmentSquared(PointF point, PointF segA, PointF segB)
     {
         float vx = segB.X - segA.X;
         float vy = segB.Y - segA.Y;
@@ -323,15 +323,15 @@ public sealed partial class MainForm : Form
         int faceIdA,
         int faceIdB,
         float straightDistanceMm,
-        System.Numerics.Vector3 straightPointA,
+        Vector3 straightPointA,
         float distinctTolerance,
         out float normalDistanceMm,
-        out System.Numerics.Vector3 normalPointA,
-        out System.Numerics.Vector3 normalPointB)
+        out Vector3 normalPointA,
+        out Vector3 normalPointB)
     {
         normalDistanceMm = 0f;
-        normalPointA = System.Numerics.Vector3.Zero;
-        normalPointB = System.Numerics.Vector3.Zero;
+        normalPointA = Vector3.Zero;
+        normalPointB = Vector3.Zero;
 
         if (!TryEstimateFaceRepresentativePlane(faceIdA, out var normalA, out var centroidA, out float planarErrorA, out float spreadA))
             return false;
@@ -343,9 +343,9 @@ public sealed partial class MainForm : Form
         bool bothPlanar = planarErrorA <= 0.0015f && planarErrorB <= 0.0015f;
         // A dot product of 0.985 allows about 10 degrees between the normals, in either
         // orientation.
-        bool parallel = MathF.Abs(System.Numerics.Vector3.Dot(normalA, normalB)) >= 0.985f;
-        float forwardOffset = MathF.Abs(System.Numerics.Vector3.Dot(centroidB - centroidA, normalA));
-        float reverseOffset = MathF.Abs(System.Numerics.Vector3.Dot(centroidA - centroidB, normalB));
+        bool parallel = MathF.Abs(Vector3.Dot(normalA, normalB)) >= 0.985f;
+        float forwardOffset = MathF.Abs(Vector3.Dot(centroidB - centroidA, normalA));
+        float reverseOffset = MathF.Abs(Vector3.Dot(centroidA - centroidB, normalB));
         // Averages the projections onto both normals so that a slight tilt of one normal does not
         // bias the offset.
         float planeOffset = (forwardOffset + reverseOffset) * 0.5f;
@@ -364,12 +364,12 @@ public sealed partial class MainForm : Form
 
         var shortNormal = normalA;
         // Orients the normal from A toward B so that end lands on B's side.
-        if (System.Numerics.Vector3.Dot(centroidB - centroidA, shortNormal) < 0f)
+        if (Vector3.Dot(centroidB - centroidA, shortNormal) < 0f)
             shortNormal = -shortNormal;
 
         // Drops straightPointA onto plane A (through centroidA), then steps planeOffset along the
         // normal to reach B.
-        var start = straightPointA - System.Numerics.Vector3.Dot(straightPointA - centroidA, shortNormal) * shortNormal;
+        var start = straightPointA - Vector3.Dot(straightPointA - centroidA, shortNormal) * shortNormal;
         var end = start + shortNormal * planeOffset;
         normalDistanceMm = planeOffset;
         normalPointA = start;
@@ -385,15 +385,15 @@ public sealed partial class MainForm : Form
     private bool TryMeasureParallelPlanarFaceDistanceFromPickPoints(
         int faceIdA,
         int faceIdB,
-        System.Numerics.Vector3 pickPointA,
-        System.Numerics.Vector3 pickPointB,
+        Vector3 pickPointA,
+        Vector3 pickPointB,
         out float distanceMm,
-        out System.Numerics.Vector3 pointA,
-        out System.Numerics.Vector3 pointB)
+        out Vector3 pointA,
+        out Vector3 pointB)
     {
         distanceMm = 0f;
-        pointA = System.Numerics.Vector3.Zero;
-        pointB = System.Numerics.Vector3.Zero;
+        pointA = Vector3.Zero;
+        pointB = Vector3.Zero;
 
         if (!TryEstimateFaceRepresentativePlane(faceIdA, out var normalA, out var centroidA, out float planarErrorA, out float spreadA))
             return false;
@@ -401,19 +401,19 @@ public sealed partial class MainForm : Form
             return false;
 
         bool bothPlanar = planarErrorA <= 0.003f && planarErrorB <= 0.003f;
-        bool parallel = MathF.Abs(System.Numerics.Vector3.Dot(normalA, normalB)) >= 0.985f;
+        bool parallel = MathF.Abs(Vector3.Dot(normalA, normalB)) >= 0.985f;
         if (!(bothPlanar && parallel))
             return false;
 
-        float forwardOffset = MathF.Abs(System.Numerics.Vector3.Dot(centroidB - centroidA, normalA));
-        float reverseOffset = MathF.Abs(System.Numerics.Vector3.Dot(centroidA - centroidB, normalB));
+        float forwardOffset = MathF.Abs(Vector3.Dot(centroidB - centroidA, normalA));
+        float reverseOffset = MathF.Abs(Vector3.Dot(centroidA - centroidB, normalB));
         float offset = (forwardOffset + reverseOffset) * 0.5f;
         float meaningfulOffsetThreshold = MathF.Max(MathF.Max(spreadA, spreadB) * ClipMinMargin, ClipMarginRatio);
         if (!(offset > meaningfulOffsetThreshold))
             return false;
 
         var fullPlaneNormal = normalA;
-        if (System.Numerics.Vector3.Dot(centroidB - centroidA, fullPlaneNormal) < 0f)
+        if (Vector3.Dot(centroidB - centroidA, fullPlaneNormal) < 0f)
             fullPlaneNormal = -fullPlaneNormal;
 
         // These tolerances scale with part size, with floors for small faces. For example, spread
@@ -463,19 +463,19 @@ public sealed partial class MainForm : Form
     /// then up to extraSampleCount mesh samples nearest the pick point. Points within 0.001 of one
     /// already kept are dropped.
     /// </summary>
-    private System.Numerics.Vector3[] CollectPlanarDistanceSamplePoints(
+    private Vector3[] CollectPlanarDistanceSamplePoints(
         int faceId,
-        System.Numerics.Vector3 preferredPoint,
-        System.Numerics.Vector3 centroid,
+        Vector3 preferredPoint,
+        Vector3 centroid,
         int extraSampleCount)
     {
-        var points = new List<System.Numerics.Vector3>(3 + Math.Max(extraSampleCount, 0));
+        var points = new List<Vector3>(3 + Math.Max(extraSampleCount, 0));
 
-        void AddPoint(System.Numerics.Vector3 point)
+        void AddPoint(Vector3 point)
         {
             for (int i = 0; i < points.Count; i++)
             {
-                if (System.Numerics.Vector3.DistanceSquared(points[i], point) <= 1e-6f)
+                if (Vector3.DistanceSquared(points[i], point) <= 1e-6f)
                     return;
             }
 
@@ -498,7 +498,7 @@ public sealed partial class MainForm : Form
     /// Returns true if the point lies on any triangle tagged faceId, within the given tolerances.
     /// Returns false if the mesh is missing or TriFaceIds is shorter than the triangle count.
     /// </summary>
-    private bool IsPointInsideFaceMesh(int faceId, System.Numerics.Vector3 point, float planeTolerance, float edgeTolerance)
+    private bool IsPointInsideFaceMesh(int faceId, Vector3 point, float planeTolerance, float edgeTolerance)
     {
         if (_meshParts == null)
             return false;
@@ -535,32 +535,32 @@ public sealed partial class MainForm : Form
     }
 
     private bool IsPointInsideTriangleMesh(
-        System.Numerics.Vector3 a,
-        System.Numerics.Vector3 b,
-        System.Numerics.Vector3 c,
-        System.Numerics.Vector3 point,
+        Vector3 a,
+        Vector3 b,
+        Vector3 c,
+        Vector3 point,
         float planeTolerance,
         float edgeTolerance)
     {
         var ab = b - a;
         var ac = c - a;
         var ap = point - a;
-        var normal = System.Numerics.Vector3.Cross(ab, ac);
+        var normal = Vector3.Cross(ab, ac);
         float normalLenSq = normal.LengthSquared();
         // A near-zero cross product means a sliver or degenerate triangle, which has no usable
         // plane.
         if (normalLenSq <= 1e-10f)
             return false;
 
-        float planeDistance = MathF.Abs(System.Numerics.Vector3.Dot(ap, normal)) / MathF.Sqrt(normalLenSq);
+        float planeDistance = MathF.Abs(Vector3.Dot(ap, normal)) / MathF.Sqrt(normalLenSq);
         if (planeDistance > planeTolerance)
             return false;
 
-        float dot00 = System.Numerics.Vector3.Dot(ab, ab);
-        float dot01 = System.Numerics.Vector3.Dot(ab, ac);
-        float dot11 = System.Numerics.Vector3.Dot(ac, ac);
-        float dot20 = System.Numerics.Vector3.Dot(ap, ab);
-        float dot21 = System.Numerics.Vector3.Dot(ap, ac);
+        float dot00 = Vector3.Dot(ab, ab);
+        float dot01 = Vector3.Dot(ab, ac);
+        float dot11 = Vector3.Dot(ac, ac);
+        float dot20 = Vector3.Dot(ap, ab);
+        float dot21 = Vector3.Dot(ap, ac);
         float denom = dot00 * dot11 - dot01 * dot01;
         if (MathF.Abs(denom) <= 1e-10f)
             return false;
@@ -594,25 +594,25 @@ public sealed partial class MainForm : Form
         int faceIdA,
         int faceIdB,
         float straightDistanceMm,
-        System.Numerics.Vector3 straightPointA,
-        System.Numerics.Vector3 straightPointB,
+        Vector3 straightPointA,
+        Vector3 straightPointB,
         float distinctTolerance,
         int sampleBudgetA,
         int sampleBudgetB,
         out float normalDistanceMm,
-        out System.Numerics.Vector3 normalPointA,
-        out System.Numerics.Vector3 normalPointB)
+        out Vector3 normalPointA,
+        out Vector3 normalPointB)
     {
         normalDistanceMm = 0f;
-        normalPointA = System.Numerics.Vector3.Zero;
-        normalPointB = System.Numerics.Vector3.Zero;
+        normalPointA = Vector3.Zero;
+        normalPointB = Vector3.Zero;
 
         bool found = false;
         float bestDistance = float.MaxValue;
-        var bestA = System.Numerics.Vector3.Zero;
-        var bestB = System.Numerics.Vector3.Zero;
+        var bestA = Vector3.Zero;
+        var bestB = Vector3.Zero;
 
-        void ConsiderCandidate(System.Numerics.Vector3 startPoint, System.Numerics.Vector3 endPoint, float candidateDistance)
+        void ConsiderCandidate(Vector3 startPoint, Vector3 endPoint, float candidateDistance)
         {
             // The negated comparison also rejects NaN.
             if (!(candidateDistance > 0f))
@@ -657,9 +657,9 @@ public sealed partial class MainForm : Form
         return true;
     }
 
-    private static System.Numerics.Vector3 ProjectPointToPlane(System.Numerics.Vector3 point, System.Numerics.Vector3 planePoint, System.Numerics.Vector3 planeNormal)
+    private static Vector3 ProjectPointToPlane(Vector3 point, Vector3 planePoint, Vector3 planeNormal)
     {
-        return point - System.Numerics.Vector3.Dot(point - planePoint, planeNormal) * planeNormal;
+        return point - Vector3.Dot(point - planePoint, planeNormal) * planeNormal;
     }
 
     private bool TryGetNormalRaySampleBudgets(
@@ -734,9 +734,9 @@ public sealed partial class MainForm : Form
     /// Uses the fitted plane normal for flat faces. Otherwise it uses the normal of the triangle
     /// whose centroid is nearest nearPoint, with its sign taken from winding order.
     /// </summary>
-    private bool TryEstimateFaceNormalNearPoint(int faceId, System.Numerics.Vector3 nearPoint, out System.Numerics.Vector3 normal)
+    private bool TryEstimateFaceNormalNearPoint(int faceId, Vector3 nearPoint, out Vector3 normal)
     {
-        normal = System.Numerics.Vector3.Zero;
+        normal = Vector3.Zero;
         if (TryEstimateFaceRepresentativePlane(faceId, out var planeNormal, out _, out float planarError, out _) && planarError <= 0.0015f)
         {
             normal = planeNormal;
@@ -772,14 +772,14 @@ public sealed partial class MainForm : Form
                 continue;
             }
 
-            var cross = System.Numerics.Vector3.Cross(b - a, c - a);
+            var cross = Vector3.Cross(b - a, c - a);
             float len = cross.Length();
             if (len <= 1e-8f)
                 continue;
 
             var n = cross / len;
             var centroid = (a + b + c) / 3f;
-            float d2 = System.Numerics.Vector3.DistanceSquared(centroid, nearPoint);
+            float d2 = Vector3.DistanceSquared(centroid, nearPoint);
             if (!found || d2 < bestDist)
             {
                 found = true;
@@ -795,14 +795,14 @@ public sealed partial class MainForm : Form
     /// Returns at most maxSamples (point, unit normal) pairs. The entries nearest preferredPoint
     /// fill half the budget, and the rest are spread evenly over the remaining samples.
     /// </summary>
-    private List<(System.Numerics.Vector3 point, System.Numerics.Vector3 normal)> CollectFaceNormalSampleCandidates(
+    private List<(Vector3 point, Vector3 normal)> CollectFaceNormalSampleCandidates(
         int faceId,
-        System.Numerics.Vector3 preferredPoint,
+        Vector3 preferredPoint,
         int maxSamples)
     {
-        var samples = new List<(System.Numerics.Vector3 point, System.Numerics.Vector3 normal, float score)>(Math.Max(8, maxSamples));
+        var samples = new List<(Vector3 point, Vector3 normal, float score)>(Math.Max(8, maxSamples));
 
-        void AddSample(System.Numerics.Vector3 point, System.Numerics.Vector3 normal, float score)
+        void AddSample(Vector3 point, Vector3 normal, float score)
         {
             float normalLen = normal.Length();
             if (normalLen <= 1e-8f)
@@ -828,7 +828,7 @@ public sealed partial class MainForm : Form
         if (triFaceIds.Length < triCount)
             return samples.Select(static s => (s.point, s.normal)).ToList();
 
-        var baseNormal = System.Numerics.Vector3.Zero;
+        var baseNormal = Vector3.Zero;
         bool hasBaseNormal = false;
         if (TryEstimateFaceRepresentativePlane(faceId, out var representativeNormal, out _, out _, out _))
         {
@@ -849,7 +849,7 @@ public sealed partial class MainForm : Form
                 continue;
             }
 
-            var cross = System.Numerics.Vector3.Cross(b - a, c - a);
+            var cross = Vector3.Cross(b - a, c - a);
             float len = cross.Length();
             if (len <= 1e-8f)
                 continue;
@@ -857,25 +857,25 @@ public sealed partial class MainForm : Form
             var normal = cross / len;
             // Flips triangle normals to agree with the representative normal, so rays from one
             // face all point the same way despite mixed winding.
-            if (hasBaseNormal && System.Numerics.Vector3.Dot(normal, baseNormal) < 0f)
+            if (hasBaseNormal && Vector3.Dot(normal, baseNormal) < 0f)
                 normal = -normal;
 
             var centroid = (a + b + c) / 3f;
-            AddSample(centroid, normal, System.Numerics.Vector3.DistanceSquared(centroid, preferredPoint));
+            AddSample(centroid, normal, Vector3.DistanceSquared(centroid, preferredPoint));
 
             var sampleA = a * 0.7f + b * 0.15f + c * 0.15f;
             var sampleB = a * 0.15f + b * 0.7f + c * 0.15f;
             var sampleC = a * 0.15f + b * 0.15f + c * 0.7f;
             // The small offsets break ties so that the vertex-biased samples of a triangle sort
             // after its centroid, in a fixed order.
-            AddSample(sampleA, normal, System.Numerics.Vector3.DistanceSquared(sampleA, preferredPoint) + 1e-4f);
-            AddSample(sampleB, normal, System.Numerics.Vector3.DistanceSquared(sampleB, preferredPoint) + 2e-4f);
-            AddSample(sampleC, normal, System.Numerics.Vector3.DistanceSquared(sampleC, preferredPoint) + 3e-4f);
+            AddSample(sampleA, normal, Vector3.DistanceSquared(sampleA, preferredPoint) + 1e-4f);
+            AddSample(sampleB, normal, Vector3.DistanceSquared(sampleB, preferredPoint) + 2e-4f);
+            AddSample(sampleC, normal, Vector3.DistanceSquared(sampleC, preferredPoint) + 3e-4f);
         }
 
         samples.Sort((a, b) => a.score.CompareTo(b.score));
 
-        var selected = new List<(System.Numerics.Vector3 point, System.Numerics.Vector3 normal)>(Math.Min(samples.Count, maxSamples));
+        var selected = new List<(Vector3 point, Vector3 normal)>(Math.Min(samples.Count, maxSamples));
         if (samples.Count <= maxSamples)
         {
             for (int i = 0; i < samples.Count; i++)
@@ -909,15 +909,15 @@ public sealed partial class MainForm : Form
     /// on targetFaceId, or on any face other than the source when targetFaceId is negative.
     /// </summary>
     private bool TryMeasureRayToTargetFace(
-        System.Numerics.Vector3 startPoint,
-        System.Numerics.Vector3 normal,
+        Vector3 startPoint,
+        Vector3 normal,
         int sourceFaceId,
         int targetFaceId,
         out float distanceMm,
-        out System.Numerics.Vector3 hitPoint)
+        out Vector3 hitPoint)
     {
         distanceMm = 0f;
-        hitPoint = System.Numerics.Vector3.Zero;
+        hitPoint = Vector3.Zero;
 
         // Native calls are skipped while the native layer reports busy.
         if (_shape == null || _nativeBusy)
@@ -937,14 +937,14 @@ public sealed partial class MainForm : Form
 
         return TryRaycast(-direction, out distanceMm, out hitPoint);
 
-        bool TryRaycast(System.Numerics.Vector3 rayDirection, out float rayDistance, out System.Numerics.Vector3 rayHitPoint)
+        bool TryRaycast(Vector3 rayDirection, out float rayDistance, out Vector3 rayHitPoint)
         {
             rayDistance = 0f;
-            rayHitPoint = System.Numerics.Vector3.Zero;
+            rayHitPoint = Vector3.Zero;
             if (!StepBridgeNative.TryGetBBox(_shape, out var bboxMin, out var bboxMax))
                 return false;
 
-            float bboxDiag = System.Numerics.Vector3.Distance(bboxMin, bboxMax);
+            float bboxDiag = Vector3.Distance(bboxMin, bboxMax);
             // The ray length is twice the bounding-box diagonal, with a floor of 64, so it can
             // cross the whole part.
             float maxRayDistance = MathF.Max(bboxDiag * 2f, 64f);

@@ -570,8 +570,8 @@ namespace StepGeomChecker
                 Vector3 off = dir * scale;
                 // Part vertex ranges are clamped to the array so a bad range shifts fewer vertices
                 // instead of throwing.
-                int vs = System.Math.Clamp(pr.VertexStart, 0, outV.Length / 3);
-                int ve = System.Math.Clamp(pr.VertexStart + pr.VertexCount, 0, outV.Length / 3);
+                int vs = Math.Clamp(pr.VertexStart, 0, outV.Length / 3);
+                int ve = Math.Clamp(pr.VertexStart + pr.VertexCount, 0, outV.Length / 3);
                 for (int vi = vs; vi < ve; vi++)
                 {
                     int j = vi * 3;
