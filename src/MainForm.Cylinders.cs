@@ -161,23 +161,23 @@ public sealed partial class MainForm : Form
         int[] probeCandidates = CollectCoaxialProbeCandidates(seedFaceId, seedTriIndex, seedPartId, 192);
         if (probeCandidates.Length == 0)
         {
-            if (TryEstimateCylinderByMesh(seedFaceId, seedPartId, out Vector3 estCenter0, out Vector3 estAxis0, out float estR0))
+            if (TryEstimateCylinderByMesh(seedFaceId, seedPartId, out Vector3 estCenter, out Vector3 estAxis, out float estR))
             {
-                if (!IsFaceCylinderLikeByMesh(seedFaceId, seedPartId, estCenter0, estAxis0, estR0))
+                if (!IsFaceCylinderLikeByMesh(seedFaceId, seedPartId, estCenter, estAxis, estR))
                 {
                     Log($"[Measure] coaxial-mesh rejected: seed={seedFaceId} (seed face not cylindrical)");
                     return false;
                 }
                 int[] singleFaceSet;
-                if (TryExpandCoaxialFacesByMesh(seedFaceId, seedPartId, estCenter0, estAxis0, estR0, new[] { seedFaceId }, out int[] meshExpandedFaces))
+                if (TryExpandCoaxialFacesByMesh(seedFaceId, seedPartId, estCenter, estAxis, estR, new[] { seedFaceId }, out int[] meshExpandedFaces))
                     singleFaceSet = meshExpandedFaces;
                 else
                     singleFaceSet = new[] { seedFaceId };
 
                 faceIds = singleFaceSet;
-                radius = estR0;
-                axisPoint = estCenter0;
-                axisDir = estAxis0;
+                radius = estR;
+                axisPoint = estCenter;
+                axisDir = estAxis;
                 Log($"[Measure] coaxial-mesh seed={seedFaceId} faces={faceIds.Length} r={radius:0.###}");
                 return true;
             }
@@ -517,14 +517,14 @@ public sealed partial class MainForm : Form
         if (vLen < 1e-8f) return false;
         v /= vLen;
 
-        int n2 = seedVerts.Count;
+        int pointCount = seedVerts.Count;
         double sxx = 0d, sxy = 0d, sx1 = 0d;
         double syy = 0d, sy1 = 0d, s11 = 0d;
         double bx = 0d, by = 0d, b1 = 0d;
         double tSum = 0d;
-        var localX = new double[n2];
-        var localY = new double[n2];
-        for (int i = 0; i < n2; i++)
+        var localX = new double[pointCount];
+        var localY = new double[pointCount];
+        for (int i = 0; i < pointCount; i++)
         {
             Vector3 p = seedVerts[i];
             // Circle fit in the axis-perpendicular plane: x*x + y*y + a*x + b*y + c = 0 is linear
@@ -547,7 +547,7 @@ public sealed partial class MainForm : Form
             b1 += -r2;
             tSum += Vector3.Dot(p, axisDir);
         }
-        tSum /= n2;
+        tSum /= pointCount;
 
         if (!TrySolve3x3(
             sxx, sxy, sx1,
@@ -570,8 +570,8 @@ public sealed partial class MainForm : Form
         if (r <= 1e-6d) return false;
 
         double sse = 0d;
-        var thetas = new List<double>(n2);
-        for (int i = 0; i < n2; i++)
+        var thetas = new List<double>(pointCount);
+        for (int i = 0; i < pointCount; i++)
         {
             double dx = localX[i] - cx;
             double dy = localY[i] - cy;
@@ -598,7 +598,7 @@ public sealed partial class MainForm : Form
         // large circle.
         if (coverage < 1.2d) return false;
 
-        double rmse = Math.Sqrt(sse / n2);
+        double rmse = Math.Sqrt(sse / pointCount);
         // Allowed fit error is 15% of the radius with a 0.05 floor, so r = 10 allows rmse 1.5 and
         // r = 0.2 allows 0.05.
         double relErr = r * 0.15;

@@ -332,15 +332,15 @@ public sealed partial class MainForm : Form
         }
 
         // Closed loops and curved open chains are offered as edge candidates only on planar faces.
-        // The RMS limit of 0.0015 mm effectively requires an exact plane, not a gently curved
-        // surface.
+        // The flatness limit of 0.0015 (largest distance from the plane over the face diagonal)
+        // effectively requires an exact plane, not a gently curved surface.
         bool isPlanarEdge = TryEstimateFaceRepresentativePlane(
             faceId,
             out Vector3 _,
             out Vector3 _,
-            out float planarRmsMm,
+            out float flatnessRatio,
             out float _)
-            && planarRmsMm <= 0.0015f;
+            && flatnessRatio <= 0.0015f;
 
         bool[] visited = new bool[boundarySegments.Count];
 
@@ -673,7 +673,7 @@ public sealed partial class MainForm : Form
             faceId,
             out Vector3 planeNormalWorld,
             out Vector3 _,
-            out float planarRmsMm,
+            out float flatnessRatio,
             out float _);
 
         bool[] visited = new bool[boundarySegments.Count];
@@ -855,7 +855,7 @@ public sealed partial class MainForm : Form
         // misattribute faces; a mismatch yields no segments rather than a partial boundary.
         if (triFaceIds.Length != triCount) return boundarySegments;
 
-        Dictionary<ulong, (int Count, int RandA, int RandB)> counts = new(128);
+        Dictionary<ulong, (int Count, int VertexA, int VertexB)> counts = new(128);
         Dictionary<int, int> vertexToCanonical = new(256);
         List<Vector3> canonicalPoints = new(256);
         Dictionary<(int X, int Y, int Z), int> quantizedToCanonical = new(256);
@@ -870,7 +870,7 @@ public sealed partial class MainForm : Form
             ulong key = EdgeKey(canonicalA, canonicalB);
             if (counts.TryGetValue(key, out var info))
             {
-                counts[key] = (info.Count + 1, info.RandA, info.RandB);
+                counts[key] = (info.Count + 1, info.VertexA, info.VertexB);
             }
             else
             {
@@ -921,12 +921,12 @@ public sealed partial class MainForm : Form
             // (non-manifold) are dropped along with the interior ones.
             if (kv.Value.Count != 1) continue;
             // The uint casts reject negative ids and out-of-range ids in a single comparison each.
-            if ((uint)kv.Value.RandA >= (uint)canonicalPoints.Count || (uint)kv.Value.RandB >= (uint)canonicalPoints.Count)
+            if ((uint)kv.Value.VertexA >= (uint)canonicalPoints.Count || (uint)kv.Value.VertexB >= (uint)canonicalPoints.Count)
                 continue;
-            Vector3 a = canonicalPoints[kv.Value.RandA];
-            Vector3 b = canonicalPoints[kv.Value.RandB];
+            Vector3 a = canonicalPoints[kv.Value.VertexA];
+            Vector3 b = canonicalPoints[kv.Value.VertexB];
             if (Vector3.DistanceSquared(a, b) <= 1e-8f) continue;
-            boundarySegments.Add(new StraightBoundarySegment(kv.Value.RandA, kv.Value.RandB, a, b));
+            boundarySegments.Add(new StraightBoundarySegment(kv.Value.VertexA, kv.Value.VertexB, a, b));
         }
 
         return boundarySegments;

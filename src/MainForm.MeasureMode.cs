@@ -630,15 +630,15 @@ namespace StepGeomChecker
             if (!info.HasValue)
             {
                 // 面の外を 450ms 以内に続けてクリックしたときだけ表示をクリアする。
-                long nowMouse = Environment.TickCount64;
+                long nowMs = Environment.TickCount64;
                 // The check that the difference is at least 0 guards against a clock going
                 // backwards; two empty clicks 450 ms or less apart clear the display. Example:
                 // empty clicks at 1000 and 1300 ms clear it, while a third at 2000 ms does not.
                 bool isLikelyUserDoubleClick =
                     _loopMeasureLastNullPickMs != long.MinValue
-                    && nowMouse - _loopMeasureLastNullPickMs >= 0
-                    && nowMouse - _loopMeasureLastNullPickMs <= 450;
-                _loopMeasureLastNullPickMs = nowMouse;
+                    && nowMs - _loopMeasureLastNullPickMs >= 0
+                    && nowMs - _loopMeasureLastNullPickMs <= 450;
+                _loopMeasureLastNullPickMs = nowMs;
                 if (isLikelyUserDoubleClick)
                 {
                     ClearMeasurementRecordDisplay();

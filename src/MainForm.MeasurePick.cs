@@ -22,14 +22,14 @@ namespace StepGeomChecker
                 // result is discarded when it returns.
                 Interlocked.Increment(ref _measureRequestSeq);
                 ForceSmokeOffForMeasure();
-                long nowMs2 = Environment.TickCount64;
+                long nowMs = Environment.TickCount64;
                 // A second empty-space click within 450 ms counts as a double-click and clears the
                 // selection. The non-negative check guards against a stale timestamp;
                 // long.MinValue marks that no empty click is pending.
                 bool isDoubleOutside = _measureLastNullPickMs != long.MinValue
-                    && (nowMs2 - _measureLastNullPickMs) >= 0
-                    && (nowMs2 - _measureLastNullPickMs) <= 450;
-                _measureLastNullPickMs = nowMs2;
+                    && (nowMs - _measureLastNullPickMs) >= 0
+                    && (nowMs - _measureLastNullPickMs) <= 450;
+                _measureLastNullPickMs = nowMs;
                 if (isDoubleOutside)
                 {
                     ResetCurrentMeasurementInteraction(BuildMeasureSelectFirstTargetStatusText(), true);
@@ -296,12 +296,12 @@ namespace StepGeomChecker
             }
             int[] ids = coaxialIds == null || coaxialIds.Length == 0 ? new[] { pick.FaceId } : coaxialIds;
             bool isRound = true;
-            if (TryEstimateCylinderCoverageByMesh(ids, center, axisDir, out float coverageRatio))
+            if (TryEstimateCylinderCoverageByMesh(ids, center, axisDir, out float coverageRad))
             {
-                // Faces covering at least 5.6 by this ratio are reported as a hole or shaft
-                // diameter; anything lower is reported as a corner radius. When the coverage
-                // cannot be estimated the face is treated as round.
-                isRound = coverageRatio >= 5.6f;
+                // Faces covering at least 5.6 rad (about 321 degrees) of the circle are reported
+                // as a hole or shaft diameter; anything lower is reported as a corner radius. When
+                // the coverage cannot be estimated the face is treated as round.
+                isRound = coverageRad >= 5.6f;
             }
             return (true, isRound, pick.FaceId, ids, radius, radius * 2f, center, axisDir);
         }
@@ -317,29 +317,29 @@ namespace StepGeomChecker
                     out float planarDistance, out Vector3 planarP1, out Vector3 planarP2))
             {
                 totalSw.Stop();
-                Stopwatch normalSw2 = Stopwatch.StartNew();
-                bool ok = TryEstimateAdditionalNormalDistance(firstFaceId, secondFaceId, planarDistance, planarP1, planarP2, out float normalDistance2, out Vector3 normalP1_2, out Vector3 normalP2_2);
-                normalSw2.Stop();
+                Stopwatch planarNormalSw = Stopwatch.StartNew();
+                bool hasPlanarNormal = TryEstimateAdditionalNormalDistance(firstFaceId, secondFaceId, planarDistance, planarP1, planarP2, out float planarNormalDistance, out Vector3 planarNormalP1, out Vector3 planarNormalP2);
+                planarNormalSw.Stop();
                 Log($"[Measure] planar-fast: face {firstFaceId}->{secondFaceId} dist={planarDistance:0.###} mm");
                 // The fast planar path logs timing above 100 ms, a lower threshold than the 250 ms
                 // used by the general path.
-                if (totalSw.ElapsedMilliseconds >= 100L || normalSw2.ElapsedMilliseconds >= 250L)
+                if (totalSw.ElapsedMilliseconds >= 100L || planarNormalSw.ElapsedMilliseconds >= 250L)
                 {
-                    Log($"[Measure] timing: face {firstFaceId}->{secondFaceId} straight={totalSw.ElapsedMilliseconds}ms normal={normalSw2.ElapsedMilliseconds}ms hasNormal={ok}");
+                    Log($"[Measure] timing: face {firstFaceId}->{secondFaceId} straight={totalSw.ElapsedMilliseconds}ms normal={planarNormalSw.ElapsedMilliseconds}ms hasNormal={hasPlanarNormal}");
                 }
-                return (true, firstFaceId, secondFaceId, planarDistance, ok, normalDistance2, planarP1, planarP2, normalP1_2, normalP2_2);
+                return (true, firstFaceId, secondFaceId, planarDistance, hasPlanarNormal, planarNormalDistance, planarP1, planarP2, planarNormalP1, planarNormalP2);
             }
             if (TryMeasureFaceDistance(firstFaceId, secondFaceId, out float dist, out Vector3 fullP1, out Vector3 fullP2))
             {
                 totalSw.Stop();
                 Stopwatch normalSw = Stopwatch.StartNew();
-                bool hasNormalLocal = TryEstimateAdditionalNormalDistance(firstFaceId, secondFaceId, dist, fullP1, fullP2, out float normalDistance, out Vector3 normalP1, out Vector3 normalP2);
+                bool hasNormal = TryEstimateAdditionalNormalDistance(firstFaceId, secondFaceId, dist, fullP1, fullP2, out float normalDistance, out Vector3 normalP1, out Vector3 normalP2);
                 normalSw.Stop();
                 if (totalSw.ElapsedMilliseconds >= 250L || normalSw.ElapsedMilliseconds >= 250L)
                 {
-                    Log($"[Measure] timing: face {firstFaceId}->{secondFaceId} straight={totalSw.ElapsedMilliseconds}ms normal={normalSw.ElapsedMilliseconds}ms hasNormal={hasNormalLocal}");
+                    Log($"[Measure] timing: face {firstFaceId}->{secondFaceId} straight={totalSw.ElapsedMilliseconds}ms normal={normalSw.ElapsedMilliseconds}ms hasNormal={hasNormal}");
                 }
-                return (true, firstFaceId, secondFaceId, dist, hasNormalLocal, normalDistance, fullP1, fullP2, normalP1, normalP2);
+                return (true, firstFaceId, secondFaceId, dist, hasNormal, normalDistance, fullP1, fullP2, normalP1, normalP2);
             }
             totalSw.Stop();
             if (totalSw.ElapsedMilliseconds >= 250L)
@@ -714,12 +714,12 @@ namespace StepGeomChecker
             try
             {
                 var tuple = StepBridgeNative.GetCoaxialCylinderFaces(_shape, faceId, 1024);
-                int rr = tuple.Item1;
-                int[] gids = tuple.Item3;
+                int rc = tuple.Item1;
+                int[] groupIds = tuple.Item3;
                 float radVal = tuple.Item4;
                 Vector3 axPoint = tuple.Item5;
                 Vector3 axDir = tuple.Item6;
-                if (rr != 0)
+                if (rc != 0)
                 {
                     return false;
                 }
@@ -728,7 +728,7 @@ namespace StepGeomChecker
                 {
                     return false;
                 }
-                ids = (gids == null || gids.Length == 0) ? new[] { faceId } : gids;
+                ids = (groupIds == null || groupIds.Length == 0) ? new[] { faceId } : groupIds;
                 rad = radVal;
                 axisPoint = axPoint;
                 axisDir = axDir;
