@@ -478,17 +478,17 @@ namespace StepGeomChecker
             // values below 100 are marked to restore.
             int current = (int)_numOpacity.Value;
             _measureOpacityBeforeMode = current;
-            _measureRestoreOpacity = current < 100;
+            _measureRestoreOpacity = current < OpacityMax;
 
-            if (current != 100)
+            if (current != OpacityMax)
             {
                 // _syncOpacity blocks the opacity handlers while both controls are set to 100, and
                 // the finally resets it if a setter throws.
                 _syncOpacity = true;
                 try
                 {
-                    if (_trkOpacity.Value != 100) _trkOpacity.Value = 100;
-                    if (_numOpacity.Value != 100M) _numOpacity.Value = 100;
+                    if (_trkOpacity.Value != OpacityMax) _trkOpacity.Value = OpacityMax;
+                    if (_numOpacity.Value != OpacityMax) _numOpacity.Value = OpacityMax;
                 }
                 finally
                 {
@@ -504,13 +504,13 @@ namespace StepGeomChecker
         {
             if (_meshView == null)
                 return;
-            if ((int)_numOpacity.Value != 100)
+            if ((int)_numOpacity.Value != OpacityMax)
             {
                 _syncOpacity = true;
                 try
                 {
-                    if (_trkOpacity.Value != 100) _trkOpacity.Value = 100;
-                    if (_numOpacity.Value != 100M) _numOpacity.Value = 100;
+                    if (_trkOpacity.Value != OpacityMax) _trkOpacity.Value = OpacityMax;
+                    if (_numOpacity.Value != OpacityMax) _numOpacity.Value = OpacityMax;
                 }
                 finally
                 {
@@ -555,10 +555,10 @@ namespace StepGeomChecker
                 return;
             }
 
-            // The saved value is clamped into OpacityMin..100 before it is written to the
+            // The saved value is clamped into OpacityMin..OpacityMax before it is written to the
             // controls, since they reject values out of range. The flag is cleared first so a
             // second exit does not restore again.
-            int restore = Math.Clamp(_measureOpacityBeforeMode, OpacityMin, 100);
+            int restore = Math.Clamp(_measureOpacityBeforeMode, OpacityMin, OpacityMax);
             _measureRestoreOpacity = false;
             _syncOpacity = true;
             try

@@ -65,7 +65,7 @@ namespace StepGeomChecker
                 int requestSeq = Interlocked.Increment(ref _measureRequestSeq);
                 // Holding Shift on the first pick measures an edge length instead of starting a
                 // face-to-face measurement.
-                bool shiftEdgeRequested = ((long)(Control.ModifierKeys & Keys.Shift) == (long)Keys.Shift);
+                bool shiftEdgeRequested = ((Control.ModifierKeys & Keys.Shift) == Keys.Shift);
                 if (shiftEdgeRequested)
                 {
                     if (TryResolveEdgePick(p, true, out int edgeFaceId, out int[] edgeFaceIds, out Vector3[] edgePolyline))
