@@ -1,8 +1,6 @@
-using OpenTK.GLControl;
 using System.Diagnostics;
 using System.Numerics;
 using System.Text.RegularExpressions;
-using Vortice.DXGI;
 using static StepBridgeNative;
 
 namespace StepGeomChecker

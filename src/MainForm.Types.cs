@@ -1,8 +1,3 @@
-using OpenTK.Graphics.OpenGL4;
-using System.Text.RegularExpressions;
-using System.Text.Json;
-using System.ComponentModel;
-using System.Reflection;
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -10,9 +5,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace StepGeomChecker
 {
@@ -278,7 +270,7 @@ namespace StepGeomChecker
 
         private sealed class ExportAssemblyContext
         {
-            public System.Threading.CancellationToken token;
+            public CancellationToken token;
             public ExportPartsFormat fmt;
             public MainForm owner;
             public StlExportSettings stlSettings;
@@ -357,7 +349,7 @@ namespace StepGeomChecker
         private sealed class LoadContext
         {
             public string path;
-            public System.Threading.CancellationToken token;
+            public CancellationToken token;
             public bool nativeLoadPrepared;
             public MainForm owner;
             public string effectiveLoadPath;

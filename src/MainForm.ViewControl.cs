@@ -1,9 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Numerics;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -436,7 +434,7 @@ namespace StepGeomChecker
             CloseAllPartDetailForms();
             // Bumping the sequence marks measurement requests still in flight as stale, so their
             // late results are ignored.
-            System.Threading.Interlocked.Increment(ref _measureRequestSeq);
+            Interlocked.Increment(ref _measureRequestSeq);
             ResetMeasureSelectionState();
             if (preserveMeasurementSession)
             {
@@ -481,7 +479,7 @@ namespace StepGeomChecker
             _statusPersistentSuffix = string.Empty;
             RefreshPartsTree();
             // This bump invalidates pending part-focus work after the parts tree has been emptied.
-            System.Threading.Interlocked.Increment(ref _partFocusSeq);
+            Interlocked.Increment(ref _partFocusSeq);
         }
 
         #endregion
