@@ -254,13 +254,13 @@ namespace StepGeomChecker
             int uni = setA.Count + setB.Count - inter;
             // Two empty key sets count as identical (Jaccard 1), but containment is 0 for them, so
             // the check below still refuses the split.
-            float jaccard = (uni <= 0) ? 1f : (float)inter / (float)uni;
+            float jaccard = (uni <= 0) ? 1f : (float)inter / uni;
 
             // containment = inter / min(|A|,|B|)
             float containment = 0f;
             {
                 int minN = Math.Min(setA.Count, setB.Count);
-                containment = (minN <= 0) ? 0f : (float)inter / (float)minN;
+                containment = (minN <= 0) ? 0f : (float)inter / minN;
             }
 
             // Containment alone lets a small side that is a subset of a large side pass, and

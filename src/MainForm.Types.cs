@@ -399,14 +399,13 @@ namespace StepGeomChecker
                     // The native load runs on a pool thread while holding _nativeLock, so it never
                     // overlaps other native calls on the bridge. The token only stops the task
                     // from starting; it cannot interrupt LoadTimed once it is running.
-                    var nativeLoadResult = await Task.Run(() =>
+                    return await Task.Run(() =>
                     {
                         lock (owner._nativeLock)
                         {
                             return StepBridgeNative.LoadTimed(effectiveLoadPath);
                         }
                     }, token);
-                    return nativeLoadResult;
                 }
                 finally
                 {
@@ -461,7 +460,7 @@ namespace StepGeomChecker
                     return StepBridgeNative.TessellatePartsTimed(
                         load.owner._shape,
                         load.defl,
-                        10.0,
+                        NormalPartsAngleDeg,
                         null,
                         knownPartNames);
                 }

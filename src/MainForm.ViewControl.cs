@@ -995,7 +995,7 @@ namespace StepGeomChecker
 
                 float min = (float)_numClip.Minimum;
                 float max = (float)_numClip.Maximum;
-                float t = _trkClip.Value / 1000.0f;
+                float t = _trkClip.Value / (float)ClipTrackMax;
                 decimal v = (decimal)(min + (max - min) * t);
                 if (v < _numClip.Minimum) v = _numClip.Minimum;
                 if (v > _numClip.Maximum) v = _numClip.Maximum;
