@@ -112,7 +112,7 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < focused.Length; i++)
         {
             if (_partToFaceIds.TryGetValue(focused[i], out int[] fids))
-                EmitChildFacesDfs(fids, ref state);
+                AddUniqueFaceIds(fids, ref state);
         }
         return state.list.ToArray();
     }

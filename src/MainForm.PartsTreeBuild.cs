@@ -180,7 +180,7 @@ namespace StepGeomChecker
             // the parts coincide and cannot be told apart by position.
             if (best < 1e-6f) return false;
 
-            Vector3 m0 = src.Centers[i1];
+            Vector3 c1 = src.Centers[i1];
             int[] assign = new int[n];
 
             // Ten fixed Lloyd iterations with no convergence check; each pass reassigns every
@@ -195,7 +195,7 @@ namespace StepGeomChecker
                 for (int i = 0; i < n; i++)
                 {
                     float d0 = (src.Centers[i] - c0).LengthSquared();
-                    float d1 = (src.Centers[i] - m0).LengthSquared();
+                    float d1 = (src.Centers[i] - c1).LengthSquared();
                     // Ties go to side 0, so a point equidistant from both means joins the cluster
                     // seeded at the lowest pid.
                     int side = (d0 <= d1) ? 0 : 1;
@@ -207,7 +207,7 @@ namespace StepGeomChecker
                 // An empty side keeps its previous mean instead of dividing by zero; the split is
                 // then rejected below because that side has fewer than two points.
                 if (cnt0 > 0) c0 = sum0 / cnt0;
-                if (cnt1 > 0) m0 = sum1 / cnt1;
+                if (cnt1 > 0) c1 = sum1 / cnt1;
             }
 
             // 分割比較
@@ -220,7 +220,7 @@ namespace StepGeomChecker
             // become its own instance.
             if (a0Cnt < 2 || a1Cnt < 2) return false;
 
-            float sep = (c0 - m0).Length();
+            float sep = (c0 - c1).Length();
             if (sep < 1e-4f) return false;
 
             var ca = new List<Vector3>(a0Cnt);
@@ -232,7 +232,7 @@ namespace StepGeomChecker
             }
 
             float rmsA = RmsRadius(ca, c0);
-            float rmsB = RmsRadius(cb, m0);
+            float rmsB = RmsRadius(cb, c1);
             // The larger spread of the two halves is the scale, floored at ClipMinMargin so that
             // tight or single-point halves do not divide by nearly zero.
             float minRms = Math.Max(ClipMinMargin, Math.Max(rmsA, rmsB));

@@ -250,8 +250,8 @@ namespace StepGeomChecker
         {
             profile ??= _partWeightProfile;
 
-            // With no entries, or none configured, the suffix is cleared so totals from a previous
-            // model do not linger.
+            // With no entries, or none with a computed weight, the suffix is cleared so totals from
+            // a previous model do not linger.
             if (profile == null || profile.Entries.Count <= 0)
             {
                 _statusPersistentSuffix = string.Empty;
@@ -259,10 +259,10 @@ namespace StepGeomChecker
                 return;
             }
 
-            (double totalKg, int configuredCount, int unresolvedCount) result =
+            (double totalKg, int computedCount, int unresolvedCount) result =
                 ComputeConfiguredPartWeightTotal(profile);
 
-            if (result.configuredCount <= 0)
+            if (result.computedCount <= 0)
             {
                 _statusPersistentSuffix = string.Empty;
                 ApplyStatusLabel();

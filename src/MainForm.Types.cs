@@ -10,9 +10,9 @@ namespace StepGeomChecker
 {
     public sealed partial class MainForm : Form
     {
-        private static void EmitChildFacesDfs(int[] fids, ref UniqueFaceIdState state)
+        private static void AddUniqueFaceIds(int[] fids, ref UniqueFaceIdState state)
         {
-            // A null or empty face list emits nothing. Faces are visited in array order, and the
+            // A null or empty face list adds nothing. Faces are visited in array order, and the
             // shared state is passed by ref so seen and list keep building across calls.
             if (fids == null || fids.Length == 0) return;
             for (int i = 0; i < fids.Length; i++)
@@ -376,8 +376,8 @@ namespace StepGeomChecker
                     {
                         owner.SetStage("Staging source file ...");
                         var prepared = await owner.PrepareNativeLoadSourcePathAsync(path, token);
-                        effectiveLoadPath = prepared.Item1;
-                        stagedLoadPath = prepared.Item2;
+                        effectiveLoadPath = prepared.nativeSourcePath;
+                        stagedLoadPath = prepared.stagedPath;
                         owner.SetStage("Loading STEP/IGES ...");
                     }
                     classicStepCompatibility = MainForm.ShouldUseClassicStepLoadCompatibility(path);
@@ -479,8 +479,8 @@ namespace StepGeomChecker
                     var partCountInfo = StepBridgeNative.TryGetPartCount(shapeForNames);
                     // Returns null, not an empty array, when the count query fails or reports zero
                     // or fewer parts. Callers must handle null.
-                    if (partCountInfo.Item1 != 0 || partCountInfo.Item3 <= 0) return null;
-                    return StepBridgeNative.TryGetPartNames(shapeForNames, partCountInfo.Item3);
+                    if (partCountInfo.rc != 0 || partCountInfo.count <= 0) return null;
+                    return StepBridgeNative.TryGetPartNames(shapeForNames, partCountInfo.count);
                 }
             }
         }

@@ -28,7 +28,7 @@ namespace StepGeomChecker
 
         private static Button MakeModernButton(string text, UiButtonKind kind = UiButtonKind.Secondary)
         {
-            UiButton B = new UiButton
+            UiButton button = new UiButton
             {
                 Text = text,
                 AutoSize = true,
@@ -36,8 +36,8 @@ namespace StepGeomChecker
                 Margin = new Padding(0, 0, 8, 8),
                 Padding = new Padding(14, 9, 14, 9)
             };
-            UiTheme.ApplyButtonVisual(B, kind);
-            return B;
+            UiTheme.ApplyButtonVisual(button, kind);
+            return button;
         }
 
         private static UiCardPanel MakeModernCardPanel(Padding padding, Padding margin)
@@ -1038,8 +1038,8 @@ namespace StepGeomChecker
             }
 
             var mm = GetAxisMinMax();
-            float lo = mm.Item1;
-            float hi = mm.Item2;
+            float lo = mm.min;
+            float hi = mm.max;
             float margin = ComputeClipMargin(lo, hi);
 
             float nMin = lo - margin;
