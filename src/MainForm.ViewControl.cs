@@ -217,8 +217,8 @@ namespace StepGeomChecker
 
             UpdateBusyOverlayVisibility();
             UpdateBusyCursor();
-            // Mended: the STEP colour menu is enabled only while the view is idle, but nothing
-            // refreshed it when the view got idle, so after a load it stayed disabled.
+            // The STEP colour menu is enabled only while the view is idle, so it is refreshed here
+            // too; otherwise it would stay disabled after a load.
             UpdateStepColorUiState();
             if (!busy)
                 TryCloseIfRequested();
