@@ -1,5 +1,4 @@
 using System.Configuration;
-using System.Windows.Forms;
 
 namespace StepGeomChecker;
 

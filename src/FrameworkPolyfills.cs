@@ -56,7 +56,7 @@ namespace StepGeomChecker
             }
         }
 
-        extension(System.Windows.Forms.FolderBrowserDialog dialog)
+        extension(FolderBrowserDialog dialog)
         {
             /// <summary>Mono's folder dialog always shows its description inside; the title is its own.</summary>
             public bool UseDescriptionForTitle
@@ -72,8 +72,8 @@ namespace StepGeomChecker
         /// <summary>What the WinForms source generator writes on newer .NET, for net48.</summary>
         public static void Initialize()
         {
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
         }
     }
 }
