@@ -130,7 +130,7 @@ internal static class MeshPartsDiskCache
                 int[] triFaceIds = ReadIntArray(br);
                 int[] triPartIds = ReadIntArray(br);
 
-                var parts2 = new StepBridgeNative.PartRange[partCount];
+                var partRanges = new StepBridgeNative.PartRange[partCount];
                 for (int i = 0; i < partCount; i++)
                 {
                     int vs = br.ReadInt32();
@@ -140,7 +140,7 @@ internal static class MeshPartsDiskCache
                     float cx = br.ReadSingle();
                     float cy = br.ReadSingle();
                     float cz = br.ReadSingle();
-                    parts2[i] = new StepBridgeNative.PartRange(vs, vc, @is, ic, new Vector3(cx, cy, cz));
+                    partRanges[i] = new StepBridgeNative.PartRange(vs, vc, @is, ic, new Vector3(cx, cy, cz));
                 }
 
                 // A count of -1 stands for null PartNames, matching what TrySave writes.
@@ -161,7 +161,7 @@ internal static class MeshPartsDiskCache
                     Indices = indices,
                     TriFaceIds = triFaceIds,
                     TriPartIds = triPartIds,
-                    Parts = parts2,
+                    Parts = partRanges,
                     AssemblyCenter = assemblyCenter,
                     PartNames = names,
                 };
@@ -214,8 +214,7 @@ internal static class MeshPartsDiskCache
                     // The header count is PartCount, but the loop writes one entry for each
                     // element of Parts. The two must agree, or the reader will lose alignment with
                     // the data.
-                    int partCount = parts.PartCount;
-                    bw.Write(partCount);
+                    bw.Write(parts.PartCount);
                     bw.Write(parts.AssemblyCenter.X);
                     bw.Write(parts.AssemblyCenter.Y);
                     bw.Write(parts.AssemblyCenter.Z);

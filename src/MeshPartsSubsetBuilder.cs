@@ -179,9 +179,9 @@ internal static class MeshPartsSubsetBuilder
             // Face ids can only be copied per triangle when the range starts on a triangle
             // boundary; e.g. IndexStart 9 gives triStart 3, but IndexStart 10 would misalign every
             // face id.
-            bool canTakeTriPartialRange = hasTriFaceIds &&
-                                          (range.IndexStart % 3) == 0 &&
-                                          triStart + subTriCount <= triFaceIds!.Length;
+            bool canCopyRangeFaceIds = hasTriFaceIds &&
+                                       (range.IndexStart % 3) == 0 &&
+                                       triStart + subTriCount <= triFaceIds!.Length;
 
             for (int i = range.IndexStart; i < range.IndexStart + range.IndexCount; i++)
             {
@@ -202,7 +202,7 @@ internal static class MeshPartsSubsetBuilder
             {
                 // Once face ids are being collected, every range must supply them, otherwise the
                 // face id list would fall out of step with the triangle list.
-                if (!canTakeTriPartialRange)
+                if (!canCopyRangeFaceIds)
                     return false;
 
                 for (int tri = triStart; tri < triStart + subTriCount; tri++)
