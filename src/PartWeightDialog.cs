@@ -343,8 +343,7 @@ internal sealed class PartWeightDialog : Form
             _rdoManual.Checked = true;
             // The double is cast to decimal before clamping. NumericUpDown.Value throws when given
             // a value outside Minimum and Maximum.
-            decimal manualValue = Math.Clamp((decimal)existingEntry.ManualWeightKg, _numManualKg.Minimum, _numManualKg.Maximum);
-            _numManualKg.Value = manualValue;
+            _numManualKg.Value = Math.Clamp((decimal)existingEntry.ManualWeightKg, _numManualKg.Minimum, _numManualKg.Maximum);
         }
         else
         {
