@@ -64,9 +64,9 @@ namespace StepGeomChecker
                     token = token,
                     owner = this,
                     effectiveLoadPath = path,
-                    defl = (double)_numDeflection.Value,
+                    deflection = (double)_numDeflection.Value,
                 };
-                Log($"[Analyze] start file='{path}' defl={load.defl:0.###}");
+                Log($"[Analyze] start file='{path}' defl={load.deflection:0.###}");
 
                 if (isStl)
                 {
@@ -121,7 +121,7 @@ namespace StepGeomChecker
                     EnsureMeasurementSessionForCurrentModel();
 
                     // ---- part mesh from the disk cache, else a fast first draw ----
-                    load.meshCache = MeshPartsDiskCache.TryCreateDescriptor(path, load.defl, NormalPartsAngleDeg);
+                    load.meshCache = MeshPartsDiskCache.TryCreateDescriptor(path, load.deflection, NormalPartsAngleDeg);
                     var meshCacheResult = await Task.Run(load.TryLoadMeshCache, token);
                     StepBridgeNative.MeshParts parts = null;
                     if (meshCacheResult.hit && meshCacheResult.mesh != null)
@@ -188,8 +188,8 @@ namespace StepGeomChecker
 
                     var colors = await Task.Run(meshCtx.ReadColors, token);
                     token.ThrowIfCancellationRequested();
-                    _partColors = colors.Item1.rc == 0 ? colors.Item1.data : null;
-                    _faceColors = colors.Item2.rc == 0 ? colors.Item2.data : null;
+                    _partColors = colors.parts.rc == 0 ? colors.parts.data : null;
+                    _faceColors = colors.faces.rc == 0 ? colors.faces.data : null;
                     Log($"[StepColors] parts={_partColors?.Count(c => c.HasColor) ?? 0} faces={_faceColors?.Count(c => c.HasColor) ?? 0}");
 
                     if (parts == null)

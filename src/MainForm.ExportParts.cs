@@ -11,7 +11,7 @@ namespace StepGeomChecker
 {
     public sealed partial class MainForm : Form
     {
-        private int[] BuildRootSelectionPartIds_All()
+        private int[] BuildRootSelectionPartIds()
         {
             if (_partsRootNode is null) return Array.Empty<int>();
 
@@ -522,7 +522,7 @@ namespace StepGeomChecker
 
             // ルート選択なら「葉(part_)だけ」ではなく全パーツを対象にする
             if (_treeParts?.SelectedNode == _partsRootNode)
-                partIds = BuildRootSelectionPartIds_All();
+                partIds = BuildRootSelectionPartIds();
 
             if (partIds.Length == 0)
             {

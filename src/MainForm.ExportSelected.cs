@@ -194,7 +194,7 @@ namespace StepGeomChecker
             bool allSelected = ReferenceEquals(_treeParts?.SelectedNode, _partsRootNode);
             if (allSelected)
             {
-                ids = BuildRootSelectionPartIds_All();
+                ids = BuildRootSelectionPartIds();
                 if (ids.Length == 0)
                 {
                     MessageBox.Show(this, "No export targets found.", "Export Selected", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -545,8 +545,7 @@ namespace StepGeomChecker
                         var sw = Stopwatch.StartNew();
                         var stlMesh = PrepareStlMeshPartsForExport(stlSettings, token, out stlPrepSummary);
                         Log($"[STL] merged multi-part select: {partIds.Length} ids -> 1 file ({sw.Elapsed.TotalSeconds:F2}s): {outPath}");
-                        // The selected parts' triangles go into one STL file (mended: the call passed
-                        // part id -1, which wrote only the triangles that belong to no part).
+                        // The selected parts' triangles go into one STL file.
                         WriteBinaryStlFromMeshPartsMulti(outPath, stlMesh, partIds, token, null);
                         return;
                     }

@@ -8,7 +8,7 @@ namespace StepGeomChecker
         /// Moves the track bar to match the numeric clip value without applying the clip; it writes
         /// the track bar only, so it cannot re-enter the numeric handler.
         /// </summary>
-        private void SyncClipTrackFromNumeric_NoApply()
+        private void SyncClipTrackFromNumeric()
         {
             if (!_hasBounds)
                 return;
@@ -71,7 +71,7 @@ namespace StepGeomChecker
                 if (dv < _numClip.Minimum) dv = _numClip.Minimum;
                 if (dv > _numClip.Maximum) dv = _numClip.Maximum;
                 _numClip.Value = dv;
-                SyncClipTrackFromNumeric_NoApply();
+                SyncClipTrackFromNumeric();
             }
             finally
             {

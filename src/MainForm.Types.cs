@@ -357,7 +357,7 @@ namespace StepGeomChecker
             public bool classicStepCompatibility;
             public TransferShapeCacheDescriptor transferCache;
             public MeshPartsCacheDescriptor meshCache;
-            public double defl;
+            public double deflection;
 
             internal (int, string, StepBridgeNative.MeshParts) LoadStlMesh()
             {
@@ -441,7 +441,7 @@ namespace StepGeomChecker
             /// Part colors and face colors are read under a single lock, so both come from the same
             /// shape state.
             /// </summary>
-            internal ((int rc, string msg, StepBridgeNative.PartColorInfo[] data), (int rc, string msg, StepBridgeNative.PartColorInfo[] data)) ReadColors()
+            internal ((int rc, string msg, StepBridgeNative.PartColorInfo[] data) parts, (int rc, string msg, StepBridgeNative.PartColorInfo[] data) faces) ReadColors()
             {
                 lock (load.owner._nativeLock)
                 {
@@ -455,11 +455,11 @@ namespace StepGeomChecker
             {
                 lock (load.owner._nativeLock)
                 {
-                    // Tessellates owner._shape rather than shapeForColors, using load.defl as the
+                    // Tessellates owner._shape rather than shapeForColors, using load.deflection as the
                     // deflection. knownPartNames is passed through unchanged.
                     return StepBridgeNative.TessellatePartsTimed(
                         load.owner._shape,
-                        load.defl,
+                        load.deflection,
                         NormalPartsAngleDeg,
                         null,
                         knownPartNames);
@@ -577,12 +577,12 @@ namespace StepGeomChecker
                 UiTheme.RefreshToggleCheckBox(box);
             }
 
-            internal void OnBoxChanged1(object sender, EventArgs _)
+            internal void OnCheckedChanged(object sender, EventArgs _)
             {
                 RefreshVisual();
             }
 
-            internal void OnBoxChanged2(object sender, EventArgs _)
+            internal void OnEnabledChanged(object sender, EventArgs _)
             {
                 RefreshVisual();
             }

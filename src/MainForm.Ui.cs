@@ -436,8 +436,8 @@ namespace StepGeomChecker
                 Padding = new Padding(8, 0, 8, 0)
             };
             var toggle = new ToggleCheckBoxContext { box = box };
-            box.CheckedChanged += toggle.OnBoxChanged1;
-            box.EnabledChanged += toggle.OnBoxChanged2;
+            box.CheckedChanged += toggle.OnCheckedChanged;
+            box.EnabledChanged += toggle.OnEnabledChanged;
             toggle.RefreshVisual();
             WireModernToggleState(box);
             return Caption(box, ja, en);

@@ -1015,7 +1015,7 @@ namespace StepGeomChecker
             try
             {
                 if (!_hasBounds) { ApplyClipToView(); return; }
-                SyncClipTrackFromNumeric_NoApply();
+                SyncClipTrackFromNumeric();
                 ApplyClipToView();
             }
             finally
@@ -1056,7 +1056,7 @@ namespace StepGeomChecker
                 if (v > _numClip.Maximum) v = _numClip.Maximum;
                 if (_numClip.Value != v) _numClip.Value = v;
 
-                SyncClipTrackFromNumeric_NoApply();
+                SyncClipTrackFromNumeric();
             }
             finally
             {

@@ -33,7 +33,7 @@ namespace StepGeomChecker
         private bool _clipIsAxisMode;
         private bool _clipOffsetTouched;
         private float _clipOffsetWorld;
-        private ClipAxis _clipAxisMode;
+        private ClipAxis _clipAxis;
         public enum ClipAxis { X, Y, Z }
         private Vector3 _lastHitWorld = Vector3.Zero;
         private float _lastHitDist;
@@ -413,7 +413,7 @@ namespace StepGeomChecker
             _clipPlane = new Vector4(n, d);
             _clipEnabled = enabled;
             _clipIsAxisMode = true;
-            _clipAxisMode = axis;
+            _clipAxis = axis;
             _clipKeepPositive = keepPositive;
             _clipOffsetWorld = offsetWorld;
             _clipOffsetTouched = true;
@@ -442,7 +442,7 @@ namespace StepGeomChecker
         public void SnapClipAxisToShowAll(ClipAxis axis, bool keepPositive = true, bool enabled = true)
         {
             _clipIsAxisMode = true;
-            _clipAxisMode = axis;
+            _clipAxis = axis;
             _clipKeepPositive = keepPositive;
             _clipEnabled = enabled;
             // Clearing the touched flag lets EnsureAxisClipStartsUncut compute the offset, now or
@@ -481,10 +481,10 @@ namespace StepGeomChecker
 
             // "웹" 같은 방식: 처음 적용될 때 실루엣에 걸리지 않도록 한 번 계산해서
             // axis clip offset을 전체 최대점 바깥으로 밀어 둔다.
-            float safeOffset = GetRecommendedClipOffsetToShowAll(_clipAxisMode, _clipKeepPositive, 0.02f, NearFarMinSpan);
+            float safeOffset = GetRecommendedClipOffsetToShowAll(_clipAxis, _clipKeepPositive, 0.02f, NearFarMinSpan);
             _clipOffsetWorld = safeOffset;
 
-            Vector3 n0 = _clipAxisMode switch
+            Vector3 n0 = _clipAxis switch
             {
                 ClipAxis.X => Vector3.UnitX,
                 ClipAxis.Y => Vector3.UnitY,

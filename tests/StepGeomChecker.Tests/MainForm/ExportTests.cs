@@ -144,7 +144,7 @@ public sealed class ExportTests : IDisposable
     public void SelectionAsOneStepFileLoadsBackWithItsFourParts()
     {
         using var d = MainFormDriver.OpenBracket();
-        int[] ids = (int[])d.Call("BuildRootSelectionPartIds_All")!;
+        int[] ids = (int[])d.Call("BuildRootSelectionPartIds")!;
         string path = Path.Combine(_dir, "bracket.step");
 
         ClosingDialogs(d, () => d.Await("ExportSelectedAsAssemblyOneFileAsync", ids, Nested("ExportPartsFormat", "Step"), ".step", path,
@@ -173,7 +173,7 @@ public sealed class ExportTests : IDisposable
     public void PartsListCsvNamesTheFourPartsWithTheirTreePaths()
     {
         using var d = MainFormDriver.OpenBracket();
-        int[] ids = (int[])d.Call("BuildRootSelectionPartIds_All")!;
+        int[] ids = (int[])d.Call("BuildRootSelectionPartIds")!;
         string path = Path.Combine(_dir, "parts.csv");
 
         ClosingDialogs(d, () => d.Await("ExportPartsListCsvAsync", ids, path, "bracket-assembly", Array.Empty<string>(), "Parts"));
