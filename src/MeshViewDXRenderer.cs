@@ -1551,7 +1551,7 @@ float4 BGPSMain(PSIn i) : SV_TARGET
 
             // Each cell is at least closeDist wide, so any partner within closeDist lies in the
             // 3x3 block of cells around a point. That makes the 3x3 search below sufficient.
-            float cellSize = Math.Max(closeDist, q * 1.0f);
+            float cellSize = Math.Max(closeDist, q);
             float invCell = 1.0f / cellSize;
 
             // 空间哈希：key = cx,cy 格子 → List<key>

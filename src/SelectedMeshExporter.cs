@@ -300,7 +300,7 @@ namespace StepGeomChecker
             // UTF-8 is written without a BOM, since some OBJ readers would take the BOM as part of
             // the first line.
             using var sw = new StreamWriter(filePath, false, new UTF8Encoding(false));
-            sw.WriteLine($"# StepGeomChecker selection export");
+            sw.WriteLine("# StepGeomChecker selection export");
             sw.WriteLine(FormattableString.Invariant($"o {SanitizeObjName(objObjectName)}"));
 
             // Positions
